@@ -22,7 +22,7 @@ namespace TogetherPlus
 
         // Strokes go through the game's own RPC, cut into short steps and sent
         // a few dozen per frame so the outgoing traffic stays small.
-        static readonly MethodInfo M_Fill = AccessTools.Method(typeof(QuadPainterGPU), "FillTheBlanks");
+        internal static readonly MethodInfo M_Fill = AccessTools.Method(typeof(QuadPainterGPU), "FillTheBlanks");
         static readonly FieldInfo F_Prev = AccessTools.Field(typeof(QuadPainterGPU), "previousUV");
         struct Cmd { public QuadPainterGPU Q; public Vector2 A, B; public int Col; public bool Erase, Big, Self; }
         static readonly Queue<Cmd> Queue = new Queue<Cmd>();

@@ -229,6 +229,7 @@ internal sealed class BoardFeature : Feature
         var m = Mgr;
         if (m != null) Extend(m);
         BoardTools.Pump();
+        BoardResync.Tick();
     }
 
     /// <summary>

@@ -198,7 +198,7 @@ namespace TogetherPlus
             return f.sqrMagnitude < 0.001f ? Vector3.forward : f.normalized;
         }
 
-        public void PlaceInFront(char kind, float len)
+        public void PlaceInFront(char kind, float len = 0f)
         {
             Transform me = Game.SelfTransform();
             if (me == null) { Game.Say("Not in a world right now.", 3.2f); return; }

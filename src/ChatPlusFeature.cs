@@ -60,6 +60,7 @@ namespace TogetherPlus
             // happen while the feature is enabled. EmojiSprites.Init is called on every enable.
             Commands.EnterHooks.Add(OnLine);
             EmojiSprites.Init();
+            EmojiFont.TryInstall(); // once; later enables return at once
         }
         public override void OnDisabled() { Commands.EnterHooks.Remove(OnLine); }
 

@@ -284,6 +284,9 @@ namespace TogetherPlus
             FriendsFeature.RegisterCommands();
             StudyFeature.RegisterCommands();
             BoardCommands.Register();
+            Commands150.Register();
+            Handover.RegisterCommands();
+            Outfits.RegisterCommands();
 
             // The message is shown before the browser is asked to open, and any exception from
             // OpenURL is swallowed, so the message remains either way.

@@ -23,6 +23,8 @@ namespace TogetherPlus
             try
             {
                 Commands.OnEnter();
+                // After the commands and hooks, so a claimed (cleared) line keeps the reply pending.
+                RepliesFeature.OnEnter(Game.UI);
             }
             catch (Exception e)
             {

@@ -154,6 +154,39 @@ namespace TogetherPlus
             catch { return null; }
         }
 
+        /// <summary>
+        /// Your own names as others see them: the chat user name, your name on the player panel
+        /// and the name tag override; tags removed, no empty ones, each once.
+        /// </summary>
+        public static List<string> MyNames()
+        {
+            var names = new List<string>();
+            System.Action<string> add = n =>
+            {
+                n = Strip(n).Trim();
+                if (n.Length > 0 && !names.Exists(x => string.Equals(x, n, System.StringComparison.OrdinalIgnoreCase))) names.Add(n);
+            };
+            try { var ch = Chat; if (ch != null) add(ch.UserName); } catch { }
+            try
+            {
+                var panel = Panel;
+                foreach (var p in Players())
+                {
+                    if (!p.IsSelf) continue;
+                    add(p.Name);
+                    if (panel != null && panel.IDInfos != null && p.Index < panel.IDInfos.Count) add(DecodeName(panel.IDInfos[p.Index].Name));
+                }
+            }
+            catch { }
+            try
+            {
+                var st = Plugin.Get<StatusFeature>();
+                if (st != null && st.Enabled.Value) add(st.DisplayNameOverride.Value);
+            }
+            catch { }
+            return names;
+        }
+
 
         /// <summary>Player name from the game's name-plate bytes.</summary>
         private static string DecodeName(byte[] bytes)

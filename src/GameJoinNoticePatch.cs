@@ -1,5 +1,4 @@
 using HarmonyLib;
-using TogetherPlus.Features;
 
 namespace TogetherPlus
 {

@@ -136,5 +136,25 @@ namespace TogetherPlus
             return false;
         }
 
+        // The GUI-space rect (top-left origin) of a uGUI element; false when it is missing or
+        // not shown (inactive, its canvas switched off, or no size).
+        public static bool ScreenRect(RectTransform rt, out Rect r)
+        {
+            r = new Rect();
+            if (rt == null || !rt.gameObject.activeInHierarchy) return false;
+            Canvas c = rt.GetComponentInParent<Canvas>();
+            Canvas root = c != null ? c.rootCanvas : null;
+            if (root != null && !root.enabled) return false;
+            Vector3[] corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            // World corners 0 and 2 are bottom-left and top-right; an overlay canvas takes no camera.
+            Camera cam = root != null && root.renderMode != RenderMode.ScreenSpaceOverlay ? root.worldCamera : null;
+            Vector2 bl = RectTransformUtility.WorldToScreenPoint(cam, corners[0]);
+            Vector2 tr = RectTransformUtility.WorldToScreenPoint(cam, corners[2]);
+            if (tr.x - bl.x <= 0f || tr.y - bl.y <= 0f) return false;
+            r = Rect.MinMaxRect(bl.x, Screen.height - tr.y, tr.x, Screen.height - bl.y);
+            return true;
+        }
+
     }
 }

@@ -382,7 +382,7 @@ namespace TogetherPlus
                 // A click saves the style at once, and the colour sections appear or disappear on
                 // the next draw.
                 if (GameSkin.Button(new Rect(x + i * (bw + G), y, bw, 40), s,
-                    on ? GameSkin.Green : GameSkin.Card, on ? GameSkin.GreenHi : GameSkin.Field, GameSkin.Line, labelSize: 15))
+                    on ? GameSkin.Green : GameSkin.Card, on ? GameSkin.GreenHi : GameSkin.Field, GameSkin.Line, size: 15))
                     so.LobbyNameStyle.Value = s;
             }
             y += 54;
@@ -397,7 +397,7 @@ namespace TogetherPlus
                 y += 82;
                 if (_hexA == null) _hexA = so.LobbyNameColorA.Value;
                 // Seven characters allow an optional leading '#'.
-                _hexA = GameSkin.Input(new Rect(x, y, 160, 34), _hexA, 7, "Hex, e.g. FF8FB1", controlName: "tp_hexA");
+                _hexA = GameSkin.Input(new Rect(x, y, 160, 34), _hexA, 7, "Hex, e.g. FF8FB1", control: "tp_hexA");
                 string ha = (_hexA ?? string.Empty).Trim().TrimStart('#');
                 // Only a complete six-digit hex is saved, uppercased. Partial typing leaves the
                 // setting alone, and comparing first avoids rewriting an equal value every frame.
@@ -416,7 +416,7 @@ namespace TogetherPlus
                 if (b != null) { so.LobbyNameColorB.Value = b; _hexB = null; }
                 y += 82;
                 if (_hexB == null) _hexB = so.LobbyNameColorB.Value;
-                _hexB = GameSkin.Input(new Rect(x, y, 160, 34), _hexB, 7, "Hex, e.g. 8FD3FF", controlName: "tp_hexB");
+                _hexB = GameSkin.Input(new Rect(x, y, 160, 34), _hexB, 7, "Hex, e.g. 8FD3FF", control: "tp_hexB");
                 string hb = (_hexB ?? string.Empty).Trim().TrimStart('#');
                 // Same rule as the start colour: only a full six-digit hex that differs is saved.
                 if (System.Text.RegularExpressions.Regex.IsMatch(hb, "^[0-9A-Fa-f]{6}$") &&
@@ -435,7 +435,7 @@ namespace TogetherPlus
             // same spot.
             float py = r.yMax - 62;
             // Done clears both hex buffers so the next opening reloads them from the settings.
-            if (GameSkin.Button(new Rect(r.xMax - 24 - 150, py, 150, 44), "Done", GameSkin.Green, GameSkin.GreenHi, GameSkin.Line, labelSize: 15))
+            if (GameSkin.Button(new Rect(r.xMax - 24 - 150, py, 150, 44), "Done", GameSkin.Green, GameSkin.GreenHi, GameSkin.Line, size: 15))
             { _mode = Mode.None; _hexB = null; _hexA = null; }
         }
 
@@ -470,19 +470,19 @@ namespace TogetherPlus
 
             GUI.Label(new Rect(x, y, w, 22), "Rules", GameSkin.Text(15, GameSkin.Line, bold: true));
             y += 24;
-            _rules = GameSkin.Input(new Rect(x, y, w, 96), _rules, 300, "e.g. be kind, no spam, English or German", multiline: true);
+            _rules = GameSkin.Input(new Rect(x, y, w, 96), _rules, 300, "e.g. be kind, no spam, English or German", area: true);
             y += 106;
 
             GUI.Label(new Rect(x, y, w, 22), "Info", GameSkin.Text(15, GameSkin.Line, bold: true));
             y += 24;
-            _info = GameSkin.Input(new Rect(x, y, w, 96), _info, 300, "e.g. cozy study lobby, voice chat optional", multiline: true);
+            _info = GameSkin.Input(new Rect(x, y, w, 96), _info, 300, "e.g. cozy study lobby, voice chat optional", area: true);
 
             float py = r.yMax - 62;
             // Cancel discards edits; the buffers are refilled from the settings whenever the
             // button reopens the editor.
-            if (GameSkin.Button(new Rect(x, py, 150, 44), "Cancel", GameSkin.Salmon, GameSkin.SalmonHi, Color.white, labelSize: 15))
+            if (GameSkin.Button(new Rect(x, py, 150, 44), "Cancel", GameSkin.Salmon, GameSkin.SalmonHi, Color.white, size: 15))
                 _mode = Mode.None;
-            if (GameSkin.Button(new Rect(r.xMax - 24 - 150, py, 150, 44), "Save", GameSkin.Green, GameSkin.GreenHi, GameSkin.Line, labelSize: 15))
+            if (GameSkin.Button(new Rect(r.xMax - 24 - 150, py, 150, 44), "Save", GameSkin.Green, GameSkin.GreenHi, GameSkin.Line, size: 15))
             {
                 // Saved values are used only at the next CreateRoom, when CreateInfoPatch packs
                 // them; a lobby already created keeps its old notes.
@@ -553,11 +553,11 @@ namespace TogetherPlus
             GUI.EndScrollView();
 
             float py = r.yMax - 62;
-            if (GameSkin.Button(new Rect(x, py, 150, 44), "Back", GameSkin.Salmon, GameSkin.SalmonHi, Color.white, labelSize: 15))
+            if (GameSkin.Button(new Rect(x, py, 150, 44), "Back", GameSkin.Salmon, GameSkin.SalmonHi, Color.white, size: 15))
                 _mode = Mode.None;
 
             if (GameSkin.Button(new Rect(r.xMax - 24 - 190, py, 190, 44), _ask ? "Ask to join" : "Join",
-                GameSkin.Green, GameSkin.GreenHi, GameSkin.Line, labelSize: 15))
+                GameSkin.Green, GameSkin.GreenHi, GameSkin.Line, size: 15))
             {
                 // The mode is cleared first so the panel closes even if the call throws; _bypass
                 // makes the reissued call's prefix return true.

@@ -48,6 +48,8 @@ namespace TogetherPlus
             Tri(sub, a, c, d, z, u2, u3);
         }
 
+        public void Box(int sub, Vector3 c, Vector3 size) { Box(sub, c, size, Quaternion.identity); }
+
         public void Box(int sub, Vector3 c, Vector3 size, Quaternion rot)
         {
             Vector3 s = size * 0.5f;

@@ -79,7 +79,7 @@ namespace TogetherPlus
         /// and the slider.
         /// </summary>
         private Texture2D _pillOn, _pillOff, _knob, _thumb;
-        private static int _wantTab;
+        private static int _wantTab = -1;
         /// <summary>
         /// Only the position survives between frames, because Draw recomputes the width and height
         /// each time from the screen size and scale.
@@ -173,7 +173,11 @@ namespace TogetherPlus
         private bool _setDrop;
         private string _setSec = string.Empty;
         private string _setSearch = string.Empty;
-        private static readonly HashSet<string> Custom = new HashSet<string>();
+        private static readonly HashSet<string> Custom = new HashSet<string>
+        {
+            "JoinText", "LeaveText", "FriendJoinText", "FriendLeaveText",
+            "JoinColor", "LeaveColor", "FriendColor", "Symbols"
+        };
 
         /// <summary>
         /// True when either window is showing, so callers can tell the menu is up whichever window
@@ -186,8 +190,6 @@ namespace TogetherPlus
 
         // the friends page's own window
         private Rect _frect = new Rect(80, 60, 720, 560);
-
-        private GUIStyle _richDark;
 
         private float _cardWidth;
 
@@ -635,25 +637,16 @@ namespace TogetherPlus
         private Vector2 _fscroll;
 
         /// <summary>
-        /// Fifteen pairs of colour strings in #RRGGBB form.
+        /// Name-gradient presets: label, start colour and end colour (RRGGBB).
         /// </summary>
         private static readonly string[][] Presets = new[]
         {
-            new[] { "#8a5a8e", "#6b6478" },
-            new[] { "#8c604e", "#6b6b78" },
-            new[] { "#856a3c", "#6b7a68" },
-            new[] { "#6f6a96", "#627182" },
-            new[] { "#2f7c80", "#56707f" },
-            new[] { "#4f6f8a", "#6b6478" },
-            new[] { "#7d7943", "#6b6b78" },
-            new[] { "#8a5a34", "#6b649a" },
-            new[] { "#3f7f6f", "#55779a" },
-            new[] { "#8f5568", "#a06580" },
-            new[] { "#5f8560", "#8a9c8f" },
-            new[] { "#6f4a6f", "#7f5a7f" },
-            new[] { "#7a6a55", "#8a9c8f" },
-            new[] { "#2d9e93", "#607c9c" },
-            new[] { "#114f52", "#234059" },
+            new[] { "Sunset", "FF8A5E", "FF3D81" },
+            new[] { "Ocean", "3EC6FF", "6A5CFF" },
+            new[] { "Candy", "FF5EDF", "5EC8FF" },
+            new[] { "Mint", "7CFFB2", "3EC6FF" },
+            new[] { "Gold", "FFD36B", "FF8A3D" },
+            new[] { "Berry", "C77DFF", "FF5E8A" },
         };
     }
 }

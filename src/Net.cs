@@ -163,6 +163,8 @@ namespace TogetherPlus
                 case "D":
                     { var f = Plugin.Get<StatusFeature>(); if (f != null && f.Enabled.Value) f.OnDecoration(sender, p); return; }
                 case "X":
+                    // Moderation's rules are X|C|count and X|index|line; the tree sends X|x.xx|y.yy|z.zz.
+                    if (p.Length > 2 && (p[1] == "C" || int.TryParse(p[1], out _))) break;
                     if (sender == HostSteamId && !IsHost)
                     { var f = Plugin.Get<XmasTreeFeature>(); if (f != null && f.Enabled.Value) f.OnRemote(p); }
                     return;
@@ -197,6 +199,8 @@ namespace TogetherPlus
                 case "O":
                     { var f = Plugin.Get<SocialFeature>(); if (f != null && f.Enabled.Value) f.OnRemote(sender, p); return; }
                 case "L":
+                    // Moderation's chat lock is L|0 / L|1; any other text is the host's lobby info.
+                    if (p.Length == 2 && (p[1] == "0" || p[1] == "1")) break;
                     { var f = Plugin.Get<SocialFeature>(); if (f != null && f.Enabled.Value) f.OnInfo(sender, p); return; }
                 case "Y":
                     { var f = Plugin.Get<ChatPlusFeature>(); if (f != null && f.Enabled.Value) f.OnTyping(sender); return; }

@@ -115,7 +115,7 @@ namespace TogetherPlus
                 Plugin.Log.LogInfo("Seasons: 3D pumpkin model loaded.");
                 return;
             }
-            var m = new MB(3);
+            var m = new TogetherPlus.MB(3);
             m.Ellipsoid(0, Vector3.zero, new Vector3(0.62f, 0.58f, 0.62f), Quaternion.identity, 18, 12, 0f);
             for (int i = 0; i < 12; i++)
             {

@@ -35,8 +35,8 @@ namespace TogetherPlus
             SpringRain = Bind(cfg, "SpringRain", true, "Add a light drizzle in spring.");
             SouthernHemisphere = Bind(cfg, "SouthernHemisphere", false, "Auto mode: swap the seasons.");
             ConfigFile scratch = new ConfigFile(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tp_unused.cfg"), false);
-            FollowHost = scratch.Bind("x", "FollowHostSeason", false, null);
-            BroadcastToLobby = scratch.Bind("x", "BroadcastToLobby", false, null);
+            FollowHost = scratch.Bind("x", "FollowHostSeason", false);
+            BroadcastToLobby = scratch.Bind("x", "BroadcastToLobby", false);
             BindWorld(cfg);
             BindDecor(cfg);
             BindWinter(cfg);

@@ -16,7 +16,7 @@ namespace TogetherPlus
     {
         public const string Guid = "de.solbevik.togetherplus";
         public const string Name = "TogetherPlus";
-        public const string Version = "1.4.4";
+        public const string Version = "1.5.3";
         public const string DiscordUrl = "https://discord.gg/exampleinvite";
         public const string WebsiteUrl = "https://togetherplus.example";
 
@@ -34,6 +34,14 @@ namespace TogetherPlus
         internal static ConfigEntry<string> MenuTheme;
         internal static ConfigEntry<float> LogoSize;
         internal static ConfigEntry<string> LogoCorner;
+        internal static ConfigEntry<float> HudScale, ChatTextScale, ChatScale;
+        internal static ConfigEntry<bool> ChatResize;
+        // The registered feature of type T, or null.
+        internal static T Get<T>() where T : Feature
+        {
+            foreach (Feature f in Features) if (f is T t) return t;
+            return null;
+        }
         // Personal data (friend lists, outfits, camps...) lives together in one folder inside the
         // BepInEx folder.
         internal static string DataDir
@@ -225,6 +233,14 @@ namespace TogetherPlus
                 new ConfigDescription("Where the logo sits.", new AcceptableValueList<string>("TopRight", "TopLeft", "BottomRight", "BottomLeft")));
             MenuScale = Settings.Bind(Sec("General"), "MenuScale", 1.15f,
                 new ConfigDescription("Size of the in-game menu.", new AcceptableValueRange<float>(0.7f, 1.8f)));
+            HudScale = Settings.Bind(Sec("General"), "HudScale", 1f,
+                new ConfigDescription("Size of notes, cards and lists on the screen (notifications, friend requests, voice list ...).", new AcceptableValueRange<float>(0.7f, 1.6f)));
+            ChatTextScale = Settings.Bind(Sec("General"), "ChatTextScale", 1f,
+                new ConfigDescription("Size of the text in the game chat.", new AcceptableValueRange<float>(0.6f, 2f)));
+            ChatScale = Settings.Bind(Sec("General"), "ChatWindowScale", 1f,
+                new ConfigDescription("Size of the chat window (also set by dragging the grip at its corner).", new AcceptableValueRange<float>(0.6f, 2f)));
+            ChatResize = Settings.Bind(Sec("General"), "ChatResize", true,
+                "A grip at the top-right corner of the chat window: drag it to make the chat bigger or smaller.");
 
             Features.Add(new ChatFeature());
             Features.Add(new JoinLeaveFeature());
@@ -256,6 +272,13 @@ namespace TogetherPlus
             Features.Add(new FriendsFeature());
             Features.Add(new VoiceFeature());
             Features.Add(new StudyFeature());
+            Features.Add(new StickerFeature());
+            Features.Add(new RepliesFeature());
+            Features.Add(new AchievementsFeature());
+            Features.Add(new AdventFeature());
+            Features.Add(new SessionsFeature());
+            Features.Add(new HostStatsFeature());
+            Features.Add(new DiscordPostFeature());
             foreach (Feature f in Features) f.Init(Settings);
             KeyMigration.Run(Settings);
             Commands.RegisterAll();
@@ -292,6 +315,8 @@ namespace TogetherPlus
             }
             try { GtNet.Pump(); } catch (Exception e) { LogThrottled("GtNet", e); }
             try { Commands.Tick(); } catch (Exception e) { LogThrottled("Commands", e); }
+            try { Handover.Tick(); } catch (Exception e) { LogThrottled("Handover", e); }
+            try { ChatSize.Tick(); } catch (Exception e) { LogThrottled("ChatSize", e); }
             try { _menu.Tick(); } catch (Exception e) { LogThrottled("Menu", e); }
             try { Shortcuts.Tick(); WhatsNew.Tick(); } catch (Exception e) { LogThrottled("Overlays", e); }
             // The help hint's own canvas.
@@ -328,11 +353,14 @@ namespace TogetherPlus
                 {
                     try { Toast.Draw(); } catch (Exception e) { LogThrottled("Toasts", e); }
                 }
+                try { ChatSize.DrawGrip(); } catch (Exception e) { LogThrottled("ChatSize", e); }
                 try { Notices.Draw(); } catch (Exception e) { LogThrottled("Notices", e); }
                 try { Shortcuts.Draw(); } catch (Exception e) { LogThrottled("Shortcuts", e); }
                 DrawLogo();
                 _menu.Draw();
                 try { WhatsNew.Draw(); } catch (Exception e) { LogThrottled("WhatsNew", e); }
+                // The mailbox question covers the whole screen, so it is drawn last.
+                try { MailboxConsentUi.Draw(); } catch (Exception e) { LogThrottled("Mailbox", e); }
             }
             catch (Exception e)
             {
@@ -403,11 +431,11 @@ namespace TogetherPlus
             int i = Array.IndexOf(SectionOrder, title);
             return i < 0 ? title : (i + 1).ToString("00") + " " + title;
         }
-        private static readonly string[] SectionOrder = new[] { "General", "Features", "Ambience",
-            "Board colours", "Camera", "Camp", "Chat", "Chat plus", "Christmas tree", "Do not disturb",
-            "First person", "Fishing", "Focus guard", "Friends", "Join / Leave alerts", "Map lamps", "Mention alert", "Messages",
-            "Moderation", "Movement", "Notifications", "Outfit slots", "Player limit", "Screenshot mode",
-            "Seasons", "Social", "Status & name tag", "Teleport", "UI blocking", "Update check" };
+        private static readonly string[] SectionOrder = new[] { "General", "Features", "Achievements", "Advent calendar", "Ambience",
+            "Board colours", "Camera", "Camp", "Chat", "Chat plus", "Christmas tree", "Custom stickers", "Discord lobby post", "Do not disturb",
+            "First person", "Fishing", "Focus guard", "Friends", "Host statistics", "Join / Leave alerts", "Map lamps", "Mention alert", "Messages",
+            "Moderation", "Movement", "Notifications", "Outfit slots", "Planned sessions", "Player limit", "Replies & quotes", "Screenshot mode",
+            "Seasons", "Social", "Status & name tag", "Study time", "Teleport", "UI blocking", "Update check" };
         // Brings the section titles of a settings file into the numbered order; the Info section is dropped.
         private static void RenumberFile(string path)
         {

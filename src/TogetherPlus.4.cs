@@ -90,9 +90,6 @@ namespace TogetherPlus
         // breath puff emitter
         sealed class BreathEmitter { public GameObject Go; public ParticleSystem Ps; public float Next; }
 
-        // time-of-day look
-        struct TodLook { public Color Tint, Fog; public float Sun, Ambient, Sky, FogDensity; }
-
         // colour properties tinted per material, restorable
         sealed class TintSet
         {

@@ -70,6 +70,20 @@ namespace TogetherPlus
             return TryParse(Pos.Value, out p);
         }
 
+        // The saved spot as PlaceHere writes it: "x;y;z".
+        private static bool TryParse(string s, out Vector3 p)
+        {
+            p = Vector3.zero;
+            string[] v = (s ?? "").Split(';');
+            float x, y, z;
+            if (v.Length != 3
+                || !float.TryParse(v[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                || !float.TryParse(v[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)
+                || !float.TryParse(v[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z)) return false;
+            p = new Vector3(x, y, z);
+            return true;
+        }
+
         public void PlaceHere()
         {
             Transform self = Game.SelfTransform();

@@ -1,0 +1,55 @@
+// Stand-in for UnityEngine.Application (not Unity's code): data folders per instance, URLs opened and quitting,
+// all shown through the engine's output.
+using System;
+using System.IO;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        WindowsPlayer = 2,
+        LinuxPlayer = 13
+    }
+
+    public static class Application
+    {
+        public static string persistentDataPath => Engine.DataPath;
+
+        public static string dataPath => Path.Combine(Engine.DataPath, "Game_Data");
+
+        public static string version => "1.0.0";
+
+        public static string unityVersion => "2022.3.0f1";
+
+        public static string productName => "Game";
+
+        public static bool isPlaying => true;
+
+        public static bool isFocused { get; internal set; } = true;
+
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+
+        public static int targetFrameRate { get; set; } = 30;
+
+        public static bool runInBackground { get; set; } = true;
+
+        public static event Action quitting;
+
+        public static void OpenURL(string url) => Engine.Print("[url] " + url);
+
+        public static void Quit() => Engine.Quit();
+
+        internal static void RaiseQuitting()
+        {
+            try
+            {
+                quitting?.Invoke();
+            }
+            catch (Exception ex)
+            {
+                Debug.LogException(ex);
+            }
+        }
+    }
+}
