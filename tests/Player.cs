@@ -1,5 +1,6 @@
 // The test side of the start: one player started through example/'s Program, as the README's start
-// command does it, once for the whole run (the plug-in and its patches are static).
+// command does it, once for the whole run (the plug-in and its patches are static). Every test
+// leaves the player as it found it: hosting "Test" in a world, menus and windows closed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +28,9 @@ namespace TogetherPlus.Tests
             Engine.Printed += l => { lock (_seen) _seen.AppendLine(l); };
             Program.Start("Alpha", Data, null);
             StartOutput = Take();
+            // Tests start (and leave the player) in a world: hosting "Test", menus closed.
+            Program.Do("!host Test");
+            Take();
         }
 
         /// <summary>What was printed since the last call.</summary>
