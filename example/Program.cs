@@ -127,6 +127,10 @@ namespace TogetherPlus.Example
                         TypedInput.PressKey(key, held);
                         Engine.Run(Math.Max(held, 0f) + AfterAction);
                         break;
+                    case "hold":
+                        // Holds a key while the next lines run (e.g. Shift during !scroll or !key E).
+                        TypedInput.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true), Num(w[2]));
+                        break;
                     case "mouse":
                         TypedInput.SetMouse(Num(w[1]), Num(w[2]));
                         Engine.Run(AfterAction);

@@ -83,9 +83,11 @@ public class PlayerMovementController : MonoBehaviour
             SpeedY = 0f;
         }
         transform.position = p;
+        // The brain writes the camera after Update, where the plug-in's LateUpdate follows it.
+        FollowCamera();
     }
 
-    private void LateUpdate()
+    private void FollowCamera()
     {
         var pc = GetComponent<PlayerController>();
         if (pc == null || !pc.IsLocalBody) return;
