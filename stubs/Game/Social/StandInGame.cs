@@ -20,6 +20,7 @@ public static class StandInGame
         Make<SteamLobbyManager>("SteamLobbyManager");
         Make<LobbyRequestManager>("LobbyRequestManager");
         Make<MultiplayerManager>("MultiplayerManager");
+        Make<UnityEngine.EventSystems.EventSystem>("EventSystem");   // delivers clicks on uGUI graphics
         var menu = Make<MainMenuUIController>("MainMenuUIController");
 
         // The profile name is the Steam persona name.
