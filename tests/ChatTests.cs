@@ -75,10 +75,17 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
+                // Alpha without the status feature (as a player without the mod) reads the name bytes Beta sent.
+                two.Alpha.Type("/toggle Status off");
                 two.Beta.Type("/status eating", "hi from beta", "<size=0>GT1|W|x</size>", "after the control line");
                 string seen = two.Alpha.WaitFor("after the control line");
-                Assert.Matches(@"\[chat\] .*Beta.{0,80}\[eating\].{0,30}: hi from beta", seen);
+                Assert.Contains("[chat] <color=#9AA0A6>", seen);
+                Assert.Matches(@"</color> Beta <#[0-9A-F]{6}>\[eating\]</color>: hi from beta", seen);
                 Assert.DoesNotContain("GT1", seen);
+                // With it, Alpha shows the line under Beta's status name.
+                two.Alpha.Type("/toggle Status on");
+                two.Beta.Type("hi again");
+                Assert.Matches(@"\[chat\] .*Beta.{0,80}\[eating\].{0,30}: hi again", two.Alpha.WaitFor("hi again"));
             }
         }
 
@@ -97,7 +104,7 @@ namespace TogetherPlus.Tests
         {
             try
             {
-                _p.Type("/usegradient on", "!wait 4");
+                _p.Type("!wait 1.5", "/usegradient on", "!wait 4");   // the card goes out 2.5 s after a change
                 string cards = string.Join("\n", PlayerPanelController.I.IDInfos.Select(i => i.NameText));
                 Assert.Matches(@"(?m)^<#[0-9A-F]{6}>A<#[0-9A-F]{6}>l<#[0-9A-F]{6}>p", cards);
             }
@@ -195,6 +202,11 @@ namespace TogetherPlus.Tests
                 two.Beta.Type("!chat").WaitFor(@"Message hidden \(only for you\)");
                 string alpha = two.Alpha.Type("!wait 1", "!chat").WaitFor(@"\[global chat\]");
                 Assert.Contains("Alpha: line from alpha", alpha.Substring(alpha.LastIndexOf("[global chat]")));
+                // The author's X on its own line removes it for everyone.
+                two.Beta.Type("oops from beta");
+                two.Alpha.WaitFor("Beta: oops from beta");
+                ClickOnNewest(two.Beta, "TP_X", 5f, -5f);
+                Until(two.Alpha, "!wait 0.2", @"Alpha: line from alpha\s+<color=#ff3b3b>\[TP\] This message was deleted</color>\s+$");
             }
         }
 
