@@ -151,7 +151,7 @@ namespace TogetherPlus.Tests
             Assert.Contains(":fire:", _p.Type("/emoji", "!screen"));
             string o = _p.Type("hi :) and \U0001F525");
             Assert.Contains("Alpha: hi <sprite index=0> and <sprite index=15>", o);
-            Assert.NotNull(NewestLine().spriteAsset);
+            Assert.Equal("TPEmoji", NewestLine().spriteAsset.spriteSheet.name);   // the sheet from the emoji resource
             // The picker beside the chat box: open it, pick a code, send the box.
             string screen = _p.Type("!screen");
             Match b = Regex.Match(screen, @"\[Button\]  @(\d+),(\d+),(\d+),(\d+)");
