@@ -44,6 +44,8 @@ public class UIManager : MonoSingleton<UIManager>
     private void Build()
     {
         if (GetComponent<Canvas>() == null) gameObject.AddComponent<Canvas>();
+        // The game's canvas takes clicks through its raycaster.
+        if (GetComponent<UnityEngine.UI.GraphicRaycaster>() == null) gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
         var root = GetComponent<RectTransform>();
         if (root == null) root = gameObject.AddComponent<RectTransform>();
         root.sizeDelta = new Vector2(Screen.width, Screen.height);
