@@ -211,6 +211,10 @@ namespace TogetherPlus.Tests
                 string s = two.Beta.WaitFor(@"Players in this lobby \(2\)[\s\S]*Role: Player");
                 Assert.Matches(@"Alpha / TP 1\.5\.3[\s\S]*\[Button\] Teleport[\s\S]*\[Button\] Favorite[\s\S]*\[Button\] Add friend", s);
                 two.Beta.Type("!click Favorite", "!screen").WaitFor("Favorites: Alpha");
+                // J09's unique name prefix: /tp Al finds Alpha (away from the spawn point, which
+                // counts as not loaded).
+                two.Alpha.Type("!key W 1", "!mark").WaitFor("unknown command: !mark");
+                two.Beta.Type("!key Escape", "!wait 1", "/tp Al", "!screen").WaitFor(@"Teleported to Alpha\.");
             }
         }
 
@@ -293,6 +297,39 @@ namespace TogetherPlus.Tests
             Assert.Equal("/features", UIManager.I.MessageInput.text.Trim());
             _p.Type("!key Return");
             Assert.Equal("", UIManager.I.MessageInput.text);
+        }
+
+        [Fact]
+        public void SetAndGetRefuseUnknownKeysAndBadValues()
+        {
+            Assert.Contains("Unknown or ambiguous setting.", _p.Type("/get NoSuchKey", "!screen"));
+            Assert.Contains("Unknown or ambiguous setting.", _p.Type("/get Ambience", "!screen"));   // a key in two sections
+            Assert.Contains("Invalid value:", _p.Type("/set ChatTextScale big", "!screen"));
+            Assert.Equal("ChatTextScale = 1", Get("ChatTextScale"));
+        }
+
+        [Fact]
+        public void ImportOfABrokenCodeChangesNothing()
+        {
+            string cfg = File.ReadAllText(_p.File("game/BepInEx/TogetherPlus/TogetherPlus-settings.cfg.tpdata"));
+            UnityEngine.GUIUtility.systemCopyBuffer = "TPSET1:not-a-code";
+            string s = _p.Type("/settings import", "!screen");
+            Assert.Contains("That is no TogetherPlus settings code.", s);
+            Assert.Equal(cfg, File.ReadAllText(_p.File("game/BepInEx/TogetherPlus/TogetherPlus-settings.cfg.tpdata")));
+        }
+
+        [Fact]
+        public void TabWithSeveralMatchesInsertsTheirSharedPrefix()
+        {
+            _p.Type("!key Return");
+            TypedInput.TypeText("/af");              // afk, afkfish, afktimer
+            _p.Type("!wait 0.1", "!key Tab");
+            try { Assert.Equal("/afk", UIManager.I.MessageInput.text.Trim()); }
+            finally
+            {
+                UIManager.I.MessageInput.text = "";
+                _p.Type("!key Return");
+            }
         }
 
         [Fact]
@@ -382,6 +419,20 @@ namespace TogetherPlus.Tests
                 }
             }
             finally { File.Delete(pk); }
+        }
+
+        [Fact]
+        public void UpdateCheckStaysQuietWhenTheSiteHasNothingNewer()
+        {
+            using (var solo = new Solo())     // the site's data file lists 1.5.3 as the newest
+            {
+                solo.Server.Type();
+                solo.Alpha.Type("!host Test", "!wait 26");
+                solo.Server.WaitFor("BepInExPack/ -> 200");          // both answers are in
+                string s = Until(solo.Alpha, "Lobby To-Do", "!wait 1", "!screen");
+                Assert.DoesNotContain("version is available", s);
+                Assert.DoesNotContain("BepInExPack is available", s);
+            }
         }
 
         [Fact]
