@@ -25,7 +25,8 @@ namespace TogetherPlus.Tests
         void OpenTab(string tab)
         {
             if (!MenuShown(Screen())) _p.Type("!key PageUp");
-            _p.Type("!click " + tab, "!mouse 500 500", "!scroll 100");
+            var (x, y, w, h) = At(Screen(), @"\[Button\] " + tab + "(?= @)");
+            _p.Type($"!clickat {x + w / 2} {y + h / 2}", "!mouse 500 500", "!scroll 100");
         }
 
         void CloseMenu()
@@ -37,13 +38,14 @@ namespace TogetherPlus.Tests
         // Scrolls the menu down until a line of the pass matches.
         string ScrollTo(string pattern)
         {
+            string s = "";
             for (int i = 0; i < 40; i++)
             {
-                string s = Screen();
+                s = Screen();
                 if (Regex.IsMatch(s, pattern)) return s;
                 _p.Type("!mouse 500 500", "!scroll -3");
             }
-            throw new Exception("not in the menu: " + pattern);
+            throw new Exception("not in the menu: " + pattern + "\n" + s);
         }
 
         static (float x, float y, float w, float h) At(string screen, string pattern)
@@ -91,6 +93,26 @@ namespace TogetherPlus.Tests
             // BepInEx's own cfg keeps only the Info entry.
             string old = File.ReadAllText(_p.File("game/BepInEx/config/de.solbevik.togetherplus.cfg"));
             Assert.Equal(new[] { "[Info]" }, Regex.Matches(old, @"^\[.*\]", RegexOptions.Multiline).Select(m => m.Value).ToArray());
+        }
+
+        [Fact]
+        public void OldSettingsAreMigratedAndNumbered()
+        {
+            // A settings file of an older version in BepInEx's config folder, unnumbered sections.
+            using (var solo = new Solo(seed: data =>
+            {
+                string dir = Path.Combine(data, "game", "BepInEx", "config");
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "de.solbevik.togetherplus.cfg"),
+                    "[General]\nMenuKey = F1\n\n[Chat]\nTimestamps = false\n");
+            }))
+            {
+                string cfg = File.ReadAllText(Path.Combine(solo.Data, "game", "BepInEx", "TogetherPlus", "TogetherPlus-settings.cfg.tpdata"));
+                Assert.Matches(@"\[01 General\][^\[]*MenuKey = F1", cfg);
+                Assert.Matches(@"\[09 Chat\][^\[]*Timestamps = false", cfg);
+                Assert.DoesNotContain("[General]", cfg);
+                Assert.DoesNotContain("MenuKey", File.ReadAllText(Path.Combine(solo.Data, "game", "BepInEx", "config", "de.solbevik.togetherplus.cfg")));
+            }
         }
 
         [Fact]
@@ -263,7 +285,13 @@ namespace TogetherPlus.Tests
             Assert.Contains("jtest", _p.Type("/profile list", "!screen"));
             _p.Type("/set ChatTextScale 1.5", "/profile load jtest");
             Assert.Equal("ChatTextScale = 1", Get("ChatTextScale"));
-            _p.Type("/profile delete jtest");
+            // The menu's profiles card lists it; its Delete removes it.
+            OpenTab("Settings");
+            string card = ScrollTo(@"\[Label\] jtest @");
+            string row = card.Substring(card.IndexOf("[Label] jtest @"));
+            var (x, y, w, h) = At(row, @"\[Button\] Delete(?= @)");
+            _p.Type($"!clickat {x + w / 2} {y + h / 2}");
+            CloseMenu();
             Assert.DoesNotContain("jtest", _p.Type("/profile list", "!wait 4", "/profile list", "!screen"));
             _p.Type("/report");
             string report = Directory.GetFiles(_p.File("game/BepInEx"), "TogetherPlus-report-*.txt").Single();
@@ -474,8 +502,11 @@ namespace TogetherPlus.Tests
         public readonly Proc Server, Alpha;
         readonly string _data = Path.Combine(Path.GetTempPath(), "tp-solo-" + Guid.NewGuid().ToString("N"));
 
-        public Solo(string serverArgs = "")
+        public string Data { get { return Path.Combine(_data, "Alpha"); } }
+
+        public Solo(string serverArgs = "", Action<string> seed = null)
         {
+            seed?.Invoke(Path.Combine(_data, "Alpha"));
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
