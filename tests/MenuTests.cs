@@ -249,17 +249,24 @@ namespace TogetherPlus.Tests
                 string s = Screen();
                 Assert.Contains("[Label] 115 %", s);          // the menu's size
                 _p.Type("!click 100 %");
-                Assert.Contains("MenuScale = 1", Get("MenuScale"));
+                Assert.Equal("MenuScale = 1", Get("MenuScale"));
                 _p.Type("!field 1 ShortcutsKey");
                 s = Screen();
                 Assert.Contains("ShortcutsKey", s);
                 Assert.DoesNotContain("[Label] MenuKey", s);
                 _p.Type("!field 1 ");
+                // A group shows only its own settings.
                 _p.Type("!click Group: All settings");
-                Assert.Contains("Update check", Screen());
+                var (x, y, w, h) = At(Screen(), @"\[Button\] Update check(?= @)");
+                s = _p.Type($"!clickat {x + w / 2} {y + h / 2}", "!screen");
+                Assert.Contains("[Label] ThunderstoreOwner", s);
+                Assert.DoesNotContain("[Label] Menu language", s);
             }
             finally
             {
+                _p.Type("!click Group: ");
+                var (x, y, w, h) = At(Screen(), @"\[Button\] All settings(?= @)");
+                _p.Type($"!clickat {x + w / 2} {y + h / 2}");
                 _p.Type("/set MenuScale 1.15");
                 CloseMenu();
             }
