@@ -435,7 +435,7 @@ namespace TogetherPlus
             "Board colours", "Camera", "Camp", "Chat", "Chat plus", "Christmas tree", "Custom stickers", "Discord lobby post", "Do not disturb",
             "First person", "Fishing", "Focus guard", "Friends", "Host statistics", "Join / Leave alerts", "Map lamps", "Mention alert", "Messages",
             "Moderation", "Movement", "Notifications", "Outfit slots", "Planned sessions", "Player limit", "Replies & quotes", "Screenshot mode",
-            "Seasons", "Social", "Status & name tag", "Study time", "Teleport", "UI blocking", "Update check" };
+            "Seasons", "Social", "Status & name tag", "Study time", "Teleport", "UI blocking", "Update check", "Voice indicator" };
         // Brings the section titles of a settings file into the numbered order; the Info section is dropped.
         private static void RenumberFile(string path)
         {

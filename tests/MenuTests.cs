@@ -88,6 +88,7 @@ namespace TogetherPlus.Tests
             int features = int.Parse(Regex.Match(_p.StartOutput, @"TogetherPlus 1\.5\.3 loaded with (\d+) features").Groups[1].Value);
             string cfg = File.ReadAllText(_p.File("game/BepInEx/TogetherPlus/TogetherPlus-settings.cfg.tpdata"));
             Assert.Contains("[01 General]", cfg);
+            Assert.Empty(Regex.Matches(cfg, @"^\[(?!\d\d )", RegexOptions.Multiline));
             string sec = cfg.Substring(cfg.IndexOf("[02 Features]")).Split("\n[")[0];
             Assert.Equal(features, Regex.Matches(sec, @"^\w+ = (true|false)", RegexOptions.Multiline).Count);
             // BepInEx's own cfg keeps only the Info entry.
