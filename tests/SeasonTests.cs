@@ -1,0 +1,229 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace TogetherPlus.Tests
+{
+    // Jobs J61-J67: seasons, decor, Christmas tree, advent calendar, ambience, map lamps, menu look.
+    [Collection("Player")]
+    public class SeasonTests
+    {
+        readonly Player _p;
+        public SeasonTests(Player p) { _p = p; }
+
+        string Scene() { return _p.Type("!scene"); }
+        string Screen(params string[] lines) { return _p.Type(lines.Concat(new[] { "!screen" }).ToArray()); }
+
+        static Light Sun()
+        {
+            return UnityEngine.Object.FindObjectsOfType<Light>().First(l => l.type == LightType.Directional);
+        }
+
+        void CloseMenu()
+        {
+            if (Screen("!wait 0.2").Contains("Keys (F11)")) _p.Type("!key PageUp", "!wait 0.3");
+        }
+
+        // Seasons off again and both pickers back at their defaults, as the shared player started.
+        void SeasonsBack()
+        {
+            _p.Type("/season auto", "/timeofday off", "/toggle Seasons off", "!wait 2");
+        }
+
+        [Fact]
+        public void J61_WinterSnowsTintsAndPlacesSnowmen_OffRestores_WeatherTabPicks()
+        {
+            Color amb = RenderSettings.ambientLight, sun = Sun().color;
+            try
+            {
+                string said = Screen("/season winter", "!wait 3");
+                Assert.Contains("Season set to Winter", said);
+                string scene = Scene();
+                Assert.Contains("GT_snow", scene);
+                Assert.Contains("TP_Snowman", scene);
+                Assert.NotEqual(amb, RenderSettings.ambientLight);
+                Assert.NotEqual(sun, Sun().color);
+
+                Color winterAmb = RenderSettings.ambientLight;
+                Assert.Contains("Time of day set to Night", Screen("/timeofday night", "!wait 3"));
+                Assert.True(RenderSettings.ambientLight.grayscale < winterAmb.grayscale, "night is darker");
+                _p.Type("/timeofday auto", "!wait 2");
+
+                _p.Type("/season off", "!wait 3");
+                scene = Scene();
+                Assert.DoesNotContain("GT_snow", scene);
+                Assert.DoesNotContain("TP_Snowman", scene);
+                Assert.Equal(amb, RenderSettings.ambientLight);
+                Assert.Equal(sun, Sun().color);
+
+                // The Weather tab's season picker does the same.
+                string tab = Screen("!key PageUp", "!wait 0.3", "!click Weather", "!wait 0.3");
+                Assert.Contains("Selected: Off ", tab);
+                _p.Type("!click Winter", "!wait 3");
+                Assert.Contains("GT_snow", Scene());
+                Assert.Contains("Selected: Winter ", Screen("!wait 0.2"));
+                _p.Type("!click Off", "!wait 3");
+                Assert.DoesNotContain("GT_snow", Scene());
+                Assert.Equal(amb, RenderSettings.ambientLight);
+            }
+            finally
+            {
+                CloseMenu();
+                SeasonsBack();
+            }
+        }
+
+        [Fact]
+        public void J62_DecorTabPlacesTurnsRemovesClearsExportsAndImports()
+        {
+            string layout = _p.File("game/BepInEx/TogetherPlus/TogetherPlus-decor.json.tpdata");
+            string export = _p.File("game/BepInEx/TogetherPlus-decor-export.json");
+            Vector3 me = GameObject.Find("Player_Alpha").transform.position;
+            try
+            {
+                _p.Type("!key PageUp", "!wait 0.3", "!click Decor", "!wait 0.3", "!mouse 500 400", "!scroll -10", "!wait 0.3");
+                string said = Screen("!click Place snowman", "!wait 0.3");
+                Assert.Contains("Snowman placed (1).", said);
+                var item = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(layout))["items"][0];
+                Assert.Equal("snowman", (string)item["k"]);
+                Assert.Equal(1.8f, Vector3.Distance(me, new Vector3((float)item["x"], (float)item["y"], (float)item["z"])), 2);
+                float yaw = (float)item["yaw"];
+
+                _p.Type("!click Turn nearest", "!wait 0.3");
+                Assert.Equal(yaw + 45f, (float)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(layout))["items"][0]["yaw"]);
+
+                string exported = _p.Type("!click Export", "!wait 0.3");
+                Assert.Contains("[clipboard]", exported);
+                Assert.Contains("\"snowman\"", File.ReadAllText(export));
+                Assert.Contains("\"snowman\"", GUIUtility.systemCopyBuffer);
+
+                Assert.Contains("Yours: 0 snowmen", Screen("!click Remove nearest", "!wait 0.3"));
+                Assert.Contains("Removed pumpkins and snowmen are back.", Screen("!click Bring removed", "!wait 0.3"));
+                Assert.Contains("Yours: 1 snowmen", Screen("!click Import from clipboard", "!wait 0.3"));
+                Assert.Contains("Yours: 0 snowmen", Screen("!click Remove all snowmen", "!wait 0.3"));
+                Assert.Contains("Yours: 0 snowmen, 1 pumpkins", Screen("!click Place pumpkin", "!wait 0.3"));
+                // Importing a file replaces the layout (the pumpkin goes, the exported snowman comes).
+                Assert.Contains("Yours: 1 snowmen, 0 pumpkins", Screen("!scroll -10", "!wait 0.3", "!field 1 TogetherPlus-decor-export.json", "!click Import file", "!wait 0.3"));
+                Assert.Contains("Yours: 0 snowmen, 0 pumpkins", Screen("!click Remove all snowmen", "!click Remove all pumpkins", "!wait 0.3"));
+                Assert.Contains("\"items\": []", File.ReadAllText(layout));
+            }
+            finally
+            {
+                _p.Type("!click Remove all snowmen", "!click Remove all pumpkins", "!wait 0.3");
+                CloseMenu();
+            }
+        }
+
+        // Types the lines again and again until the output matches (the other process needs real time).
+        static string Until(Proc p, string pattern, params string[] lines)
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return p.Type(lines).WaitFor(pattern, 3); }
+                catch (Exception) when (i < 12) { }
+            }
+        }
+
+        [Fact]
+        public void J63_XmasTreeHereInWinterRemoveAndTheHostsSpotReachesBeta()
+        {
+            using (var two = new Players())
+            {
+                two.Beta.Type("/season winter", "!wait 2").WaitFor("Model m_snowman|TP_|\\[sound\\]", 20);
+                two.Alpha.Type("/season winter", "/xmastree here", "!wait 2", "!scene");
+                string spot = Regex.Match(two.Alpha.WaitFor(@"TP_XmasTree @\([^)]*\)"), @"TP_XmasTree @\([^)]*\)").Value;
+                Until(two.Beta, Regex.Escape(spot), "!wait 1.5", "!scene");
+
+                string gone = two.Alpha.Type("/xmastree remove", "!wait 2", "!scene").WaitFor("DontDestroyOnLoad:");
+                Assert.DoesNotContain("TP_XmasTree", gone);
+            }
+        }
+
+        // The centre of the control whose text is exactly `text` in an IMGUI pass.
+        static string At(string pass, string text)
+        {
+            Match m = Regex.Match(pass, @"\] " + Regex.Escape(text) + @" @(-?\d+),(-?\d+),(\d+),(\d+)");
+            Assert.True(m.Success, "no " + text + " in:\n" + pass);
+            Func<int, int> g = k => int.Parse(m.Groups[k].Value);
+            return "!clickat " + (g(1) + g(3) / 2) + " " + (g(2) + g(4) / 2);
+        }
+
+        string Setting(string key)
+        {
+            if (key == "Status")    // the feature switch: its key is not unique, so read it from the file
+                return Regex.Match(File.ReadAllText(_p.File("game/BepInEx/TogetherPlus/TogetherPlus-settings.cfg.tpdata")),
+                    @"Features\][^\[]*?\nStatus = (\w+)").Groups[1].Value;
+            Match m = Regex.Match(Screen("/get " + key, "!wait 0.1"), Regex.Escape(key) + @" = (\S*) @");
+            Assert.True(m.Success, key);
+            return m.Groups[1].Value;
+        }
+
+        [Fact]
+        public void J64_AdventOpensInDecemberDoorsGiveTheirRewardAndAreKept()
+        {
+            int day = DateTime.Now.Day;
+            Assert.Equal(12, DateTime.Now.Month);
+            string[] keys = { "Status", "UseGradient", "GradientRainbow", "GradientStart", "GradientEnd" };
+            string[] was = keys.Select(Setting).ToArray();
+            try
+            {
+                string cal = Screen("/advent", "!wait 0.2");
+                Assert.Contains("Advent calendar " + DateTime.Now.Year, cal);
+                int before = int.Parse(Regex.Match(cal, @"Opened: (\d+) / 24").Groups[1].Value);
+                // Today's door (the 18th of 2026 holds the cocoa sticker).
+                string opened = Screen(At(cal, day.ToString()), "!wait 0.2");
+                Assert.Contains(day + ".  ", opened);
+                Assert.Contains("Opened: " + (IsOpenBefore(cal, day) ? before : before + 1) + " / 24", opened);
+                Assert.Contains(DateTime.Now.Year + "|" + day, File.ReadAllText(_p.File("persistent/TogetherPlus/togetherplus-advent.txt.tpdata")));
+                if (day == 18) Assert.True(File.Exists(_p.File("persistent/TogetherPlus/Stickers/cocoa.png")));
+                // A board picture door (14) and a name colour door (15), both before today.
+                string board = Screen(At(opened, "14"), "!wait 0.2");
+                Assert.Contains("14.  Bell picture", board);
+                Assert.NotEmpty(Directory.GetFiles(_p.Data, "advent-bell.png", SearchOption.AllDirectories));
+                string grad = Screen(At(board, "15"), "!wait 0.2");
+                Assert.Contains("15.  Fresh snow", grad);
+                Assert.Contains("Name colour set.", Screen(At(grad, "Use this name colour"), "!wait 0.2"));
+                Assert.Equal("FFFFFF", Setting("GradientStart"));
+                Assert.Equal("8FD3FF", Setting("GradientEnd"));
+                Assert.Equal("true", Setting("UseGradient"), ignoreCase: true);
+                // A door whose day has not come stays shut.
+                if (day < 24)
+                    Assert.Contains("Door 24 opens on December 24", Screen(At(grad, "24"), "!wait 0.2"));
+                Assert.DoesNotContain("Advent calendar 2026", Screen("/advent", "!wait 0.2"));
+
+                // The menu's button opens it too.
+                string menu = Screen("!key PageUp", "!wait 0.3");
+                Assert.Matches(@"Advent( \(\d+\))?", menu);
+                Assert.Contains("Advent calendar " + DateTime.Now.Year, Screen("!click Advent", "!wait 0.3"));
+            }
+            finally
+            {
+                CloseMenu();
+                if (Screen("!wait 0.1").Contains("Advent calendar 2026")) _p.Type("/advent", "!wait 0.2");
+                for (int i = 1; i < keys.Length; i++) _p.Type("/set " + keys[i] + " " + was[i]);
+                _p.Type("/toggle Status " + (was[0].Equals("true", StringComparison.OrdinalIgnoreCase) ? "on" : "off"), "!wait 0.2");
+            }
+        }
+
+        static bool IsOpenBefore(string pass, int day)
+        {
+            return !Regex.IsMatch(pass, @"\] " + day + " @");
+        }
+
+        [Fact]
+        public void J64_DecemberReminderNoticeAfterStart()
+        {
+            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string dll = Path.Combine(here.Parent.Parent.Parent.Parent.FullName, "example", "bin", here.Parent.Name, here.Name, "TogetherPlus.Example.dll");
+            string data = Path.Combine(Path.GetTempPath(), "tp-advent-" + Guid.NewGuid().ToString("N"));
+            using (var p = new Proc(dll, "--name Gamma --data \"" + data + "\"", data, 0))
+            {
+                p.WaitFor("loaded with");
+                p.Type("!host Test", "!wait 27", "!screen").WaitFor(@"\d+ doors? (are|is) waiting for you");
+            }
+        }
+    }
+}
