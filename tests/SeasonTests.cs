@@ -153,9 +153,9 @@ namespace TogetherPlus.Tests
 
         string Setting(string key)
         {
-            if (key == "Status")    // the feature switch: its key is not unique, so read it from the file
+            if (key == "Status" || key == "DoNotDisturb")    // the feature switch: its key is not unique, so read it from the file
                 return Regex.Match(File.ReadAllText(_p.File("game/BepInEx/TogetherPlus/TogetherPlus-settings.cfg.tpdata")),
-                    @"Features\][^\[]*?\nStatus = (\w+)").Groups[1].Value;
+                    @"Features\][^\[]*?\n" + key + @" = (\w+)").Groups[1].Value;
             Match m = Regex.Match(Screen("/get " + key, "!wait 0.1"), Regex.Escape(key) + @" = (\S*) @");
             Assert.True(m.Success, key);
             return m.Groups[1].Value;
@@ -196,8 +196,9 @@ namespace TogetherPlus.Tests
 
                 // The menu's button opens it too.
                 string menu = Screen("!key PageUp", "!wait 0.3");
-                Assert.Matches(@"Advent( \(\d+\))?", menu);
-                Assert.Contains("Advent calendar " + DateTime.Now.Year, Screen("!click Advent", "!wait 0.3"));
+                Assert.Matches(@"\[Button\] Advent \(\d+\)", menu);
+                string shown = Screen("!click Advent (", "!wait 0.3");     // the menu button, not the reminder card
+                Assert.True(shown.Contains("Advent calendar " + DateTime.Now.Year), menu + "\n----\n" + shown);
             }
             finally
             {
@@ -223,6 +224,122 @@ namespace TogetherPlus.Tests
             {
                 p.WaitFor("loaded with");
                 p.Type("!host Test", "!wait 27", "!screen").WaitFor(@"\d+ doors? (are|is) waiting for you");
+            }
+        }
+
+        static AudioSource Layer(string name)
+        {
+            return GameObject.Find("TP_Ambience").transform.Find(name).GetComponent<AudioSource>();
+        }
+
+        static float Vol(string name)
+        {
+            AudioSource a = Layer(name);
+            return a.isPlaying ? a.volume : 0f;
+        }
+
+        [Fact]
+        public void J65_AmbiencePlaysByTimeOfDayQuieterIndoorsSilentUnderDnd()
+        {
+            string dnd = Setting("DoNotDisturb");
+            GameObject roof = null;
+            try
+            {
+                _p.Type("/season summer", "/timeofday morning", "!wait 4");
+                Assert.NotNull(Layer("birds").clip);
+                Assert.True(Layer("birds").clip.length > 0f);
+                Assert.True(Vol("birds") > 0f, "birds in the morning");
+                Assert.Equal(0f, Vol("crickets"));
+
+                _p.Type("/timeofday night", "!wait 4");
+                float outside = Vol("crickets");
+                Assert.True(outside > 0f, "crickets at night");
+                Assert.Equal(0f, Vol("birds"));
+
+                // A roof above the player: indoors.
+                Vector3 me = GameObject.Find("Player_Alpha").transform.position;
+                roof = new GameObject("Roof");
+                roof.transform.position = me + Vector3.up * 4f;
+                roof.AddComponent<BoxCollider>().size = new Vector3(10f, 0.5f, 10f);
+                _p.Type("!wait 4");
+                float inside = Vol("crickets");
+                Assert.True(inside > 0f && inside < outside * 0.5f, "quieter indoors: " + inside + " vs " + outside);
+                UnityEngine.Object.Destroy(roof);
+                roof = null;
+
+                _p.Type("/toggle DoNotDisturb on", "/dnd 30", "!wait 4");
+                foreach (string l in new[] { "birds", "crickets", "waves", "wind", "music" })
+                    Assert.Equal(0f, Vol(l));
+                _p.Type("/dnd off", "!wait 4");
+                Assert.True(Vol("crickets") > 0f, "back after DND");
+            }
+            finally
+            {
+                if (roof != null) UnityEngine.Object.Destroy(roof);
+                _p.Type("/dnd off", "/toggle DoNotDisturb " + (dnd.Equals("true", StringComparison.OrdinalIgnoreCase) ? "on" : "off"));
+                SeasonsBack();
+            }
+        }
+
+        [Fact]
+        public void J66_MapLampsGlowAndLightAtNightAndAreRestoredByDay()
+        {
+            Light bulb = GameObject.Find("StreetLamp_1").transform.Find("Bulb").GetComponent<Light>();
+            float intensity = bulb.intensity, range = bulb.range;
+            bool on = bulb.enabled;
+            try
+            {
+                _p.Type("/season off", "/timeofday night", "!wait 25");
+                string scene = Scene();
+                Assert.Matches(@"TP_MapLamps[^\n]*\n(\s+- (Light|Glow)[^\n]*\n){12}", scene);
+                Assert.Matches(@"- Glow @\(-4\.00, 3\.06, -6\.00\)", scene);     // on top of StreetLamp_1
+                Assert.True(bulb.enabled && bulb.intensity >= 2.2f * 0.95f && bulb.range >= 11f,
+                    "the lamp's own light is brighter: " + bulb.intensity + " " + bulb.range);
+
+                _p.Type("/timeofday morning", "!wait 8");
+                scene = Scene();
+                Assert.DoesNotMatch(@"- Glow @", scene);
+                Assert.Contains("- Glow (inactive)", scene);
+                Assert.Equal(intensity, bulb.intensity);
+                Assert.Equal(range, bulb.range);
+                Assert.Equal(on, bulb.enabled);
+            }
+            finally
+            {
+                SeasonsBack();
+            }
+        }
+
+        [Fact]
+        public void J67_MenuIconGreetingAndCornersFollowSeasonAndMenuTheme()
+        {
+            string theme = Setting("MenuTheme");
+            try
+            {
+                // Auto in December: winter.
+                _p.Type("/set MenuTheme Auto");
+                string menu = Screen("!key PageUp", "!wait 0.3");
+                Assert.Matches(@"\[Image\]  @\d+,\d+,3\d,3\d\n\[Label\] TogetherPlus @", menu);       // the title icon
+                Assert.Contains("Cozy winter!", menu);
+                Assert.Matches(@"\[Image\]  @56,677,25,25\n\[Image\]  @953,677,25,25", menu);        // snowflakes in both corners
+
+                menu = Screen("/set MenuTheme Halloween", "!wait 0.3");
+                Assert.Matches(@"\[Image\]  @\d+,\d+,3\d,3\d\n\[Label\] TogetherPlus @", menu);
+                Assert.Contains("Happy Halloween!", menu);
+                Assert.DoesNotContain("Cozy winter!", menu);
+                Assert.Matches(@"\[Image\]  @46,612,101,101\n\[Image\]  @888,612,101,101", menu);   // the webs
+
+                menu = Screen("/set MenuTheme Classic", "!wait 0.3");
+                Assert.DoesNotMatch(@"\[Image\]  @\d+,\d+,3\d,3\d\n\[Label\] TogetherPlus @", menu);
+                Assert.DoesNotContain("Happy Halloween!", menu);
+                Assert.DoesNotContain("Cozy winter!", menu);
+                Assert.DoesNotContain(",101,101", menu);
+                Assert.DoesNotContain(",25,25", menu);
+            }
+            finally
+            {
+                CloseMenu();
+                _p.Type("/set MenuTheme " + theme);
             }
         }
     }
