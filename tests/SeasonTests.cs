@@ -132,12 +132,21 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                two.Beta.Type("/season winter", "!wait 2").WaitFor("Model m_snowman|TP_|\\[sound\\]", 20);
+                // No falling snow: the tree does not need it, and it is the slow part of winter here.
+                two.Alpha.Type("/set Particles false");
+                two.Beta.Type("/set Particles false", "/season winter", "!wait 2").WaitFor("Model m_snowman|TP_|\\[sound\\]", 20);
                 two.Alpha.Type("/season winter", "/xmastree here", "!wait 2", "!scene");
                 string spot = Regex.Match(two.Alpha.WaitFor(@"TP_XmasTree @\([^)]*\)"), @"TP_XmasTree @\([^)]*\)").Value;
                 Until(two.Beta, Regex.Escape(spot), "!wait 1.5", "!scene");
 
                 string gone = two.Alpha.Type("/xmastree remove", "!wait 2", "!scene").WaitFor("DontDestroyOnLoad:");
+                Assert.DoesNotContain("TP_XmasTree", gone);
+
+                // The Decor tab's card does the same.
+                two.Alpha.Type("!key PageUp", "!wait 0.3", "!click Decor", "!wait 0.3", "!click Place in front of me", "!wait 2", "!scene")
+                    .WaitFor(Regex.Escape(spot));
+                string pass = two.Alpha.Type("!screen").WaitFor(@"\] Remove @\d+,\d+,\d+,\d+");
+                gone = two.Alpha.Type(At(pass, "Remove"), "!wait 2", "!scene").WaitFor("DontDestroyOnLoad:");
                 Assert.DoesNotContain("TP_XmasTree", gone);
             }
         }
