@@ -351,5 +351,42 @@ namespace TogetherPlus.Tests
                 _p.Type("/set MenuTheme " + theme);
             }
         }
+
+        // The refusals the jobs rest on: unknown names, clipboard text that is no layout, the tree
+        // outside winter, the calendar with its feature off.
+        [Fact]
+        public void RefusalsLeaveEverythingAsItWas()
+        {
+            string layout = _p.File("game/BepInEx/TogetherPlus/TogetherPlus-decor.json.tpdata");
+            string clip = GUIUtility.systemCopyBuffer;
+            try
+            {
+                Assert.Contains("Unknown season.", Screen("/season monsoon", "!wait 0.2"));
+                Assert.Contains("Unknown. Use: off, auto, morning, evening, night.", Screen("/timeofday teatime", "!wait 0.2"));
+
+                _p.Type("!key PageUp", "!wait 0.3", "!click Decor", "!wait 0.3", "!mouse 500 400", "!scroll -10", "!wait 0.3", "!click Place pumpkin", "!wait 0.3");
+                GUIUtility.systemCopyBuffer = "{\"items\":[{\"k\":\"reindeer\",\"x\":1}]}";
+                Assert.Contains("No snowmen or pumpkins found in that clipboard text.", Screen("!click Import from clipboard", "!wait 0.3", "!scroll -10", "!wait 0.3"));
+                GUIUtility.systemCopyBuffer = "hello";
+                Assert.Contains("Import failed:", Screen("!click Import from clipboard", "!wait 0.3"));
+                Assert.Contains("\"pumpkin\"", File.ReadAllText(layout));
+                _p.Type("!click Remove all pumpkins", "!wait 0.3");
+                CloseMenu();
+
+                Assert.Contains("Christmas tree placed.", Screen("/season summer", "/xmastree here", "!wait 2"));
+                Assert.DoesNotContain("TP_XmasTree", Scene());
+                _p.Type("/xmastree remove");
+
+                Assert.Contains("Turn \"Advent calendar\" on in the Features tab first.", Screen("/toggle Advent off", "/advent", "!wait 0.2"));
+                Assert.DoesNotContain("Opened:", Screen("!wait 0.2"));
+            }
+            finally
+            {
+                GUIUtility.systemCopyBuffer = clip;
+                CloseMenu();
+                _p.Type("/toggle Advent on", "/xmastree remove");
+                SeasonsBack();
+            }
+        }
     }
 }
