@@ -27,6 +27,31 @@ namespace TogetherPlus.Tests
             }
         }
 
+        /// <summary>Looks at the player's screen until it shows the pattern; returns that screen.</summary>
+        static string ScreenUntil(Proc p, string pattern, int seconds = 40)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                string seen = p.Type("!wait 0.3", "!screen", "!click (end)").WaitFor("nothing to click: \\(end\\)");
+                if (System.Text.RegularExpressions.Regex.IsMatch(seen, pattern)) return seen;
+                if (DateTime.UtcNow > until) throw new Exception("no \"" + pattern + "\" on the screen:\n" + seen);
+                Thread.Sleep(300);
+            }
+        }
+
+        /// <summary>Scrolls the open menu tab down, a little at a time, until the screen shows the pattern.</summary>
+        static string ScrollUntil(Proc p, string pattern)
+        {
+            p.Type("!mouse 500 400");
+            for (int i = 0; i < 40; i++)
+            {
+                string seen = p.Type("!scroll -3", "!wait 0.1", "!screen", "!click (end)").WaitFor("nothing to click: \\(end\\)");
+                if (System.Text.RegularExpressions.Regex.IsMatch(seen, pattern)) return seen;
+            }
+            throw new Exception("no \"" + pattern + "\" in the tab");
+        }
+
         // J40: the host's lobby info, its alias, the newcomer's greeting line; only the host sets it.
         [Fact]
         public void LobbyInfoIsSetByTheHostAndGreetsANewcomer()
@@ -83,6 +108,66 @@ namespace TogetherPlus.Tests
             finally { me.PlayerVoice.IsSpeaking = false; }
             Assert.Matches(@"\[Label\] Alpha \(you\) @1[5-9]\d\d,", talking);
             Assert.DoesNotContain("Alpha (you)", _p.Type("!wait 1", "!screen"));
+        }
+
+        // J43: the host hands the lobby over from the Players tab; the chosen player accepts, opens
+        // the new lobby and the old host follows.
+        [Fact]
+        public void HandoverMovesTheLobbyToTheChosenPlayer()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("/handover Nobody", "!screen").WaitFor("Player not found");
+                two.Alpha.Type("!key PageUp", "!click Players");
+                ScreenUntil(two.Alpha, @"\[Button\] Hand over lobby", 30);
+                two.Alpha.Type("!click Hand over lobby", "!key PageUp", "!screen").WaitFor("Handover offered to Beta");
+                ScreenUntil(two.Beta, "wants to hand the lobby over to you");
+                two.Beta.Type("!click Accept").WaitFor("Hosting lobby \"Test\"", 60);
+                two.Alpha.WaitFor("Joined lobby \"Test\"", 60);
+            }
+        }
+
+        // J42: a goal met (a first friend) unlocks an achievement with a notice; /badges lists it
+        // and the badge rides next to the name in the Players tab, also at the other player.
+        [Fact]
+        public void AchievementUnlocksAndItsBadgeShowsInThePlayersTab()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("!key PageUp", "!click Players");
+                ScreenUntil(two.Alpha, @"\[Button\] Add friend", 30);
+                two.Alpha.Type("!click Add friend", "!key PageUp");
+                ScreenUntil(two.Beta, "Alpha wants to be your friend");
+                two.Beta.Type("!click Accept");
+                ScreenUntil(two.Alpha, @"Achievement unlocked[\s\S]*Not alone");
+                two.Alpha.Type("/badges").WaitFor(@"<b>Achievements</b> 1 / \d+[\s\S]*#d4a017>♥ Not alone</color> - Add your first friend");
+                two.Beta.Type("!key PageUp", "!click Players");
+                ScreenUntil(two.Beta, @"Alpha / TP 1\.5\.3  ♥ Not alone");
+            }
+        }
+
+        // J44: while hosting, the Social tab's card counts the most players at once and the
+        // visitors; a lobby of a minute or more writes its record to the stats file when it ends,
+        // with a notice, and the card lists it.
+        [Fact]
+        public void HostStatisticsCountWhileHostingAndAfter()
+        {
+            using (var two = new Players())
+            {
+                var start = DateTime.UtcNow;
+                two.Alpha.Type("!key PageUp", "!click Social");
+                ScrollUntil(two.Alpha, @"Hosting right now: 0m  ·  most players at once: 2  ·  visitors: 1");
+                two.Alpha.Type("!key PageUp");
+                // The record needs a lobby of a minute or more (on the real clock).
+                TimeSpan rest = TimeSpan.FromSeconds(62) - (DateTime.UtcNow - start);
+                if (rest > TimeSpan.Zero) Thread.Sleep(rest);
+                two.Alpha.Type("!leave");
+                ScreenUntil(two.Alpha, @"Your lobby ended[\s\S]*1m  ·  most players at once: 2  ·  visitors: 1");
+                string file = System.IO.Path.Combine(two.Data, "Alpha", "persistent", "TogetherPlus", "togetherplus-hoststats.txt.tpdata");
+                Assert.Matches(@"^\d+\t\d+\t2\t1\tTest", System.IO.File.ReadAllText(file));
+                two.Alpha.Type("!key PageUp", "!click Social");
+                ScrollUntil(two.Alpha, @"Last lobbies[\s\S]*Test   1m  ·  most players at once: 2  ·  visitors: 1");
+            }
         }
     }
 }
