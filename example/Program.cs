@@ -136,7 +136,7 @@ namespace TogetherPlus.Example
                         Engine.Run(AfterAction);
                         break;
                     case "scroll":
-                        TypedInput.Scroll(Num(w[1]));
+                        TypedInput.Scroll(Num(w[1]), w.Length > 2 ? Num(w[2]) : 0f);
                         Engine.Run(AfterAction);
                         break;
                     case "click":

@@ -169,5 +169,31 @@ namespace TogetherPlus.Tests
                 ScrollUntil(two.Alpha, @"Last lobbies[\s\S]*Test   1m  ·  most players at once: 2  ·  visitors: 1");
             }
         }
+
+        // J45: a session planned in the Social tab reaches a friend with a notice and a reminder;
+        // /sessions lists it; Cancel takes it back at the friend too.
+        [Fact]
+        public void PlannedSessionReachesAFriendAndIsCancelled()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("!key PageUp", "!click Players");
+                ScreenUntil(two.Alpha, @"\[Button\] Add friend", 30);
+                two.Alpha.Type("!click Add friend", "!key PageUp");
+                ScreenUntil(two.Beta, "Alpha wants to be your friend");
+                two.Beta.Type("!click Accept", "/set RemindMinutes 120");
+                ScreenUntil(two.Alpha, @"Beta accepted|Not alone");
+                // The form starts on the next full hour (within the hour), inside Beta's reminder
+                // time; its Plan button sits at the right of the tab, reached by scrolling sideways.
+                two.Alpha.Type("!key PageUp", "!click Social", "!field 1 Math revision", "!click Today",
+                    "!mouse 500 400", "!scroll 0 100", "!click Plan session", "!screen")
+                    .WaitFor("Session planned: Math revision");
+                ScreenUntil(two.Beta, @"Session starts soon[\s\S]*Alpha: Math revision");
+                two.Beta.Type("/sessions", "!key PageUp").WaitFor(@"<b>Math revision</b> \(Alpha\) - today \d\d:\d\d");
+                two.Alpha.Type("!click Cancel", "!screen").WaitFor("Session cancelled: Math revision");
+                two.Beta.Type("/sessions");
+                ScreenUntil(two.Beta, @"No planned sessions", 20);
+            }
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace UnityEngine
         // Screen pixels, bottom-left origin.
         public static Vector3 mousePosition => TypedInput.MouseScreen;
 
-        public static Vector2 mouseScrollDelta => new Vector2(0f, TypedInput.ScrollNow);
+        public static Vector2 mouseScrollDelta => new Vector2(TypedInput.ScrollNowX, TypedInput.ScrollNow);
 
         public static bool mousePresent => true;
 

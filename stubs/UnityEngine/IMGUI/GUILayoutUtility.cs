@@ -149,14 +149,16 @@ namespace UnityEngine
             float contentH = (prev?.Fixed ?? 0f) + pad.vertical;
             float contentW = (prev?.Cross ?? 0f) + pad.horizontal;
             bool expandH = HasOption(options, GUILayoutOption.Kind.ExpandHeight) || HasOption(options, GUILayoutOption.Kind.Height);
-            Rect view = Place(contentW, expandH ? 0f : contentH, true, false, style.margin, null, options);
+            // Like Unity's scroll group, the view does not take its content's width as its own minimum.
+            Rect view = Place(pad.horizontal, expandH ? 0f : contentH, true, false, style.margin, null, options);
             float bar = 0f;
             if (alwaysVertical || contentH > view.height)
             {
                 GUIStyle vs = GUI.skin.verticalScrollbar;
                 bar = vs.fixedWidth > 0f ? vs.fixedWidth : 14f;
             }
-            pos = GUI.Scroll(view, pos, new Vector2(view.width - bar, contentH));
+            // Content wider than the view (entries of fixed width) scrolls sideways, as in Unity.
+            pos = GUI.Scroll(view, pos, new Vector2(Math.Max(view.width - bar, contentW), contentH));
             Imgui.PushSpace(view, view.position - pos);
             Push(new Group
             {

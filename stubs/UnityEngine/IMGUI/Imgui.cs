@@ -260,10 +260,10 @@ namespace UnityEngine.StandIn
                     s_Events.Enqueue(new Event(EventType.KeyDown, mouse) { keyCode = k, character = CharOf(k, mods), modifiers = mods });
                 }
             }
-            float wheel = Input.mouseScrollDelta.y;
-            if (wheel != 0f)
+            Vector2 wheel = Input.mouseScrollDelta;
+            if (wheel != Vector2.zero)
             {
-                s_Events.Enqueue(new Event(EventType.ScrollWheel, mouse) { delta = new Vector2(0f, -wheel * 3f), modifiers = mods });
+                s_Events.Enqueue(new Event(EventType.ScrollWheel, mouse) { delta = new Vector2(wheel.x * 3f, -wheel.y * 3f), modifiers = mods });
             }
         }
 

@@ -13,12 +13,14 @@ namespace UnityEngine.StandIn
         static HashSet<KeyCode> s_Now = new HashSet<KeyCode>();
         static Vector2 s_Mouse = new Vector2(960f, 540f);
         static Vector2 s_MouseLastFrame = new Vector2(960f, 540f);
-        static float s_ScrollPending;
+        static float s_ScrollPending, s_ScrollPendingX;
         static string s_TextPending = "";
 
         internal static Vector3 MouseScreen;
         internal static Vector2 MouseDelta;
         internal static float ScrollNow;
+        // The horizontal wheel (tilt or side wheel) of the same frame; positive scrolls right.
+        internal static float ScrollNowX;
         internal static string TextNow = "";
 
         // Holds the key for that long (at least one frame), starting with the next frame.
@@ -47,11 +49,12 @@ namespace UnityEngine.StandIn
             PressKey(KeyCode.Mouse0, 0f);
         }
 
-        public static void Scroll(float n)
+        public static void Scroll(float n, float x = 0f)
         {
             lock (s_Lock)
             {
                 s_ScrollPending += n;
+                s_ScrollPendingX += x;
             }
         }
 
@@ -97,6 +100,8 @@ namespace UnityEngine.StandIn
                 MouseScreen = new Vector3(screen.x, screen.y, 0f);
                 ScrollNow = s_ScrollPending;
                 s_ScrollPending = 0f;
+                ScrollNowX = s_ScrollPendingX;
+                s_ScrollPendingX = 0f;
                 TextNow = s_TextPending;
                 s_TextPending = "";
             }
