@@ -71,7 +71,7 @@ namespace TogetherPlus.Tests
         }
 
         // J41: the search box, the lobby info and name colour editors of the create form, the
-        // "before you join" overview with who is here.
+        // friends badge on the lobby card and the "before you join" overview with who is here.
         [Fact]
         public void LobbyScreenSearchEditorsAndOverview()
         {
@@ -79,6 +79,12 @@ namespace TogetherPlus.Tests
             {
                 Settle(two.Alpha);
                 Settle(two.Beta);
+                two.Alpha.Type("!key PageUp", "!click Players");
+                ScreenUntil(two.Alpha, @"\[Button\] Add friend", 30);
+                two.Alpha.Type("!click Add friend", "!key PageUp");
+                ScreenUntil(two.Beta, "Alpha wants to be your friend");
+                two.Beta.Type("!click Accept");
+                ScreenUntil(two.Alpha, @"Beta accepted|Not alone");
                 two.Alpha.Type("!leave", "!click Lobby info", "!field 1 every evening", "!field 2 be kind",
                     "!field 3 cozy study lobby", "!click Save", "!click Name colour", "!click Colour 3",
                     "!field 1 4CD07D", "!click Done", "!host Test").WaitFor("Hosting lobby \"<color=#4CD07D>Test</color>\"");
@@ -86,8 +92,9 @@ namespace TogetherPlus.Tests
                 two.Beta.Type("!wait 1", "!lobbies").WaitFor("<color=#4CD07D>Test</color>  1/8");
                 two.Beta.Type("!field 1 zzz", "!wait 1.5", "!scene").WaitFor(@"- LobbyItem \(inactive\)");
                 two.Beta.Type("!field 1 tes", "!wait 1.5", "!scene").WaitFor(@"- LobbyItem @");
+                ScreenUntil(two.Beta, "♥ 1 friend");
                 two.Beta.Type("!join Test", "!screen").WaitFor(
-                    @"Before you join[\s\S]*Who is here[\s\S]*1 player with TogetherPlus[\s\S]*every evening[\s\S]*be kind[\s\S]*cozy study lobby");
+                    @"Before you join[\s\S]*Who is here[\s\S]*Your friends: Alpha[\s\S]*1 player with TogetherPlus[\s\S]*every evening[\s\S]*be kind[\s\S]*cozy study lobby");
                 two.Beta.Type("!click Join 2").WaitFor("Joined lobby");
             }
         }
