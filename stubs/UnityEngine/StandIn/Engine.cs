@@ -226,6 +226,11 @@ namespace UnityEngine.StandIn
                 }
                 first = false;
                 sb.Append(c.GetType().Name);
+                // Text components (uGUI, TextMesh Pro) show their text, as a player reads it.
+                if (c.GetType().GetProperty("text", typeof(string)) is System.Reflection.PropertyInfo tp)
+                {
+                    sb.Append(" \"").Append(tp.GetValue(c)).Append('"');
+                }
                 if (c is Behaviour b && !b.m_Enabled)
                 {
                     sb.Append(" (disabled)");
