@@ -117,6 +117,45 @@ namespace TogetherPlus.Tests
             }
         }
 
+        [Fact]
+        public void DeclinedBlockedUnblockedAndRemovedFriendRequests()
+        {
+            using (var two = new Players())
+            {
+                string[] request = { "!key PageUp", "!click Players", "!click Add friend", "!key PageUp" };
+                two.Beta.Type();
+                two.Alpha.Type(request);
+                two.Beta.WaitFor("Alpha sent you a friend request");
+                ClickExact(two.Beta, "Decline");
+                two.Alpha.WaitFor("Beta declined your friend request");
+
+                // Blocked: a new request is refused at once and never shows at Beta.
+                two.Beta.Type();
+                two.Alpha.Type(request);
+                two.Beta.WaitFor("Alpha sent you a friend request");
+                two.Beta.Type("!key F10");
+                ClickExact(two.Beta, "Block");
+                Screen(two.Beta, "Alpha is blocked");
+                two.Beta.Type("!key F10");
+                two.Alpha.Type("!key PageUp", "!click Players");
+                ClickExact(two.Alpha, "Request sent");
+                two.Alpha.Type("!click Add friend", "!key PageUp").WaitFor("Beta does not take friend requests at the moment");
+                Assert.Equal(2, Regex.Matches(two.Beta.All, "Alpha sent you a friend request").Count);
+
+                // Unblocked: the next request arrives; accepted, then removed on both sides.
+                two.Beta.Type("!key F10", "!mouse 500 500", "!scroll -60");
+                ClickExact(two.Beta, "Unblock");
+                two.Beta.Type("!key F10");
+                two.Alpha.Type(request);
+                two.Beta.WaitFor("Alpha sent you a friend request");
+                ClickExact(two.Beta, "Accept");
+                two.Alpha.WaitFor("Beta accepted your friend request");
+                two.Alpha.Type("!key F10", "!click Profile", "!click Remove");
+                two.Beta.Type("!key F10");
+                Screen(two.Beta, "No friends yet");
+            }
+        }
+
         // ------------------------------------------------------------------ J35 friend messages
 
         [Fact]
