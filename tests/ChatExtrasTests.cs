@@ -57,6 +57,26 @@ namespace TogetherPlus.Tests
             }
         }
 
+        // The rules under J27 and J28: the automatic answer goes to a person once in 10 minutes, a
+        // /msg to nobody in the lobby is refused, and only the host can set an announcement.
+        [Fact]
+        public void AutoReplyOncePerPersonAndHostOnlyAnnouncement()
+        {
+            using (var two = new Players())
+            {
+                Settle();
+                two.Alpha.Type("/dnd 30").WaitFor("Do not disturb is on");
+                two.Beta.Type("/msg Alpha first");
+                two.Beta.WaitFor(@"\[From Alpha\]</color> I'm focusing right now");
+                two.Beta.Type("/msg Alpha second");
+                two.Alpha.WaitFor(@"\[From Beta\]</color> second");
+                System.Threading.Thread.Sleep(3000);                      // time for a second answer to come
+                Assert.Single(Regex.Matches(two.Beta.All, @"\[From Alpha\]"));
+                two.Beta.Type("/msg Nobody hi", "!screen").WaitFor("Player \"Nobody\" not found.");
+                two.Beta.Type("/announce Beta rules", "!screen").WaitFor("Only the host can set the lobby announcement.");
+            }
+        }
+
         // J28: the host's announcement is a banner at the others, closable, shown to a newcomer
         // on joining, and gone after /announce off.
         [Fact]
