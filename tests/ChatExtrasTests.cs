@@ -173,7 +173,7 @@ namespace TogetherPlus.Tests
         }
 
         // J32: hosting with a webhook opens the post, a player leaving edits it, the menu's Test
-        // button posts, and leaving the lobby deletes the post.
+        // button posts, the ranking button posts the host ranking, and leaving deletes the post.
         [Fact]
         public void DiscordLobbyPostFollowsTheLobby()
         {
@@ -189,6 +189,14 @@ namespace TogetherPlus.Tests
                 Poll(two.Alpha, @"\[Button\] Test @", "!scroll -10");
                 two.Alpha.Type("!click Test", "!wait 2", "!screen").WaitFor("Test post sent to Discord.");
                 two.Server.WaitFor(@"posted: ✅ TogetherPlus is connected");
+                // The host ranking needs the mailbox: its consent card's Enable, then the button.
+                string screen = two.Alpha.Type("!screen").WaitFor(@"\[Label\] TogetherPlus @");
+                Match en = Regex.Matches(screen, @"\[Label\] Enable @(\d+),(\d+),(\d+),(\d+)").Last();
+                int ex = int.Parse(en.Groups[1].Value) + int.Parse(en.Groups[3].Value) / 2, ey = int.Parse(en.Groups[2].Value) + int.Parse(en.Groups[4].Value) / 2;
+                two.Alpha.Type("!clickat " + ex + " " + ey, "!wait 1");
+                Poll(two.Alpha, @"\[Button\] Post / update ranking now @", "!mouse 500 400", "!scroll -3");
+                two.Alpha.Type("!click Post / update ranking now", "!wait 3", "!screen").WaitFor("Host ranking posted.");
+                two.Server.WaitFor(@"posted: 🏆 Host ranking");
                 two.Alpha.Type("!key Escape", "!leave", "!wait 8");
                 two.Server.WaitFor(@"message " + id + " deleted");
             }
