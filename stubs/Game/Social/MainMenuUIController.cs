@@ -39,6 +39,7 @@ public class MainMenuUIController : MonoSingleton<MainMenuUIController>
     private void Build()
     {
         if (GetComponent<Canvas>() == null) gameObject.AddComponent<Canvas>();
+        if (GetComponent<GraphicRaycaster>() == null) gameObject.AddComponent<GraphicRaycaster>();
         var root = GetComponent<RectTransform>();
         if (root == null) root = gameObject.AddComponent<RectTransform>();
         root.sizeDelta = new Vector2(Screen.width, Screen.height);

@@ -21,6 +21,7 @@ public static class StandInGame
         Make<LobbyRequestManager>("LobbyRequestManager");
         Make<MultiplayerManager>("MultiplayerManager");
         var menu = Make<MainMenuUIController>("MainMenuUIController");
+        Make<UnityEngine.EventSystems.EventSystem>("EventSystem");  // the scene's pointer input for uGUI buttons
 
         // The profile name is the Steam persona name.
         var dm = DataManager.I;

@@ -221,8 +221,16 @@ public class QuadPainterGPU : NetworkBehaviour
         go.transform.SetParent(prop.transform, false);
         go.transform.localPosition = new Vector3(0f, 1.5f, 0f);
         go.layer = LayerMask.NameToLayer("Drawing");
-        var col = go.AddComponent<BoxCollider>();
-        col.size = new Vector3(2f, 2f * cells.y / cells.x, 0.02f);
+        // A quad mesh with a mesh collider: only a mesh collider gives RaycastHit.textureCoord.
+        float h = (float)cells.y / cells.x;
+        var mesh = new Mesh
+        {
+            vertices = new[] { new Vector3(-1f, -h, 0f), new Vector3(1f, -h, 0f), new Vector3(1f, h, 0f), new Vector3(-1f, h, 0f) },
+            uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) },
+            triangles = new[] { 0, 2, 1, 0, 3, 2 }
+        };
+        go.AddComponent<MeshFilter>().sharedMesh = mesh;
+        go.AddComponent<MeshCollider>().sharedMesh = mesh;
         var q = go.AddComponent<QuadPainterGPU>();
         q.gridSize = cells;
         q.IsWhiteBoard = white;
@@ -251,9 +259,7 @@ public class QuadPainterGPU : NetworkBehaviour
         RaycastHit hit;
         if (!Physics.Raycast(ray, out hit, float.PositiveInfinity, 1 << LayerMask.NameToLayer("Drawing")) || hit.collider.gameObject != gameObject)
             return false;
-        var box = GetComponent<BoxCollider>();
-        Vector3 local = transform.InverseTransformPoint(hit.point) - box.center;
-        uv = new Vector2(Mathf.Clamp01(local.x / box.size.x + 0.5f), Mathf.Clamp01(local.y / box.size.y + 0.5f));
+        uv = hit.textureCoord;
         return true;
     }
 

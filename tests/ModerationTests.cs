@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace TogetherPlus.Tests
+{
+    [Collection("Player")]
+    public class ModerationTests
+    {
+        readonly Player _p;
+        public ModerationTests(Player p) { _p = p; }
+
+        /// <summary>Types the lines again and again until what they print matches (state that travels
+        /// between players arrives a little later).</summary>
+        static string Until(Proc p, string pattern, params string[] lines)
+        {
+            var until = DateTime.UtcNow.AddSeconds(40);
+            while (true)
+            {
+                try { return p.Type(lines).WaitFor(pattern, 2); }
+                catch (Exception) when (DateTime.UtcNow < until) { }
+            }
+        }
+
+        [Fact]
+        public void LockGlobalForcesBetaLocalAndOpensAgain()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("/lockglobal on");
+                two.Beta.WaitFor(@"Alpha: \[Host\] The global chat is now locked");
+                Until(two.Beta, "The host locked the global chat", "!wait 0.3", "!screen");
+                two.Beta.Type("!wait 1", "only near you");
+                two.Alpha.WaitFor(@"\(local\) .*Beta: only near you");
+                two.Alpha.Type("/lockglobal off");
+                Until(two.Beta, "Global chat is open again", "!wait 0.3", "!screen");
+            }
+        }
+
+        [Fact]
+        public void RoleTravelsToBetaAndIsRemoved()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("/role add Beta mod");
+                two.Beta.Type("!key PageUp", "!click Moderation");
+                Until(two.Beta, "Your role: Mod", "!wait 0.3", "!screen");
+                Until(two.Alpha, "Beta: Mod", "/role list", "!screen");
+                two.Alpha.Type("/role remove Beta");
+                Until(two.Beta, "Your role: -", "!wait 0.3", "!screen");
+                Until(two.Alpha, "No roles", "/role list", "!screen");
+            }
+        }
+
+        [Fact]
+        public void MutedBetaIsDroppedUntilUnmuted()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("/mute Beta 5");
+                Until(two.Alpha, @"Beta \(5 min left\)", "/mutes", "!screen");
+                Until(two.Beta, "You were muted", "!wait 0.3", "!screen");
+                two.Beta.Type("muted line", "!wait 2");
+                System.Threading.Thread.Sleep(2000);
+                two.Alpha.Type("/unmute Beta");
+                Until(two.Alpha, "Nobody is muted", "/mutes", "!screen");
+                System.Threading.Thread.Sleep(1500);
+                two.Beta.Type("free line");
+                string seen = two.Alpha.WaitFor("Beta: free line");
+                Assert.DoesNotContain("muted line", two.Alpha.All);
+            }
+        }
+
+        [Fact]
+        public void KickThenBanKeepsBetaOutUntilUnbanned()
+        {
+            using (var two = new Players())
+            {
+                two.Alpha.Type("/kick Beta");
+                two.Beta.WaitFor("You were removed from the lobby");
+                two.Beta.Type("!join Test").WaitFor("Joined lobby");
+                System.Threading.Thread.Sleep(1500);
+                two.Alpha.Type("/ban Beta spamming");
+                two.Beta.WaitFor("You were removed from the lobby");
+                two.Alpha.Type("/bans").WaitFor(@"Beta</color> \(\d+\) - spamming");
+                two.Alpha.Type("!wait 1");
+                two.Beta.Type("!join Test");
+                two.Alpha.WaitFor("Beta is banned and was turned away");
+                string alpha = Path.Combine(two.Data, "Alpha");
+                Assert.Contains("Beta", File.ReadAllText(Path.Combine(alpha, "persistent", "BanData.json")));
+                Assert.Matches(@"Alpha\tban\t\d+\tBeta\tspamming", File.ReadAllText(Path.Combine(alpha, "game/BepInEx/TogetherPlus/togetherplus-audit.txt.tpdata")));
+                Until(two.Alpha, "Beta was removed from the ban list", "/unban Beta", "!screen");
+                Assert.DoesNotContain("Beta", File.ReadAllText(Path.Combine(alpha, "persistent", "BanData.json")));
+                two.Beta.Type("!join Test").WaitFor("Joined lobby");
+                two.Beta.Type("!wait 1");
+                System.Threading.Thread.Sleep(5000);     // the ban list is checked every 3 s
+                Assert.DoesNotContain("removed", two.Beta.WaitFor("")); 
+            }
+        }
+
+        [Fact]
+        public void RulesFromTheRulesTabReachBetaAndAnswerBang()
+        {
+            using (var two = new Players())
+            {
+                two.Beta.Type("!leave").WaitFor("left the lobby");
+                two.Alpha.Type("!wait 15");               // the host answers "!rules" at most every 15 s
+                two.Alpha.Type("!key PageUp", "!click Rules", "!field 1 Be kind", "!click Save and send", "!key PageUp");
+                two.Beta.Type("!join Test").WaitFor(@"1\.</color> Be kind");
+                // A line starting with "!" is the start's own; the space in front makes it a chat line.
+                two.Beta.Type(" !rules").WaitFor(@"Alpha: 1\. Be kind");
+            }
+        }
+
+        [Fact]
+        public void PlayerStepperGoesPastSixteenUpToMaxPlayers()
+        {
+            var mp = MultiplayerManager.I;
+            int value = mp.FilterPlayerValue;
+            try
+            {
+                Assert.Contains("now goes up to 20", _p.Type("/maxplayers 20", "!screen"));
+                _p.Type("!leave");
+                mp.FilterPlayerValue = 15;
+                _p.Type("!clickat 1690 490");             // the create form's ">" button
+                Assert.Equal(16, mp.FilterPlayerValue);   // past the game's 15
+                TypedInput.PressKey(KeyCode.LeftShift, 0.2f);
+                _p.Type("!clickat 1690 490");
+                Assert.Equal(20, mp.FilterPlayerValue);   // Shift: 10 more, held at MaxPlayers
+                _p.Type("!clickat 1690 490");
+                Assert.Equal(1, mp.FilterPlayerValue);    // then round to 1
+                TypedInput.PressKey(KeyCode.LeftControl, 0.2f);
+                _p.Type("!clickat 1250 490");             // "<" with Ctrl: round to the top
+                Assert.Equal(20, mp.FilterPlayerValue);
+                TypedInput.PressKey(KeyCode.LeftControl, 0.2f);
+                _p.Type("!clickat 1250 490");
+                Assert.Equal(1, mp.FilterPlayerValue);    // 50 less, held at 1
+                Assert.Contains("goes up to 64", _p.Type("!host Test", "/maxplayers 64", "!screen"));
+            }
+            finally
+            {
+                mp.FilterPlayerValue = value;
+                if (!mp.IsInSession) _p.Type("!host Test");
+                _p.Type("/maxplayers 128");               // the setting's default
+            }
+        }
+    }
+}
