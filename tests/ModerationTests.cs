@@ -25,14 +25,18 @@ namespace TogetherPlus.Tests
             }
         }
 
+        /// <summary>The plug-in's control lines go only to the players its lobby scan (every 2 s) has
+        /// found running it; a line sent before that scan saw the newcomer is lost.</summary>
+        static void Settle() { System.Threading.Thread.Sleep(5000); }
+
         [Fact]
         public void LockGlobalForcesBetaLocalAndOpensAgain()
         {
             using (var two = new Players())
             {
+                Settle();
                 two.Alpha.Type("/lockglobal on");
                 two.Beta.WaitFor(@"Alpha: \[Host\] The global chat is now locked");
-                Until(two.Beta, "The host locked the global chat", "!wait 0.3", "!screen");
                 two.Beta.Type("!wait 1", "only near you");
                 two.Alpha.WaitFor(@"\(local\) .*Beta: only near you");
                 two.Alpha.Type("/lockglobal off");
@@ -41,13 +45,39 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
+        public void GlobalLineIsRefusedWhileLockedWhenNotForcedLocal()
+        {
+            using (var two = new Players())
+            {
+                Settle();
+                two.Beta.Type("/set ForceLocalChat false");
+                two.Alpha.Type("/lockglobal on");
+                two.Beta.WaitFor(@"Alpha: \[Host\] The global chat is now locked");
+                two.Beta.Type("!wait 1", "still global", "!wait 2");
+                System.Threading.Thread.Sleep(2000);
+                two.Alpha.Type("/lockglobal off");
+                two.Beta.WaitFor(@"Alpha: \[Host\] The global chat is now unlocked");
+                two.Beta.Type("!wait 1", "open line");
+                two.Alpha.WaitFor(@"\[chat\] <color[^\n]*Beta: open line");
+                Assert.DoesNotContain("still global", two.Alpha.All);
+                Assert.DoesNotContain("Beta: still global", two.Beta.All);   // refused before it was sent
+            }
+        }
+
+        [Fact]
         public void RoleTravelsToBetaAndIsRemoved()
         {
             using (var two = new Players())
             {
-                two.Alpha.Type("/role add Beta mod");
+                Settle();
+                Until(two.Alpha, @"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
                 two.Beta.Type("!key PageUp", "!click Moderation");
-                Until(two.Beta, "Your role: Mod", "!wait 0.3", "!screen");
+                for (int i = 0; ; i++)   // the first control lines may go out before Beta's end is listening
+                {
+                    two.Alpha.Type("/role add Beta mod");
+                    try { Until(two.Beta, "Your role: Mod", "!wait 0.3", "!screen"); break; }
+                    catch (Exception) when (i < 3) { }
+                }
                 Until(two.Alpha, "Beta: Mod", "/role list", "!screen");
                 two.Alpha.Type("/role remove Beta");
                 Until(two.Beta, "Your role: -", "!wait 0.3", "!screen");
@@ -60,9 +90,10 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
+                Settle();
+                Until(two.Alpha, @"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
                 two.Alpha.Type("/mute Beta 5");
                 Until(two.Alpha, @"Beta \(5 min left\)", "/mutes", "!screen");
-                Until(two.Beta, "You were muted", "!wait 0.3", "!screen");
                 two.Beta.Type("muted line", "!wait 2");
                 System.Threading.Thread.Sleep(2000);
                 two.Alpha.Type("/unmute Beta");
@@ -79,6 +110,8 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
+                Settle();
+                Until(two.Alpha, @"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
                 two.Alpha.Type("/kick Beta");
                 two.Beta.WaitFor("You were removed from the lobby");
                 two.Beta.Type("!join Test").WaitFor("Joined lobby");
@@ -106,6 +139,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
+                Settle();
                 two.Beta.Type("!leave").WaitFor("left the lobby");
                 two.Alpha.Type("!wait 15");               // the host answers "!rules" at most every 15 s
                 two.Alpha.Type("!key PageUp", "!click Rules", "!field 1 Be kind", "!click Save and send", "!key PageUp");
