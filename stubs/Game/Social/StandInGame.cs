@@ -22,6 +22,7 @@ public static class StandInGame
         Make<MultiplayerManager>("MultiplayerManager");
         Make<UnityEngine.EventSystems.EventSystem>("EventSystem");   // delivers clicks on uGUI graphics
         var menu = Make<MainMenuUIController>("MainMenuUIController");
+        Make<UnityEngine.EventSystems.EventSystem>("EventSystem");  // the scene's pointer input for uGUI buttons
 
         // The profile name is the Steam persona name.
         var dm = DataManager.I;
