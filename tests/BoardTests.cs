@@ -39,7 +39,7 @@ namespace TogetherPlus.Tests
         }
 
         /// <summary>Walks to the board and opens it; back to the start afterwards.</summary>
-        void OpenBoard() { _p.Type("!key W 2.4", "!key B", "!wait 0.5"); }
+        void OpenBoard() { _p.Home(); _p.Type("!key W 2.4", "!key B", "!wait 0.5"); }
         void CloseBoard() { _p.Type("!key B", "!key S 2.4", "!wait 0.3"); }
 
         /// <summary>Holds the left button from where the mouse is to (x, y).</summary>

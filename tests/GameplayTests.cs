@@ -32,13 +32,7 @@ namespace TogetherPlus.Tests
         static float Dist(Vector3 a, Vector3 b) { return (a - b).magnitude; }
 
         /// <summary>Puts the body back at the origin, where the shared player stands.</summary>
-        void Home()
-        {
-            var body = StandInWorld.LocalPlayer.transform;
-            body.position = Vector3.zero;
-            body.rotation = Quaternion.identity;
-            _p.Type("!wait 0.2");
-        }
+        void Home() { _p.Home(); }
 
         static float Field(string name)
         {

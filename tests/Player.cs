@@ -30,6 +30,8 @@ namespace TogetherPlus.Tests
             StartOutput = Take();
             // Tests start (and leave the player) in a world: hosting "Test", menus closed.
             Program.Do("!host Test");
+            // A first start asks a few seconds in: What's new, the mailbox question, in December the advent card.
+            foreach (string l in new[] { "!wait 8", "!click Got it", "!click Disable 2", "!wait 22", "!click Later", "!mouse 960 540" }) Program.Do(l);
             Take();
         }
 
@@ -45,6 +47,17 @@ namespace TogetherPlus.Tests
             Take();
             foreach (string l in lines) Program.Do(l);
             return Take();
+        }
+
+        /// <summary>Back where the shared player stands: the body at the origin facing +z, the mouse in the middle.</summary>
+        public void Home()
+        {
+            var body = StandInWorld.LocalPlayer.transform;
+            body.position = UnityEngine.Vector3.zero;
+            body.rotation = UnityEngine.Quaternion.identity;
+            typeof(PlayerMovementController).GetField("CameraYaw", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(body.GetComponent<PlayerMovementController>(), 0f);
+            Type("!mouse 960 540", "!wait 0.2");
         }
 
         public string File(string relative) { return Path.Combine(Data, relative); }
