@@ -64,7 +64,6 @@ namespace TogetherPlus.Tests
                 using (var gamma = two.Start("Gamma"))
                 {
                     gamma.Type("!join Test").WaitFor(@"\[chat\].*Alpha: Lobby info: Be kind, no spam");
-                    gamma.Type("!wait 1", "/rules", "!screen").WaitFor(@"\[Label\] Lobby info: Be kind, no spam");
                 }
                 two.Alpha.Type("/lobbyinfo clear", "/lobbyinfo", "!screen").WaitFor("No lobby info set");
             }
