@@ -51,8 +51,14 @@ namespace TogetherPlus.Tests
         // Clicks a child (TP_X / TP_Re) of the newest chat line, found in the scene dump; dx, dy from its pivot.
         static void ClickOnNewest(Proc p, string child, float dx, float dy)
         {
-            string scene = p.Type("!scene", "!chat").WaitFor(@"\[global chat\]");
-            Match m = Regex.Matches(scene, child + @" @\(([-\d.]+), ([-\d.]+),").Cast<Match>().Last();
+            Match m = null;
+            for (int i = 0; m == null && i < 40; i++)
+            {
+                if (i > 0) Thread.Sleep(100);
+                string scene = p.Type("!scene", "!chat").WaitFor(@"\[global chat\]");
+                m = Regex.Matches(scene, child + @" @\(([-\d.]+), ([-\d.]+),").Cast<Match>().LastOrDefault();
+            }
+            Assert.NotNull(m);
             float x = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + dx;
             float y = float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) + dy;
             p.Type("!clickat " + N(x) + " " + N(1080f - y));
@@ -203,7 +209,7 @@ namespace TogetherPlus.Tests
                 string alpha = two.Alpha.Type("!wait 1", "!chat").WaitFor(@"\[global chat\]");
                 Assert.Contains("Alpha: line from alpha", alpha.Substring(alpha.LastIndexOf("[global chat]")));
                 // The author's X on its own line removes it for everyone.
-                two.Beta.Type("oops from beta");
+                two.Beta.Type("oops from beta").WaitFor("Beta: oops from beta");
                 two.Alpha.WaitFor("Beta: oops from beta");
                 ClickOnNewest(two.Beta, "TP_X", 5f, -5f);
                 Until(two.Alpha, "!wait 0.2", @"Alpha: line from alpha\s+<color=#ff3b3b>\[TP\] This message was deleted</color>\s+$");

@@ -125,7 +125,12 @@ namespace TogetherPlus.Tests
                 Vector3 c1 = At(_p.Type("!key S 1", "!scene"), "Player_Alpha");
                 Assert.Equal(2.5f, c.z - c1.z, 1);   // back to the game's walk speed
 
-                string s = _p.Type("!key G", "!key G");
+                Vector3 cam = At(_p.Type("!scene"), "Main Camera");
+                string s = _p.Type("!hold Mouse2 0.5", "!mouse 1000 540", "!scene");
+                Assert.True(Dist(At(s, "Main Camera"), cam) > 0.5f, s);
+                _p.Type("!hold Mouse2 0.5", "!mouse 960 540");
+
+                s = _p.Type("!key G", "!key G");
                 var left = Regex.Matches(s, @"You blow a bubble \((\d+) ");
                 Assert.Equal(2, left.Count);
                 Assert.Equal(left[0].Groups[1].Value, left[1].Groups[1].Value);

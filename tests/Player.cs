@@ -49,14 +49,16 @@ namespace TogetherPlus.Tests
             return Take();
         }
 
-        /// <summary>Back where the shared player stands: the body at the origin facing +z, the mouse in the middle.</summary>
+        /// <summary>Back where the shared player stands: the body at the origin facing +z, the camera behind it at 6 m, the mouse in the middle.</summary>
         public void Home()
         {
             var body = StandInWorld.LocalPlayer.transform;
             body.position = UnityEngine.Vector3.zero;
             body.rotation = UnityEngine.Quaternion.identity;
-            typeof(PlayerMovementController).GetField("CameraYaw", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(body.GetComponent<PlayerMovementController>(), 0f);
+            var movement = body.GetComponent<PlayerMovementController>();
+            var hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            typeof(PlayerMovementController).GetField("CameraYaw", hidden).SetValue(movement, 0f);
+            typeof(PlayerMovementController).GetField("CameraDistance", hidden).SetValue(movement, 6f);
             Type("!mouse 960 540", "!wait 0.2");
         }
 
