@@ -165,6 +165,7 @@ namespace TogetherPlus.Tests
                 string dir = Path.Combine(two.Data, "Alpha", "persistent", "TogetherPlus", "Stickers");
                 Directory.CreateDirectory(dir);
                 File.WriteAllBytes(Path.Combine(dir, "cat.png"), Png(16, 16));
+                FriendsTests.MeshReady(two);
                 two.Alpha.Type("!wait 11", "[Sticker: cat]", "!wait 1", "!chat");
                 string own = two.Alpha.WaitFor(@"<sprite name=""tps_[0-9a-f]{12}"">");
                 string sprite = Regex.Match(own, @"tps_[0-9a-f]{12}").Value;

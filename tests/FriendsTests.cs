@@ -25,6 +25,15 @@ namespace TogetherPlus.Tests
             }
         }
 
+        /// <summary>A screen pass showing <paramref name="expect"/>, taken again while the list
+        /// updates still on their way show <paramref name="gone"/>.</summary>
+        static string Settled(Proc p, string expect, string gone)
+        {
+            string pass = Screen(p, expect);
+            for (int i = 0; i < 20 && pass.Contains(gone); i++) { p.Type("!wait 0.5"); pass = Screen(p, expect); }
+            return pass;
+        }
+
         /// <summary>Clicks the centre of the first control whose whole text is <paramref name="text"/>
         /// (the typed "!click" takes any control that contains the text).</summary>
         static void ClickExact(Proc p, string text)
@@ -48,7 +57,7 @@ namespace TogetherPlus.Tests
 
         /// <summary>Waits until each player's Players tab shows the other with the TogetherPlus tag,
         /// that is, until the lobby's peers found each other and control messages reach them.</summary>
-        static void MeshReady(Players two)
+        internal static void MeshReady(Players two)
         {
             foreach (var (p, other) in new[] { (two.Alpha, "Beta"), (two.Beta, "Alpha") })
             {
@@ -301,12 +310,12 @@ namespace TogetherPlus.Tests
                 MeshReady(two);
                 two.Alpha.Type("/todo add buy milk", "/todo add paint fence", "/todo add old item", "/todo del 3", "/todo done 1", "!wait 2");
                 two.Beta.Type("!wait 2", "!key F2");
-                string pass = Screen(two.Beta, @"\] paint fence @");
+                string pass = Settled(two.Beta, @"\] paint fence @", "old item");
                 Assert.Contains("] buy milk @", pass);
                 Assert.DoesNotContain("old item", pass);
                 two.Alpha.Type("/todo clear", "!wait 2");
                 two.Beta.Type("!wait 2");
-                Assert.DoesNotContain("buy milk", Screen(two.Beta, "Lobby To-Do List"));
+                Assert.DoesNotContain("buy milk", Settled(two.Beta, "Lobby To-Do List", "buy milk"));
             }
         }
     }
