@@ -72,7 +72,7 @@ public class MainMenuUIController : MonoSingleton<MainMenuUIController>
         ShowPlayerCount();
     }
 
-    private static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
+    internal static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
     {
         var go = new GameObject(name, typeof(RectTransform));
         var rt = (RectTransform)go.transform;

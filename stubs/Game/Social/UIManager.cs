@@ -79,18 +79,10 @@ public class UIManager : MonoSingleton<UIManager>
         _messageLimitMaxY = Screen.height - 380f;
     }
 
-    // A child rect anchored and pivoted at its parent's bottom-left corner.
+    // A child rect anchored and pivoted at its parent's bottom-left corner (the main menu's helper).
     private static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
     {
-        var go = new GameObject(name, typeof(RectTransform));
-        var rt = (RectTransform)go.transform;
-        rt.SetParent(parent, false);
-        rt.anchorMin = Vector2.zero;
-        rt.anchorMax = Vector2.zero;
-        rt.pivot = Vector2.zero;
-        rt.anchoredPosition = pos;
-        rt.sizeDelta = size;
-        return rt;
+        return MainMenuUIController.Rect(name, parent, pos, size);
     }
 
     // ---- channel buttons -------------------------------------------------------------------

@@ -326,15 +326,8 @@ namespace PurrNet
             if (!IsHost) return;
             RPCSignature sig = ReadSig(m);
             var sender = new PlayerID((ushort)(int)m["pid"]);
-            string key = (string)m["key"];
-            byte[] bytes = Convert.FromBase64String((string)m["data"]);
-            int bits = (int)m["bits"];
-            NetworkIdentity ni = NetworkIdentity.Find(key);
-            if (ni == null)
-            {
-                UnityEngine.Debug.LogWarning("[net] RPC " + sig.rpcName + " for unknown object " + key + " dropped");
-                return;
-            }
+            NetworkIdentity ni = Target(m, sig, out string key, out byte[] bytes, out int bits);
+            if (ni == null) return;
             RPCPacket pkt = Packet(key, sig, sender, bytes, bits);
             bool ok;
             try { ok = ni.ValidateIncomingRPC<RPCPacket>(new RPCInfo { sender = sender, asServer = true }, sig, pkt, true); }
@@ -367,6 +360,17 @@ namespace PurrNet
             StandInLink.Send(fwd);
         }
 
+        // An RPC message's object, data and bit count; an unknown object is logged and gives null.
+        private static NetworkIdentity Target(JsonObject m, RPCSignature sig, out string key, out byte[] bytes, out int bits)
+        {
+            key = (string)m["key"];
+            bytes = Convert.FromBase64String((string)m["data"]);
+            bits = (int)m["bits"];
+            NetworkIdentity ni = NetworkIdentity.Find(key);
+            if (ni == null) UnityEngine.Debug.LogWarning("[net] RPC " + sig.rpcName + " for unknown object " + key + " dropped");
+            return ni;
+        }
+
         // Every player: the host relays a checked RPC.
         private static void OnRpcExec(JsonObject m)
         {
@@ -374,15 +378,8 @@ namespace PurrNet
             RPCSignature sig = ReadSig(m);
             var sender = new PlayerID((ushort)(int)m["pid"]);
             if (sig.runLocally && LocalPlayer.HasValue && sender == LocalPlayer.Value) return;
-            string key = (string)m["key"];
-            byte[] bytes = Convert.FromBase64String((string)m["data"]);
-            int bits = (int)m["bits"];
-            NetworkIdentity ni = NetworkIdentity.Find(key);
-            if (ni == null)
-            {
-                UnityEngine.Debug.LogWarning("[net] RPC " + sig.rpcName + " for unknown object " + key + " dropped");
-                return;
-            }
+            NetworkIdentity ni = Target(m, sig, out string key, out byte[] bytes, out int bits);
+            if (ni == null) return;
             var info = new RPCInfo { sender = sender, asServer = false };
             if (!ni.ValidateIncomingRPC<RPCPacket>(info, sig, Packet(key, sig, sender, bytes, bits), false)) return;
             Run(ni, ni.Body(sig.rpcName, sig.rpcIndex), new BitPacker(bytes, bits), info);
