@@ -51,18 +51,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            int n = Math.Min(data.Length, m_Data.Length - start);
-            if (n <= 0)
-            {
-                return false;
-            }
-            Array.Copy(m_Data, start, data, 0, n);
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
@@ -80,7 +68,6 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
@@ -162,15 +149,6 @@ namespace UnityEngine
                 m_Playing = false;
             }
         }
-
-        public void UnPause()
-        {
-            if (!m_Playing && clip != null)
-            {
-                m_StartedAt = Time.time;
-                m_Playing = true;
-            }
-        }
     }
 }
 
@@ -179,6 +157,5 @@ namespace UnityEngine
     public sealed class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 }

@@ -81,7 +81,6 @@ namespace UnityEngine.Networking
             public byte[] Body;
             public string Error;
             public Result Result;
-            public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
 
         static readonly HttpClient s_Client = new HttpClient(new SocketsHttpHandler
@@ -95,7 +94,6 @@ namespace UnityEngine.Networking
         };
 
         readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> m_ResponseHeaders;
         Task<Response> m_Task;
         CancellationTokenSource m_Cancel;
         UnityWebRequestAsyncOperation m_Op;
@@ -137,8 +135,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public bool isDone => m_Op != null && m_Op.isDone;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone || m_Sent ? 1f : 0f;
 
         public void SetRequestHeader(string name, string value)
         {
@@ -148,15 +144,6 @@ namespace UnityEngine.Networking
             }
             m_RequestHeaders[name] = value;
         }
-
-        public string GetRequestHeader(string name) => m_RequestHeaders.TryGetValue(name, out string v) ? v : null;
-
-        public string GetResponseHeader(string name)
-        {
-            return m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders() => m_ResponseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -174,11 +161,6 @@ namespace UnityEngine.Networking
             m_Task = Start();
             m_Op.Track();
             return m_Op;
-        }
-
-        public void Abort()
-        {
-            m_Cancel?.Cancel();
         }
 
         public void Dispose()
@@ -207,7 +189,6 @@ namespace UnityEngine.Networking
             responseCode = r.Code;
             error = r.Error;
             result = r.Result;
-            m_ResponseHeaders = r.Headers;
             if (downloadHandler != null)
             {
                 downloadHandler.m_Data = r.Body ?? new byte[0];
@@ -303,14 +284,6 @@ namespace UnityEngine.Networking
                 {
                     r.Code = (long)resp.StatusCode;
                     r.Body = await resp.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
-                    foreach (KeyValuePair<string, IEnumerable<string>> h in resp.Headers)
-                    {
-                        r.Headers[h.Key] = string.Join(", ", h.Value);
-                    }
-                    foreach (KeyValuePair<string, IEnumerable<string>> h in resp.Content.Headers)
-                    {
-                        r.Headers[h.Key] = string.Join(", ", h.Value);
-                    }
                     if (r.Code >= 400)
                     {
                         r.Result = Result.ProtocolError;

@@ -22,10 +22,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float minParticleSize { get; set; }
-        public float sortingFudge { get; set; }
         public Mesh mesh { get; set; }
     }
 
@@ -377,13 +373,6 @@ namespace UnityEngine
         {
             get { Simulate(); return m_Playing; }
         }
-
-        public bool isEmitting
-        {
-            get { Simulate(); return m_Emitting; }
-        }
-
-        public bool isStopped => !isPlaying && particleCount == 0;
 
         public int particleCount
         {

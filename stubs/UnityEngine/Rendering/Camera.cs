@@ -49,22 +49,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                List<Camera> list = new List<Camera>();
-                foreach (Object o in Registry.Find(typeof(Camera), false))
-                {
-                    if (((Camera)o).enabled)
-                    {
-                        list.Add((Camera)o);
-                    }
-                }
-                return list.ToArray();
-            }
-        }
-
         float TanHalf => (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         // Screen pixels (bottom-left origin); z is the distance in front of the camera.
@@ -82,12 +66,6 @@ namespace UnityEngine
                 ndc = new Vector2(v.x / (z * TanHalf * aspect), v.y / (z * TanHalf));
             }
             return new Vector3((ndc.x + 1f) * 0.5f * pixelWidth, (ndc.y + 1f) * 0.5f * pixelHeight, v.z);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            Vector3 s = WorldToScreenPoint(p);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
         }
 
         Vector3 LocalDir(Vector3 screen)
@@ -117,8 +95,6 @@ namespace UnityEngine
             Vector3 dir = (transform.rotation * LocalDir(screen)).normalized;
             return new Ray(transform.position, dir);
         }
-
-        public Ray ViewportPointToRay(Vector3 v) => ScreenPointToRay(new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z));
 
         public void Render()
         {
@@ -152,10 +128,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
     }
@@ -173,14 +146,11 @@ namespace UnityEngine
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color fogColor { get; set; } = Color.gray;
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static Color ambientSkyColor { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static Color ambientEquatorColor { get; set; } = new Color(0.11f, 0.11f, 0.11f, 1f);
         public static Color ambientGroundColor { get; set; } = new Color(0.05f, 0.05f, 0.05f, 1f);
         public static float ambientIntensity { get; set; } = 1f;
-        public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
         public static Light sun { get; set; }
         public static Material skybox { get; set; }
     }

@@ -67,10 +67,6 @@ namespace UnityEngine
             }
             return s;
         }
-
-        public static int PropertyToID(string name) => PropertyIds.Get(name);
-
-        public bool isSupported => true;
     }
 
     internal static class PropertyIds
@@ -127,7 +123,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public bool enableInstancing { get; set; }
-        public string[] shaderKeywords => new List<string>(m_Keywords).ToArray();
 
         public Color color
         {
@@ -139,18 +134,6 @@ namespace UnityEngine
         {
             get { return GetTexture("_MainTex"); }
             set { SetTexture("_MainTex", value); }
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale("_MainTex"); }
-            set { SetTextureScale("_MainTex", value); }
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get { return GetTextureOffset("_MainTex"); }
-            set { SetTextureOffset("_MainTex", value); }
         }
 
         T Get<T>(string n, T fallback) => m_Props.TryGetValue(n, out object v) && v is T t ? t : fallback;
@@ -174,7 +157,6 @@ namespace UnityEngine
 
         public void SetVector(string n, Vector4 v) => m_Props[n] = v;
         public void SetVector(int id, Vector4 v) => SetVector(PropertyIds.Name(id), v);
-        public Vector4 GetVector(string n) => Get(n, Vector4.zero);
 
         public void SetTexture(string n, Texture t) => m_Props[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(PropertyIds.Name(id), t);
@@ -187,18 +169,13 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string n) => Get(n + "_ST.offset", Vector2.zero);
 
         public void EnableKeyword(string k) => m_Keywords.Add(k);
-        public void DisableKeyword(string k) => m_Keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
 
         public void SetOverrideTag(string tag, string val) => m_Props["tag:" + tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => Get("tag:" + tag, "");
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> m_Props = new Dictionary<string, object>();
-
-        public bool isEmpty => m_Props.Count == 0;
 
         public void Clear() => m_Props.Clear();
 

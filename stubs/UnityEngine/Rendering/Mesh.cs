@@ -27,7 +27,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public int vertexCount => m_Vertices.Length;
 
         public int subMeshCount
         {
@@ -209,18 +208,6 @@ namespace UnityEngine
                 n[i] = n[i].normalized;
             }
             m_Normals = n;
-        }
-
-        public void RecalculateTangents()
-        {
-        }
-
-        public void MarkDynamic()
-        {
-        }
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
         }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);

@@ -17,7 +17,6 @@ namespace UnityEngine
         public TerrainLayer[] terrainLayers { get; set; } = new TerrainLayer[0];
         public int alphamapWidth => m_W;
         public int alphamapHeight => m_H;
-        public int alphamapLayers => m_Alpha.GetLength(2);
 
         // Weights [y, x, layer] of the block starting at (x, y).
         public float[,,] GetAlphamaps(int x, int y, int width, int height)
@@ -35,25 +34,6 @@ namespace UnityEngine
                 }
             }
             return r;
-        }
-
-        public void SetAlphamaps(int x, int y, float[,,] map)
-        {
-            if (map.GetLength(2) != m_Alpha.GetLength(2))
-            {
-                float[,,] n = new float[m_H, m_W, map.GetLength(2)];
-                m_Alpha = n;
-            }
-            for (int j = 0; j < map.GetLength(0); j++)
-            {
-                for (int i = 0; i < map.GetLength(1); i++)
-                {
-                    for (int l = 0; l < map.GetLength(2); l++)
-                    {
-                        m_Alpha[y + j, x + i, l] = map[j, i, l];
-                    }
-                }
-            }
         }
     }
 

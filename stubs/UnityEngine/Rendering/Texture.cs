@@ -83,13 +83,11 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
-        public bool isReadable => true;
 
         // How often Apply was called (what the GPU would have received).
         public int StandInApplyCount { get; private set; }
 
         public static Texture2D whiteTexture => Filled(new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => Filled(new Color32(0, 0, 0, 255));
 
         static Texture2D Filled(Color32 c)
         {
@@ -330,7 +328,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }

@@ -21,22 +21,8 @@ namespace UnityEngine.SceneManagement
         public string name => m_Name;
         public int buildIndex => m_BuildIndex;
         public int handle => m_Handle;
-        public bool isLoaded => m_Handle != 0;
 
         public bool IsValid() => m_Handle != 0;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            List<GameObject> list = new List<GameObject>();
-            foreach (GameObject go in Registry.Roots())
-            {
-                if (go.scene.m_Handle == m_Handle)
-                {
-                    list.Add(go);
-                }
-            }
-            return list.ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -64,8 +50,6 @@ namespace UnityEngine.SceneManagement
         // new scene's objects here.
         public static event Action<string> StandInBuildScene;
 
-        public static int sceneCount => 1;
-
         public static Scene GetActiveScene() => s_Active;
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -88,12 +72,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName);
-
-        // Loads a scene right away (the host's boot uses it; the game's LoadScene waits for the next frame).
-        public static void StandInLoadNow(string sceneName)
-        {
-            Switch(sceneName);
-        }
 
         internal static void ApplyPendingLoad()
         {
