@@ -16,23 +16,13 @@ namespace UnityEngine
     {
         public static string persistentDataPath => Engine.DataPath;
 
-        public static string dataPath => Path.Combine(Engine.DataPath, "Game_Data");
-
         public static string version => "1.0.0";
 
         public static string unityVersion => "2022.3.0f1";
 
-        public static string productName => "Game";
-
         public static bool isPlaying => true;
 
         public static bool isFocused { get; internal set; } = true;
-
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-
-        public static int targetFrameRate { get; set; } = 30;
-
-        public static bool runInBackground { get; set; } = true;
 
         public static event Action quitting;
 

@@ -30,8 +30,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public float planeDistance { get; set; } = 100f;
 
         public bool isRootCanvas => rootCanvas == this;
 
@@ -86,7 +84,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
@@ -98,7 +95,6 @@ namespace UnityEngine
 
         public Color GetColor() => m_Color;
         public void SetColor(Color c) => m_Color = c;
-        public float GetAlpha() => m_Alpha;
         public void SetAlpha(float a) => m_Alpha = a;
     }
 

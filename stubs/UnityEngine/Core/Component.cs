@@ -77,8 +77,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
         internal readonly List<Lifecycle.PendingInvoke> m_Invokes = new List<Lifecycle.PendingInvoke>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null)
@@ -120,20 +118,7 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in m_Coroutines.ToArray())
-            {
-                Coroutines.Stop(c);
-            }
-        }
-
         public void Invoke(string methodName, float time) => Lifecycle.AddInvoke(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            Lifecycle.AddInvoke(this, methodName, time, repeatRate);
-        }
 
         public void CancelInvoke() => m_Invokes.Clear();
 

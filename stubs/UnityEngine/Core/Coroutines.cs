@@ -121,8 +121,6 @@ namespace UnityEngine
 
         public virtual float progress => m_Done ? 1f : 0f;
 
-        public bool allowSceneActivation { get; set; } = true;
-
         public int priority { get; set; }
 
         public event Action<AsyncOperation> completed

@@ -10,19 +10,13 @@ namespace UnityEngine
 
         public static void Log(object message, Object context) => Log(message);
 
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-
         public static void LogWarning(object message) => Engine.Print("[warning] " + message);
 
         public static void LogWarning(object message, Object context) => LogWarning(message);
 
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-
         public static void LogError(object message) => Engine.Print("[error] " + message);
 
         public static void LogError(object message, Object context) => LogError(message);
-
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
         // The exception's type and message, then its innermost few stack frames.
         public static void LogException(Exception exception)
@@ -45,13 +39,5 @@ namespace UnityEngine
         }
 
         public static void LogException(Exception exception, Object context) => LogException(exception);
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color)
-        {
-        }
     }
 }

@@ -56,7 +56,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public int layer { get; set; }
-        public bool isStatic { get; set; }
 
         public string tag
         {
@@ -263,8 +262,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
 
         public static GameObject FindGameObjectWithTag(string tag)
         {

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => TypedInput.Held(key);
         public static bool GetKeyDown(KeyCode key) => TypedInput.Down(key);
-        public static bool GetKeyUp(KeyCode key) => TypedInput.Up(key);
 
         public static bool GetMouseButton(int button) => TypedInput.Held(MouseKey(button));
         public static bool GetMouseButtonDown(int button) => TypedInput.Down(MouseKey(button));
@@ -20,11 +19,7 @@ namespace UnityEngine
 
         public static Vector2 mouseScrollDelta => new Vector2(TypedInput.ScrollNowX, TypedInput.ScrollNow);
 
-        public static bool mousePresent => true;
-
         public static bool anyKey => TypedInput.AnyHeld;
-
-        public static bool anyKeyDown => TypedInput.AnyDown;
 
         public static string inputString => TypedInput.TextNow;
 

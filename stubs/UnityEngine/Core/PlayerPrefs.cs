@@ -70,12 +70,6 @@ namespace UnityEngine
             return Values.TryGetValue(key, out string v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
         }
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-
-        public static void DeleteKey(string key) => Values.Remove(key);
-
-        public static void DeleteAll() => Values.Clear();
-
         public static void Save()
         {
             List<string> lines = new List<string>();

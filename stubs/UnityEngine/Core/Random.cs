@@ -1,11 +1,9 @@
-// Stand-in for UnityEngine.Random (not Unity's code): a seeded generator for ranges, values and points in a sphere.
+// Stand-in for UnityEngine.Random (not Unity's code): a generator for ranges, values and points in a sphere.
 namespace UnityEngine
 {
     public static class Random
     {
         static System.Random s_Rng = new System.Random();
-
-        public static void InitState(int seed) => s_Rng = new System.Random(seed);
 
         // In [0, 1] inclusive, like Unity's.
         public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);
@@ -36,22 +34,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector2 v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f)
-                    {
-                        return v;
-                    }
-                }
-            }
-        }
-
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
     }
 }

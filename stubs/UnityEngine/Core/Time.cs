@@ -11,13 +11,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-
-        public static float timeScale
-        {
-            get { return s_TimeScale; }
-            set { s_TimeScale = value < 0f ? 0f : value; }
-        }
 
         // Called once at the start of each frame.
         internal static void Advance(float frameTime)

@@ -52,12 +52,6 @@ namespace UnityEngine
             set { m_LocalScale = value; hasChanged = true; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get { return m_LocalRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 position
         {
             get { return m_Parent == null ? LocalPos : m_Parent.TransformPoint(LocalPos); }
@@ -105,12 +99,6 @@ namespace UnityEngine
             position = pos;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            localRotation = rot;
-            localPosition = pos;
-        }
-
         static Vector3 Divide(Vector3 v, Vector3 s)
         {
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
@@ -132,8 +120,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         public Vector3 TransformVector(Vector3 v)
         {
             Vector3 r = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
@@ -147,8 +133,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void Translate(Vector3 t) => Translate(t, Space.Self);
 
@@ -190,13 +174,6 @@ namespace UnityEngine
             {
                 rotation = Quaternion.AngleAxis(angle, axis) * rotation;
             }
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
         }
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
@@ -304,10 +281,6 @@ namespace UnityEngine
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.m_Parent)
@@ -318,14 +291,6 @@ namespace UnityEngine
                 }
             }
             return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray())
-            {
-                c.SetParent(null, true);
-            }
         }
 
         // Direct child by name, or a path "a/b/c" below this transform.

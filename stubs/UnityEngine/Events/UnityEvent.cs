@@ -26,19 +26,9 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => m_Persistent.Count;
 
-        public string GetPersistentMethodName(int index) => m_Persistent[index].call.Method.Name;
-
-        public Object GetPersistentTarget(int index) => m_Persistent[index].call.Target as Object;
-
         public void SetPersistentListenerState(int index, UnityEventCallState state)
         {
             m_Persistent[index] = (m_Persistent[index].call, state);
-        }
-
-        // For the stand-in game: a listener that belongs to the object's setup (kept by Instantiate).
-        public void StandInAddPersistentListener(Delegate call)
-        {
-            m_Persistent.Add((call, UnityEventCallState.RuntimeOnly));
         }
 
         protected IEnumerable<Delegate> LivePersistent()

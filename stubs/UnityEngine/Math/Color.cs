@@ -40,7 +40,6 @@ namespace UnityEngine
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 
         public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
         public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
@@ -96,37 +95,6 @@ namespace UnityEngine
                 c = new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b), 1f);
             }
             return c;
-        }
-
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = Math.Max(c.r, Math.Max(c.g, c.b));
-            float min = Math.Min(c.r, Math.Min(c.g, c.b));
-            float d = max - min;
-            v = max;
-            s = max > 0f ? d / max : 0f;
-            if (d <= 0f)
-            {
-                h = 0f;
-                return;
-            }
-            if (max == c.r)
-            {
-                h = (c.g - c.b) / d;
-            }
-            else if (max == c.g)
-            {
-                h = 2f + (c.b - c.r) / d;
-            }
-            else
-            {
-                h = 4f + (c.r - c.g) / d;
-            }
-            h /= 6f;
-            if (h < 0f)
-            {
-                h += 1f;
-            }
         }
 
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
@@ -190,12 +158,6 @@ namespace UnityEngine
         {
             Color32 k = c;
             return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2");
-        }
-
-        public static string ToHtmlStringRGBA(Color c)
-        {
-            Color32 k = c;
-            return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2") + k.a.ToString("X2");
         }
 
         // Accepts #RGB, #RGBA, #RRGGBB, #RRGGBBAA and a few colour names.

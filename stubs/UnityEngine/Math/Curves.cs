@@ -165,22 +165,10 @@ namespace UnityEngine
 
         public int length => m_Keys.Count;
 
-        public int AddKey(float time, float value)
-        {
-            m_Keys.Add(new Keyframe(time, value));
-            m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
-            return m_Keys.FindIndex(k => k.time == time);
-        }
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float s = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         }
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)

@@ -224,11 +224,6 @@ namespace UnityEngine
             return p.x >= mn.x && p.x <= mx.x && p.y >= mn.y && p.y <= mx.y && p.z >= mn.z && p.z <= mx.z;
         }
 
-        public bool Intersects(Bounds b)
-        {
-            return min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-        }
-
         public override string ToString() => "Center: " + center + ", Extents: " + _extents;
     }
 

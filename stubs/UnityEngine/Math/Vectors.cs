@@ -156,7 +156,6 @@ namespace UnityEngine
         }
 
         public static Vector3 Normalize(Vector3 v) => v.normalized;
-        public static float Magnitude(Vector3 v) => v.magnitude;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
@@ -207,12 +206,6 @@ namespace UnityEngine
                 return target;
             }
             return current + d / m * maxDelta;
-        }
-
-        public static Vector3 ClampMagnitude(Vector3 v, float max)
-        {
-            float m = v.magnitude;
-            return m > max ? v / m * max : v;
         }
 
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)

@@ -104,12 +104,6 @@ namespace UnityEngine
             Vector3 c = Vector3.Max(b.min, Vector3.Min(center, b.max));
             return (c - center).sqrMagnitude <= radius * radius;
         }
-
-        public Vector3 ClosestPoint(Vector3 p)
-        {
-            Bounds b = bounds;
-            return Vector3.Max(b.min, Vector3.Min(p, b.max));
-        }
     }
 
     public class BoxCollider : Collider
@@ -239,9 +233,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     // A flat terrain patch: its height is the terrain object's y, over the data's size from its position.
@@ -279,9 +271,6 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
-        public bool isGrounded => transform.position.y + center.y - height / 2f <= 0.01f;
         public Vector3 velocity { get; private set; }
 
         internal override Bounds LocalBox() => new Bounds(center, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));

@@ -65,8 +65,6 @@ namespace UnityEngine
 
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
 
-        public bool GetSide(Vector3 p) => GetDistanceToPoint(p) > 0f;
-
         public bool Raycast(Ray ray, out float enter)
         {
             float vd = Vector3.Dot(ray.direction, normal);
@@ -102,28 +100,11 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (string n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0)
-                {
-                    m |= 1 << l;
-                }
-            }
-            return m;
-        }
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int IgnoreRaycastLayer = 1 << 2;
         public const int AllLayers = ~0;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);

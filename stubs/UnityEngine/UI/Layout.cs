@@ -17,7 +17,6 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
 
         internal abstract Vector2 Arrange(RectTransform rt);
     }
