@@ -6,17 +6,12 @@ using System.Text;
 
 namespace BepInEx.Logging
 {
-    [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Error,
+        Warning,
+        Info,
+        Debug,
     }
 
     public class ManualLogSource
@@ -36,8 +31,6 @@ namespace BepInEx.Logging
         public void LogError(object data) { Log(LogLevel.Error, data); }
 
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
 
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
 
@@ -69,10 +62,8 @@ namespace BepInEx.Logging
         {
             switch (level)
             {
-                case LogLevel.Fatal: return "Fatal";
                 case LogLevel.Error: return "Error";
                 case LogLevel.Warning: return "Warning";
-                case LogLevel.Message: return "Message";
                 case LogLevel.Info: return "Info";
                 case LogLevel.Debug: return "Debug";
                 default: return level.ToString();

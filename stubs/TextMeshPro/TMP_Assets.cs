@@ -1,6 +1,5 @@
 // Stand-in for TextMeshPro's assets (not TextMeshPro's code): font and sprite assets as plain data. A sprite
-// asset keeps its glyph and character tables as lists (the plug-in fills them by reflection) and looks up
-// sprites by name and unicode after UpdateLookupTables.
+// asset keeps its glyph and character tables as lists (the plug-in fills them by reflection).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -61,9 +60,6 @@ namespace TMPro
 
     public class TMP_SpriteAsset : TMP_Asset
     {
-        readonly Dictionary<string, int> m_ByName = new Dictionary<string, int>();
-        readonly Dictionary<uint, int> m_ByUnicode = new Dictionary<uint, int>();
-
         public Texture spriteSheet;
         public List<TMP_SpriteAsset> fallbackSpriteAssets;
 
@@ -71,34 +67,10 @@ namespace TMPro
 
         public List<TMP_SpriteCharacter> spriteCharacterTable { get; set; } = new List<TMP_SpriteCharacter>();
 
-        // Rebuilds the name and unicode lookups from the character table.
+        // The stand-in's layout draws each sprite tag as one glyph without looking it up, so
+        // there are no name or unicode lookups to rebuild.
         public void UpdateLookupTables()
         {
-            m_ByName.Clear();
-            m_ByUnicode.Clear();
-            for (int i = 0; i < spriteCharacterTable.Count; i++)
-            {
-                TMP_SpriteCharacter c = spriteCharacterTable[i];
-                if (c == null)
-                {
-                    continue;
-                }
-                if (!string.IsNullOrEmpty(c.name))
-                {
-                    m_ByName[c.name] = i;
-                }
-                m_ByUnicode[c.unicode] = i;
-            }
-        }
-
-        internal int IndexOfName(string name)
-        {
-            return name != null && m_ByName.TryGetValue(name, out int i) ? i : -1;
-        }
-
-        internal int IndexOfUnicode(uint unicode)
-        {
-            return m_ByUnicode.TryGetValue(unicode, out int i) ? i : -1;
         }
     }
 

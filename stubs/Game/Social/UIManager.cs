@@ -93,31 +93,11 @@ public class UIManager : MonoSingleton<UIManager>
         SetChannel(true);
     }
 
-    /// <summary>Switches the chat to the global channel (the whole lobby).</summary>
-    public void ButtonGlobal()
-    {
-        SetChannel(false);
-    }
-
     private void SetChannel(bool local)
     {
         if (TextChannelManager.HasInstance) TextChannelManager.I.Islocal = local;
         TextContentLocalTransform.gameObject.SetActive(local);
         TextContentGlobalTransform.gameObject.SetActive(!local);
-    }
-
-    /// <summary>Hides or shows the chat panel.</summary>
-    public void ButtonHideMessagePanel()
-    {
-        _isMessagePanelHidden = !_isMessagePanelHidden;
-        _messagePanelTransform.gameObject.SetActive(!_isMessagePanelHidden);
-    }
-
-    /// <summary>The bigger chat view: the frame grows to twice its height.</summary>
-    public void ButtonExpandMessagePanel()
-    {
-        _isMessagePanelExpended = !_isMessagePanelExpended;
-        _messagePanelTransform.sizeDelta = new Vector2(520f, _isMessagePanelExpended ? 640f : 320f);
     }
 
     // ---- dragging the chat panel ----------------------------------------------------------

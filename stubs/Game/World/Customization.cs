@@ -143,8 +143,6 @@ public class CustomizationSettings : ScriptableSingleton<CustomizationSettings>
             list.Add(new CustomizationOption { Name = part + " " + (i + 1), LevelCap = i < 3 ? 0 : (i - 2) * 5 });
         return list;
     }
-
-    internal int ShapeCount => ShapesPerPart;
 }
 
 /// <summary>The looks on a body; the owner sends them and its name card to the others.</summary>

@@ -25,8 +25,6 @@ public static class StandInWorld
     /// <summary>The local player's body while a world is loaded.</summary>
     public static PlayerController LocalPlayer { get; private set; }
 
-    public static bool IsLoaded => Root != null;
-
     /// <summary>Builds the world scene with the local player's body at the origin.</summary>
     public static void Enter(string localPlayerName)
     {

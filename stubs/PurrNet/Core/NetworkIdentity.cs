@@ -45,14 +45,12 @@ namespace PurrNet
             set { _key = value; }
         }
 
-        public NetworkManager networkManager => NetworkManager.main;
         public PlayerID? owner => _owner;
         public bool hasOwner => _owner.HasValue;
         public PlayerID? localPlayer => StandInNet.LocalPlayer;
         public bool isServer => StandInNet.IsHost;
         public bool isClient => StandInNet.InSession;
         public bool isHost => StandInNet.IsHost;
-        public bool isSpawned => StandInNet.InSession;
 
         /// <summary>The owner's object; an unowned object belongs to the host (or to us alone offline).</summary>
         public bool isOwner
@@ -68,11 +66,6 @@ namespace PurrNet
         public void GiveOwnership(PlayerID player)
         {
             _owner = player;
-        }
-
-        public void RemoveOwnership()
-        {
-            _owner = null;
         }
 
         /// <summary>

@@ -33,10 +33,6 @@ namespace PurrNet
         /// <summary>In a session (the host is a client too).</summary>
         public bool isClient => StandInNet.InSession;
         public bool isHost => StandInNet.IsHost;
-        public bool isOffline => !StandInNet.InSession;
-
-        public ConnectionState serverState => StandInNet.IsHost ? ConnectionState.Connected : ConnectionState.Disconnected;
-        public ConnectionState clientState => StandInNet.InSession ? ConnectionState.Connected : ConnectionState.Disconnected;
 
         public PlayersManager playerModule => _players;
         public PlayerID? localPlayer => StandInNet.LocalPlayer;
@@ -48,17 +44,6 @@ namespace PurrNet
             PlayerID player;
             if (_players.TryGetPlayer(conn, out player)) StandInNet.Kick(player);
         }
-
-        /// <summary>Leaves the session (a host's leaving ends it for everyone).</summary>
-        public void StopClient()
-        {
-            StandInNet.Leave();
-        }
-
-        public void StopServer()
-        {
-            if (isServer) StandInNet.Leave();
-        }
     }
 }
 
@@ -68,7 +53,6 @@ namespace PurrNet.Modules
     public sealed class PlayersManager
     {
         public List<PlayerID> players => StandInNet.Players;
-        public PlayerID? localPlayerId => StandInNet.LocalPlayer;
 
         public bool TryGetConnection(PlayerID player, out Connection conn)
         {
@@ -83,21 +67,11 @@ namespace PurrNet.Modules
             player = new PlayerID((ushort)conn.connectionId);
             return conn.isValid && StandInNet.Players.Contains(player);
         }
-
-        public ulong GetSteamId(PlayerID player) => StandInNet.SteamIdOf(player);
     }
 }
 
 namespace PurrNet.Transports
 {
-    public enum ConnectionState
-    {
-        Connecting,
-        Connected,
-        Disconnecting,
-        Disconnected,
-    }
-
     /// <summary>A player's connection to the host.</summary>
     public struct Connection : System.IEquatable<Connection>
     {

@@ -145,16 +145,6 @@ namespace PurrNet
             StandInLink.Pump();
         }
 
-        /// <summary>Every open lobby, as the server has them now.</summary>
-        public static List<Lobby> ListLobbies()
-        {
-            Init();
-            JsonObject r = StandInLink.Request(new JsonObject { ["t"] = "list" });
-            var list = new List<Lobby>();
-            foreach (var n in (JsonArray)r["lobbies"]) list.Add(ToLobby(World.ParseLobby((JsonObject)n)));
-            return list;
-        }
-
         /// <summary>Host only: closes a player's connection (they leave the lobby, reason "kicked").</summary>
         public static bool Kick(PlayerID player)
         {

@@ -114,11 +114,6 @@ namespace PurrLobby
         {
             StandInNet.Leave();
         }
-
-        public List<Lobby> SearchLobbies()
-        {
-            return StandInNet.ListLobbies();
-        }
     }
 }
 

@@ -32,8 +32,6 @@ namespace PurrNet.Packing
             _position = bits;
         }
 
-        public void ResetPosition() => _position = 0;
-
         /// <summary>The written bits as bytes (the last byte padded with zeros).</summary>
         public byte[] ToByteArray()
         {

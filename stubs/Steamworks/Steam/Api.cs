@@ -48,12 +48,6 @@ namespace Steamworks
     /// <summary>Friends: every other player known to the server, all playing the game.</summary>
     public static class SteamFriends
     {
-        public static string GetPersonaName()
-        {
-            StandInLink.Require();
-            return StandInLink.MyName;
-        }
-
         private static List<WorldPlayer> Others()
         {
             StandInLink.Require();

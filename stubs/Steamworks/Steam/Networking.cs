@@ -109,13 +109,6 @@ namespace Steamworks
             return true;
         }
 
-        public static bool CloseSessionWithUser(ref SteamNetworkingIdentity identityRemote)
-        {
-            ulong id = identityRemote.GetSteamID().m_SteamID;
-            Pending.Remove(id);
-            return Sessions.Remove(id);
-        }
-
         /// <summary>Hands out up to maxMessages messages of the channel; each must be Released.</summary>
         public static int ReceiveMessagesOnChannel(int nLocalChannel, IntPtr[] ppOutMessages, int nMaxMessages)
         {

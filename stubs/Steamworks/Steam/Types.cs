@@ -67,9 +67,6 @@ namespace Steamworks
     public struct FriendGameInfo_t
     {
         public CGameID m_gameID;
-        public uint m_unGameIP;
-        public ushort m_usGamePort;
-        public ushort m_usQueryPort;
         public CSteamID m_steamIDLobby;
     }
 
@@ -92,8 +89,6 @@ namespace Steamworks
 
     public static class Constants
     {
-        public const int k_nSteamNetworkingSend_Unreliable = 0;
-        public const int k_nSteamNetworkingSend_NoNagle = 1;
         public const int k_nSteamNetworkingSend_Reliable = 8;
         public const int k_nSteamNetworkingSend_AutoRestartBrokenSession = 32;
     }
