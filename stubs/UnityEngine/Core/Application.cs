@@ -6,12 +6,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform
-    {
-        WindowsPlayer = 2,
-        LinuxPlayer = 13
-    }
-
     public static class Application
     {
         public static string persistentDataPath => Engine.DataPath;

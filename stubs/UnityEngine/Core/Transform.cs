@@ -132,8 +132,6 @@ namespace UnityEngine
             return Divide(Quaternion.Inverse(m_LocalRotation) * w, m_LocalScale);
         }
 
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-
         public void Translate(Vector3 t) => Translate(t, Space.Self);
 
         public void Translate(Vector3 t, Space relativeTo)

@@ -374,11 +374,6 @@ namespace UnityEngine
             get { Simulate(); return m_Playing; }
         }
 
-        public int particleCount
-        {
-            get { Simulate(); return m_Particles.Count; }
-        }
-
         public float time => m_PlayTime;
 
         public void Play() => Play(true);

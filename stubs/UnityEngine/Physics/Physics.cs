@@ -63,8 +63,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
 
-        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
-
         public bool Raycast(Ray ray, out float enter)
         {
             float vd = Vector3.Dot(ray.direction, normal);

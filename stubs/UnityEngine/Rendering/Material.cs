@@ -163,11 +163,6 @@ namespace UnityEngine
         public Texture GetTexture(string n) => Get<Texture>(n, null);
         public Texture GetTexture(int id) => GetTexture(PropertyIds.Name(id));
 
-        public void SetTextureScale(string n, Vector2 v) => m_Props[n + "_ST.scale"] = v;
-        public Vector2 GetTextureScale(string n) => Get(n + "_ST.scale", Vector2.one);
-        public void SetTextureOffset(string n, Vector2 v) => m_Props[n + "_ST.offset"] = v;
-        public Vector2 GetTextureOffset(string n) => Get(n + "_ST.offset", Vector2.zero);
-
         public void EnableKeyword(string k) => m_Keywords.Add(k);
 
         public void SetOverrideTag(string tag, string val) => m_Props["tag:" + tag] = val;

@@ -30,14 +30,6 @@ namespace UnityEngine.Rendering
         Vulkan = 21
     }
 
-    public enum AmbientMode
-    {
-        Skybox = 0,
-        Trilight = 1,
-        Flat = 3,
-        Custom = 4
-    }
-
     public class RenderPipelineAsset : ScriptableObject
     {
     }

@@ -220,8 +220,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Resize(int w, int h) => Reinitialize(w, h);
-
         // Raw RGBA32 bytes, bottom row first.
         public void LoadRawTextureData(byte[] data)
         {

@@ -112,21 +112,6 @@ namespace UnityEngine.StandIn
         internal static bool Up(KeyCode k) => !s_Now.Contains(k) && s_Prev.Contains(k);
         internal static bool AnyHeld => s_Now.Count > 0;
 
-        internal static bool AnyDown
-        {
-            get
-            {
-                foreach (KeyCode k in s_Now)
-                {
-                    if (!s_Prev.Contains(k))
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-        }
-
         // Keys that went down this frame, for the IMGUI pass to turn into key events.
         public static KeyCode[] KeysDownThisFrame()
         {
