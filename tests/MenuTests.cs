@@ -489,7 +489,8 @@ namespace TogetherPlus.Tests
             {
                 Proc a = solo.Alpha;
                 // What's new and the mailbox question cover the screen until they are answered.
-                var (dx, dy, dw, dh) = At(Until(a, @"Got it[\s\S]*\[Label\] Disable @", "!host Test", "!wait 1", "!screen"), @"\[Label\] Disable(?= @)");
+                a.Type("!host Test");
+                var (dx, dy, dw, dh) = At(Until(a, @"Got it[\s\S]*\[Label\] Disable @", "!wait 1", "!screen"), @"\[Label\] Disable(?= @)");
                 a.Type("!click Got it", "!clickat " + (dx + dw / 2) + " " + (dy + dh / 2));
                 // Over the menu strip the game's raycaster is off, away from it on again.
                 var (x, y, w, h) = At(Until(a, @"\[Label\] TogetherPlus @\d+,9", "!screen"), @"\[Label\] TogetherPlus(?= @\d+,9)");
