@@ -87,11 +87,17 @@ namespace TogetherPlus.Tests
             {
                 MeshReady(two);
                 two.Beta.Type();
-                // The decoration goes out some seconds after a change (and a join); then a line.
-                two.Alpha.Type("/setname Alf", "/afk", "/status eating", "!wait 8", "hello").WaitFor(@"\[chat\].*Alf.*\[AFK - eating\].*: hello");
+                // The decoration goes out some seconds after a change (and a join). The name "Alf"
+                // reaches Beta's name tag of Alpha only through the D| decoration.
+                two.Alpha.Type("/setname Alf", "/afk", "/status eating", "!wait 8");
+                for (int i = 0; ; i++)
+                {
+                    try { two.Beta.Type("!wait 1", "!scene").WaitFor(@"TextMeshPro ""[^""]*Alf <color=#F6C177>\[AFK", 3); break; }
+                    catch (Exception) when (i < 20) { }
+                }
+                // Then a line shows under that name at both players.
+                two.Alpha.Type("hello").WaitFor(@"\[chat\].*Alf.*\[AFK - eating\].*: hello");
                 two.Beta.WaitFor(@"\[chat\].*Alf.*\[AFK - eating\].*: hello");
-                // The name "Alf" reaches Beta's name tag of Alpha only through the D| decoration.
-                two.Beta.Type("!wait 8", "!scene").WaitFor(@"TextMeshPro ""[^""]*Alf <color=#F6C177>\[AFK");
             }
         }
 
