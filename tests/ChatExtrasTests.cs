@@ -27,7 +27,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
+                Players.Settle();
                 two.Alpha.Type("/friend add Beta", "!screen").WaitFor(@"Friend added: Beta");
                 two.Alpha.Type("!wait 1");
                 two.Beta.Type("!leave");
@@ -64,7 +64,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
+                Players.Settle();
                 two.Alpha.Type("/dnd 30").WaitFor("Do not disturb is on");
                 two.Beta.Type("/msg Alpha first");
                 two.Beta.WaitFor(@"\[From Alpha\]</color> I'm focusing right now");
@@ -84,7 +84,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
+                Players.Settle();
                 two.Alpha.Type("/announce Welcome to the camp", "!wait 1");
                 Poll(two.Beta, @"\[Label\] Announcement @[\s\S]*\[Label\] camp @");
                 string closed = two.Beta.Type("!click x", "!wait 1", "!screen").WaitFor(@"\[Label\] TogetherPlus @");
@@ -94,7 +94,7 @@ namespace TogetherPlus.Tests
                     gamma.Type("!join Test").WaitFor("Joined lobby");
                     // The host sends it when it sees the newcomer, and again every minute for
                     // anyone whose lobby network was not ready for the first one.
-                    Settle();
+                    Players.Settle();
                     two.Alpha.Type("!wait 61");
                     Poll(gamma, @"\[Label\] Announcement @[\s\S]*\[Label\] camp @");
                     two.Alpha.Type("/announce off", "!wait 1");
@@ -204,10 +204,6 @@ namespace TogetherPlus.Tests
         }
 
         // ---- helpers ----
-
-        // A few seconds of running game for both players, so each one's lobby network knows the
-        // other before the test starts.
-        static void Settle() { System.Threading.Thread.Sleep(5000); }
 
         // Types the lines (and !screen) again until the output matches, for things that come a
         // little later or need scrolling to.

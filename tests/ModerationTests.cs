@@ -13,34 +13,18 @@ namespace TogetherPlus.Tests
         readonly Player _p;
         public ModerationTests(Player p) { _p = p; }
 
-        /// <summary>Types the lines again and again until what they print matches (state that travels
-        /// between players arrives a little later).</summary>
-        static string Until(Proc p, string pattern, params string[] lines)
-        {
-            var until = DateTime.UtcNow.AddSeconds(40);
-            while (true)
-            {
-                try { return p.Type(lines).WaitFor(pattern, 2); }
-                catch (Exception) when (DateTime.UtcNow < until) { }
-            }
-        }
-
-        /// <summary>The plug-in's control lines go only to the players its lobby scan (every 2 s) has
-        /// found running it; a line sent before that scan saw the newcomer is lost.</summary>
-        static void Settle() { System.Threading.Thread.Sleep(5000); }
-
         [Fact]
         public void LockGlobalForcesBetaLocalAndOpensAgain()
         {
             using (var two = new Players())
             {
-                Settle();
+                Players.Settle();
                 two.Alpha.Type("/lockglobal on");
                 two.Beta.WaitFor(@"Alpha: \[Host\] The global chat is now locked");
                 two.Beta.Type("!wait 1", "only near you");
                 two.Alpha.WaitFor(@"\(local\) .*Beta: only near you");
                 two.Alpha.Type("/lockglobal off");
-                Until(two.Beta, "Global chat is open again", "!wait 0.3", "!screen");
+                two.Beta.Until("Global chat is open again", "!wait 0.3", "!screen");
             }
         }
 
@@ -49,7 +33,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
+                Players.Settle();
                 two.Beta.Type("/set ForceLocalChat false");
                 two.Alpha.Type("/lockglobal on");
                 two.Beta.WaitFor(@"Alpha: \[Host\] The global chat is now locked");
@@ -69,19 +53,19 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
-                Until(two.Alpha, @"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
+                Players.Settle();
+                two.Alpha.Until(@"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
                 two.Beta.Type("!key PageUp", "!click Moderation");
                 for (int i = 0; ; i++)   // the first control lines may go out before Beta's end is listening
                 {
                     two.Alpha.Type("/role add Beta mod");
-                    try { Until(two.Beta, "Your role: Mod", "!wait 0.3", "!screen"); break; }
+                    try { two.Beta.Until("Your role: Mod", "!wait 0.3", "!screen"); break; }
                     catch (Exception) when (i < 3) { }
                 }
-                Until(two.Alpha, "Beta: Mod", "/role list", "!screen");
+                two.Alpha.Until("Beta: Mod", "/role list", "!screen");
                 two.Alpha.Type("/role remove Beta");
-                Until(two.Beta, "Your role: -", "!wait 0.3", "!screen");
-                Until(two.Alpha, "No roles", "/role list", "!screen");
+                two.Beta.Until("Your role: -", "!wait 0.3", "!screen");
+                two.Alpha.Until("No roles", "/role list", "!screen");
             }
         }
 
@@ -90,14 +74,14 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
-                Until(two.Alpha, @"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
+                Players.Settle();
+                two.Alpha.Until(@"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
                 two.Alpha.Type("/mute Beta 5");
-                Until(two.Alpha, @"Beta \(5 min left\)", "/mutes", "!screen");
+                two.Alpha.Until(@"Beta \(5 min left\)", "/mutes", "!screen");
                 two.Beta.Type("muted line", "!wait 2");
                 System.Threading.Thread.Sleep(2000);
                 two.Alpha.Type("/unmute Beta");
-                Until(two.Alpha, "Nobody is muted", "/mutes", "!screen");
+                two.Alpha.Until("Nobody is muted", "/mutes", "!screen");
                 System.Threading.Thread.Sleep(1500);
                 two.Beta.Type("free line");
                 string seen = two.Alpha.WaitFor("Beta: free line");
@@ -110,8 +94,8 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
-                Until(two.Alpha, @"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
+                Players.Settle();
+                two.Alpha.Until(@"Players \(2\)", "/players", "!screen");   // Alpha knows Beta by name
                 two.Alpha.Type("/kick Beta");
                 two.Beta.WaitFor("You were removed from the lobby");
                 two.Beta.Type("!join Test").WaitFor("Joined lobby");
@@ -125,7 +109,7 @@ namespace TogetherPlus.Tests
                 string alpha = Path.Combine(two.Data, "Alpha");
                 Assert.Contains("Beta", File.ReadAllText(Path.Combine(alpha, "persistent", "BanData.json")));
                 Assert.Matches(@"Alpha\tban\t\d+\tBeta\tspamming", File.ReadAllText(Path.Combine(alpha, "game/BepInEx/TogetherPlus/togetherplus-audit.txt.tpdata")));
-                Until(two.Alpha, "Beta was removed from the ban list", "/unban Beta", "!screen");
+                two.Alpha.Until("Beta was removed from the ban list", "/unban Beta", "!screen");
                 Assert.DoesNotContain("Beta", File.ReadAllText(Path.Combine(alpha, "persistent", "BanData.json")));
                 two.Beta.Type("!join Test").WaitFor("Joined lobby");
                 two.Beta.Type("!wait 1");
@@ -139,7 +123,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                Settle();
+                Players.Settle();
                 two.Beta.Type("!leave").WaitFor("left the lobby");
                 two.Alpha.Type("!wait 15");               // the host answers "!rules" at most every 15 s
                 two.Alpha.Type("!key PageUp", "!click Rules", "!field 1 Be kind", "!click Save and send", "!key PageUp");

@@ -46,6 +46,18 @@ namespace TogetherPlus.Tests
             return this;
         }
 
+        /// <summary>Types the lines again and again until what they print matches (state that travels
+        /// between players arrives a little later).</summary>
+        public string Until(string pattern, params string[] lines)
+        {
+            var until = DateTime.UtcNow.AddSeconds(40);
+            while (true)
+            {
+                try { return Type(lines).WaitFor(pattern, 2); }
+                catch (Exception) when (DateTime.UtcNow < until) { }
+            }
+        }
+
         /// <summary>Waits until the output since the last Type matches; returns that output.</summary>
         public string WaitFor(string pattern, int seconds = 40)
         {
@@ -88,6 +100,10 @@ namespace TogetherPlus.Tests
             Beta = Start("Beta");
             Beta.Type("!join Test").WaitFor("Joined lobby");
         }
+
+        /// <summary>A few seconds of running game for both players: the plug-in's control lines go only
+        /// to the players its lobby scan (every 2 s) has found running it.</summary>
+        public static void Settle() { Thread.Sleep(5000); }
 
         /// <summary>A player's start with its own data folder.</summary>
         public Proc Start(string name)

@@ -117,16 +117,6 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // Types the lines again and again until the output matches (the other process needs real time).
-        static string Until(Proc p, string pattern, params string[] lines)
-        {
-            for (int i = 0; ; i++)
-            {
-                try { return p.Type(lines).WaitFor(pattern, 3); }
-                catch (Exception) when (i < 12) { }
-            }
-        }
-
         [Fact]
         public void J63_XmasTreeHereInWinterRemoveAndTheHostsSpotReachesBeta()
         {
@@ -137,7 +127,7 @@ namespace TogetherPlus.Tests
                 two.Beta.Type("/set Particles false", "/season winter", "!wait 2").WaitFor("Model m_snowman|TP_|\\[sound\\]", 20);
                 two.Alpha.Type("/season winter", "/xmastree here", "!wait 2", "!scene");
                 string spot = Regex.Match(two.Alpha.WaitFor(@"TP_XmasTree @\([^)]*\)"), @"TP_XmasTree @\([^)]*\)").Value;
-                Until(two.Beta, Regex.Escape(spot), "!wait 1.5", "!scene");
+                two.Beta.Until(Regex.Escape(spot), "!wait 1.5", "!scene");
 
                 string gone = two.Alpha.Type("/xmastree remove", "!wait 2", "!scene").WaitFor("DontDestroyOnLoad:");
                 Assert.DoesNotContain("TP_XmasTree", gone);
