@@ -1,6 +1,6 @@
 // The start (stands in for the game's process with BepInEx loading the plug-in; not BepInEx's
-// code): sets BepInEx's paths and the persistent data path for this player, boots the stand-in
-// game, creates the plug-in's GameObject and component as the chainloader does, and runs frames
+// code): sets BepInEx's paths and the persistent data path for this player, creates the plug-in's
+// GameObject and component as the chainloader does, boots the stand-in game, and runs frames
 // while it takes typed lines from standard input, one action each.
 using System;
 using System.Collections.Concurrent;
@@ -58,15 +58,15 @@ namespace TogetherPlus.Example
             Engine.Print("[start] " + name + " (data " + data + ", " + (string.IsNullOrEmpty(server) ? "offline" : "server " + server) + ")");
 
             Steamworks.StandInLink.Connect(server, name);
-            StandInGame.Boot();
-            Engine.Frame();
 
-            // The chainloader: one manager object that survives scene loads, the plug-in's info
-            // recorded from its [BepInPlugin], then the component (its Awake runs here).
+            // The chainloader, before the game loads its save: one manager object that survives
+            // scene loads, the plug-in's info recorded from its [BepInPlugin], then the component
+            // (its Awake runs here).
             _manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(_manager);
             Chainloader.Register(typeof(Plugin));
             _manager.AddComponent<Plugin>();
+            StandInGame.Boot();
             Engine.Run(0.5f);
         }
 
@@ -136,6 +136,9 @@ namespace TogetherPlus.Example
                         Engine.Run(AfterAction);
                         break;
                     case "clickat":
+                        // The pointer rests on the spot a moment before it presses, as a real mouse does.
+                        TypedInput.SetMouse(Num(w[1]), Num(w[2]));
+                        Engine.Run(0.1f);
                         TypedInput.ClickAt(Num(w[1]), Num(w[2]));
                         Engine.Run(AfterAction);
                         break;

@@ -221,8 +221,8 @@ internal sealed class BoardFeature : Feature
     }
 
     /// <summary>
-    /// Runs every tick. Extend returns at once when the lists are already full, and BoardTools.Pump
-    /// runs even when no manager exists.
+    /// Runs every tick. Extend returns at once when the lists are already full; BoardTools.Pump and
+    /// BoardResync.Tick (the late joiner's extra-colour cells) run even when no manager exists.
     /// </summary>
     public override void Tick()
     {

@@ -60,7 +60,8 @@ namespace TogetherPlus
             // happen while the feature is enabled. EmojiSprites.Init is called on every enable.
             Commands.EnterHooks.Add(OnLine);
             EmojiSprites.Init();
-            EmojiFont.TryInstall(); // once; later enables return at once
+            // once; later enables return at once
+            EmojiFont.TryInstall();
         }
         public override void OnDisabled() { Commands.EnterHooks.Remove(OnLine); }
 
@@ -75,7 +76,7 @@ namespace TogetherPlus
         /// Copy of the focused box text, taken every Tick. Popup clicks fall back to it when the
         /// box has already emptied.
         /// </summary>
-        string _draft = string.Empty;
+        internal string _draft = string.Empty;
         /// <summary>
         /// Caret position to apply on the next Tick where the box is focused. -1 means no move is
         /// pending, and the value is clamped to the text length when applied.

@@ -106,7 +106,8 @@ namespace TogetherPlus
             if (ui == null || ui.MessageInput == null) return;
             string text = ui.MessageInput.text;
 
-            if (TryRun(text)) { ui.MessageInput.text = ""; return; }
+            // A command that ran leaves no draft behind for the emoji and sticker picker.
+            if (TryRun(text)) { ui.MessageInput.text = ""; var cp = Plugin.Get<ChatPlusFeature>(); if (cp != null) cp._draft = string.Empty; return; }
 
             // The hooks are copied first, so a hook may add or remove hooks during the loop. A
             // hook that throws counts as not consuming, and the next one is tried.

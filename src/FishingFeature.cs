@@ -209,15 +209,17 @@ namespace TogetherPlus
         }
 
         /// <summary>
-        /// Clears all fake input so the button is never left held. A message appears only if the
-        /// loop was running and a reason was given, for example "AFK fishing stopped. Caught: 4."
+        /// Clears all fake input so the button is never left held; a cast the loop holds is
+        /// released. A message appears only if the loop was running and a reason was given, for
+        /// example "AFK fishing stopped. Caught: 4."
         /// </summary>
         private void Stop(string why)
         {
             bool was = _on;
             _on = false;
             OverrideSway = false;
-            FakeUp = FakeHold = FakeDown = 0;
+            FakeUp = _phase == Phase.Hold ? 2 : 0;
+            FakeHold = FakeDown = 0;
             _phase = Phase.Idle;
             if (was && why != null) Game.Say(why + (_caught > 0 ? " Caught: " + _caught + "." : ""), 3.2f);
         }

@@ -51,7 +51,7 @@ namespace TogetherPlus
                 // Time.unscaledTime ignores Unity's time scale, so the composed name can keep
                 // changing while the game is paused or slowed.
                 PreviewRow("With TogetherPlus", stamp
-                    + (st.ShowInChat.Value ? StatusFeature.Compose(self, own, Time.unscaledTime, "", null, true, false) : self)
+                    + (st.ShowInChat.Value ? StatusFeature.Compose(self, own, Time.unscaledTime, "") : self)
                     + "<color=#d9d2d3>: hello!</color>");
                 string wire = st.WireName(self);
                 // Turns short colour tags into IMGUI rich-text tags so the preview can render

@@ -627,6 +627,9 @@ namespace TogetherPlus
                 // and ID.
                 _frect = GUI.Window(1734898549, _frect, DrawFriendsWindow, GUIContent.none);
             }
+            // Like every mod panel, the windows keep the clicks over them from the game's buttons.
+            Vector2 mouse = Event.current.mousePosition;
+            if ((_open && _rect.Contains(mouse)) || (_friendsOpen && _frect.Contains(mouse))) UiBlock.Hover = true;
 
             GUI.matrix = prevMatrix;
             GUI.skin = prevSkin;

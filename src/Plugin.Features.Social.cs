@@ -672,7 +672,7 @@ namespace TogetherPlus
         {
             Commands.Add(new Command
             {
-                Name = "lobbyinfo", Aliases = new[] { "rules" },
+                Name = "lobbyinfo",
                 Usage = "/lobbyinfo [set <text> | clear]",
                 Description = "Lobby description: rules, how long it stays open ... Host sets it; new players see it in the chat.",
                 Complete = a => a.Length <= 1 ? new[] { "set", "clear" } : new string[0],

@@ -155,10 +155,7 @@ namespace TogetherPlus.Tests
         public void J21_EmojiBecomeSpritesAndThePickerInsertsACode()
         {
             Assert.Contains(":fire:", _p.Type("/emoji", "!screen"));
-            string o = _p.Type("hi :) and \U0001F525");
-            Assert.Contains("Alpha: hi <sprite index=0> and <sprite index=15>", o);
-            Assert.Equal("TPEmoji", NewestLine().spriteAsset.spriteSheet.name);   // the sheet from the emoji resource
-            // The picker beside the chat box: open it, pick a code, send the box.
+            // The picker beside the chat box, right after the command: open it, pick a code, send the box.
             string screen = _p.Type("!screen");
             Match b = Regex.Match(screen, @"\[Button\]  @(\d+),(\d+),(\d+),(\d+)");
             Assert.True(b.Success, screen);
@@ -167,6 +164,9 @@ namespace TogetherPlus.Tests
             _p.Type("!clickat " + N(x) + " " + N(y), "!click :star:");
             Assert.Equal(":star:", UIManager.I.MessageInput.text);
             Assert.Matches(@"\[chat\] .*Alpha: <sprite index=\d+>", _p.Type("!key Return"));
+            string o = _p.Type("hi :) and \U0001F525");
+            Assert.Contains("Alpha: hi <sprite index=0> and <sprite index=15>", o);
+            Assert.Equal("TPEmoji", NewestLine().spriteAsset.spriteSheet.name);   // the sheet from the emoji resource
         }
 
         [Fact]

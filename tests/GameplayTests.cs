@@ -138,7 +138,7 @@ namespace TogetherPlus.Tests
             finally { Home(); }
         }
 
-        // J56: after one cast by hand, F6 repeats casts, answers bites and plays the mini game until a catch; Esc stops it.
+        // J56: after one cast by hand, F6 repeats casts, answers bites and plays the mini game until a catch; Esc stops it, and so does F6 mid-cast.
         [Fact]
         public void AfkFishingCatchesAndStops()
         {
@@ -154,6 +154,8 @@ namespace TogetherPlus.Tests
                 Assert.Matches(@"AFK fishing stopped\. Caught: [1-9]", s);
                 s = _p.Type("!wait 8");
                 Assert.DoesNotContain("fishing_cast", s);
+                // Stopped while the loop holds its cast (F6 again at once), the cast is let go, so the next start fishes on.
+                Assert.Contains("You caught a", _p.Type("!key F6", "!key F6", "!key F6", "!wait 25"));
             }
             finally { _p.Type("!key R"); Home(); }
         }
@@ -193,19 +195,20 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                two.Beta.Type("!key D 1.5", "!scene").WaitFor("Player_Beta @");
-                string s = two.Alpha.Type("!wait 1", "!scene").WaitFor(@"Player_Beta @\(3\.");
-                Vector3 beta = At(s, "Player_Beta");
+                // Beta stays where it came in: at the spawn point, beside Alpha.
+                string s = two.Alpha.Until(@"Player_Beta @\(1\.20, 0\.00, -1\.00\)", "!scene");
+                Vector3 beta = At(s, "Player_Beta"), home = At(s, "Player_Alpha");
                 s = two.Alpha.Type("/tp Beta", "!scene").WaitFor("Player_Alpha @");
                 Assert.Equal(1.2f, Dist(At(s, "Player_Alpha"), beta), 1);
+                Assert.NotEqual(home, At(s, "Player_Alpha"));
                 s = two.Alpha.Type("/back", "!scene").WaitFor("Player_Alpha @");
-                Assert.Equal(0f, At(s, "Player_Alpha").magnitude, 1);
+                Assert.Equal(0f, Dist(At(s, "Player_Alpha"), home), 1);
                 s = two.Alpha.Type("/fav add Beta", "/fav list", "!screen").WaitFor("Favorites: Beta");
                 s = two.Alpha.Type("/fav go Beta", "!scene").WaitFor("Player_Alpha @");
                 Assert.Equal(1.2f, Dist(At(s, "Player_Alpha"), beta), 1);
                 two.Alpha.Type("/fav remove Beta", "/fav list", "!screen").WaitFor("No favorites yet");
                 s = two.Alpha.Type("/back", "!scene").WaitFor("Player_Alpha @");
-                Assert.Equal(0f, At(s, "Player_Alpha").magnitude, 1);
+                Assert.Equal(0f, Dist(At(s, "Player_Alpha"), home), 1);
                 s = two.Alpha.Type("!hold LeftShift 1", "!scroll -1", "!screen").WaitFor("Teleport to");
                 Assert.Contains("] Beta @", s);
                 s = two.Alpha.Type("!key E", "!scene").WaitFor("Player_Alpha @");
@@ -276,7 +279,7 @@ namespace TogetherPlus.Tests
             return "TP1:" + Convert.ToBase64String(ms.ToArray());
         }
 
-        // J59: the style chooser shows 10 slots, slot 5 keeps its outfit in the slots file, /outfit code and paste.
+        // J59: the style chooser shows 10 slots, slot 5 keeps its outfit in the slots file and is worn again after a restart, /outfit code and paste.
         [Fact]
         public void OutfitSlotsAndCodes()
         {
@@ -294,6 +297,15 @@ namespace TogetherPlus.Tests
                 s = _p.Type("!key C", "!key V", "!key Alpha1", "!key V", "!key Alpha5");
                 Assert.Matches("Wearing Style 1: .*Hair 0", s);
                 Assert.Matches("Wearing Style 5: .*Hair 1", s);
+                // Started again on the same data, the player wears slot 5: the start loads the plug-in before the game loads its save.
+                _p.Type("!key C");
+                using (var solo = new Solo(seed: d =>
+                {
+                    string dir = Directory.CreateDirectory(Path.Combine(d, "game/BepInEx/TogetherPlus")).FullName;
+                    foreach (string f in Directory.GetFiles(Path.GetDirectoryName(slots), "TogetherPlus-outfit-*")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+                }))
+                    Assert.Contains("\"Style 5\"", solo.Alpha.Type("!host T", "!key C", "!scene").WaitFor(@"StyleNumText[^\n]*""Style \d+"""));
+                _p.Type("!key C");
 
                 s = _p.Type("/outfit code");
                 Assert.Matches(@"\[clipboard\] TP1:[A-Za-z0-9+/=]+", s);

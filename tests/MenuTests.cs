@@ -485,13 +485,16 @@ namespace TogetherPlus.Tests
         [Fact]
         public void J17_UiBlockAndFocusGuard()
         {
-            using (var solo = new Solo())
+            using (var two = new Players())
             {
-                Proc a = solo.Alpha;
+                Proc a = two.Alpha, b = two.Beta;
                 // What's new and the mailbox question cover the screen until they are answered.
-                a.Type("!host Test");
-                var (dx, dy, dw, dh) = At(Until(a, @"Got it[\s\S]*\[Label\] Disable @", "!wait 1", "!screen"), @"\[Label\] Disable(?= @)");
-                a.Type("!click Got it", "!clickat " + (dx + dw / 2) + " " + (dy + dh / 2));
+                void Answer(Proc p)
+                {
+                    var (dx, dy, dw, dh) = At(Until(p, @"Got it[\s\S]*\[Label\] Disable @", "!wait 1", "!screen"), @"\[Label\] Disable(?= @)");
+                    p.Type("!click Got it", "!clickat " + (dx + dw / 2) + " " + (dy + dh / 2));
+                }
+                Answer(a);
                 // Over the menu strip the game's raycaster is off, away from it on again.
                 var (x, y, w, h) = At(Until(a, @"\[Label\] TogetherPlus @\d+,9", "!screen"), @"\[Label\] TogetherPlus(?= @\d+,9)");
                 Assert.Contains("GraphicRaycaster (disabled)", Until(a, "UIManager @", "!mouse " + (x + w / 2) + " " + (y + h / 2), "!scene"));
@@ -501,6 +504,14 @@ namespace TogetherPlus.Tests
                 Assert.Contains("areas in reach=[TP_FocusSeat(mod)", Until(a, "Focus key", "!key F", "!wait 1"));
                 a.Type("!key F", "!wait 1", "!key S 3", "!wait 1");
                 Assert.Contains("areas in reach=[]", Until(a, "Focus key", "!key F", "!wait 1"));
+                // A click on an empty part of the open menu over the lobby list joins nothing; with the menu closed the card's Join takes it.
+                b.Type("!leave");
+                Answer(b);
+                b.Type("!lobbies", "!key PageUp", "!clickat 985 280");
+                Until(b, @"\[Window\]", "!screen");
+                System.Threading.Thread.Sleep(3000);
+                Assert.Single(Regex.Matches(b.All, "Joined lobby"));
+                b.Type("!key PageUp", "!clickat 985 280").WaitFor("Joined lobby");
             }
         }
     }

@@ -130,6 +130,7 @@ namespace TogetherPlus.Tests
                 two.Beta.Type("!join Test").WaitFor(@"1\.</color> Be kind");
                 // A line starting with "!" is the start's own; the space in front makes it a chat line.
                 two.Beta.Type(" !rules").WaitFor(@"Alpha: 1\. Be kind");
+                two.Beta.Type("/rules", "!screen").WaitFor(@"Lobby rules[\s\S]*1\.</color> Be kind");
             }
         }
 

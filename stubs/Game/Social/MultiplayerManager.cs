@@ -174,7 +174,7 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
         var ui = UIManager.I;
         if (ui != null) ui.PlayerText.text = self;
 
-        StandInWorld.Enter(self);
+        StandInWorld.Enter(self, lobby.Members.Count);
         _inWorld = true;
         Engine.Print("[notice] " + (lobby.IsOwner ? "Hosting" : "Joined") + " lobby \"" + LobbyName + "\" (" + LobbyCode + ", code " + lobby.Code + ")");
     }

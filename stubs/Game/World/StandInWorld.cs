@@ -1,7 +1,7 @@
 // Stand-in for the game's world scene (not the game's code): builds the place the players walk in
 // (ground, camera with its CinemachineBrain, sun, lamp posts, a bench with a focus spot, a drawing
-// board, a pond with a fishing spot), the world's managers, the local player's body at the origin
-// and the bodies of the other players; Exit tears it all down.
+// board, a pond with a fishing spot), the world's managers, the local player's body at the spawn
+// point and the bodies of the other players; Exit tears it all down.
 using System.Collections.Generic;
 using Cinemachine;
 using PurrNet;
@@ -14,6 +14,7 @@ public static class StandInWorld
     internal static readonly Vector3 FishingSpot = new Vector3(0f, 0f, -8f);
     internal static readonly Vector3 PondCenter = new Vector3(0f, 0f, -14f);
     internal static readonly Vector3 BenchPosition = new Vector3(6f, 0f, 0f);
+    internal static readonly Vector3 SpawnPoint = new Vector3(0f, 0f, -1f);
 
     private static readonly Dictionary<ushort, PlayerController> Remote = new Dictionary<ushort, PlayerController>();
     // Screen canvases of the world (UI roots sit at the top of the scene, outside World).
@@ -25,8 +26,9 @@ public static class StandInWorld
     /// <summary>The local player's body while a world is loaded.</summary>
     public static PlayerController LocalPlayer { get; private set; }
 
-    /// <summary>Builds the world scene with the local player's body at the origin.</summary>
-    public static void Enter(string localPlayerName)
+    /// <summary>Builds the world scene with the local player's body at the spawn point (place: the
+    /// player's place in the lobby, 1 for the first).</summary>
+    public static void Enter(string localPlayerName, int place)
     {
         if (Root != null) Exit();
         Root = new GameObject("World");
@@ -85,8 +87,8 @@ public static class StandInWorld
         Manager<MainSceneManager>(managers);
         if (MonoSingleton<MainSceneManager>.I != null) MonoSingleton<MainSceneManager>.I.DeskCamera = custom.PreviewCamera;
 
-        // The local player.
-        LocalPlayer = MakeBody(localPlayerName, Vector3.zero);
+        // The local player at the spawn point, a little apart from the players who came before.
+        LocalPlayer = MakeBody(localPlayerName, SpawnPoint + Vector3.right * (place % 3 - 1) * 1.2f);
         LocalPlayer.IsLocalBody = true;
         if (LocalPlayer.localPlayer.HasValue) LocalPlayer.SetOwner(LocalPlayer.localPlayer.Value);
     }
