@@ -117,7 +117,7 @@ namespace TogetherPlus.Tests
         }
 
         // J43: the host hands the lobby over from the Players tab; the chosen player accepts, opens
-        // the new lobby and the old host follows.
+        // the new lobby and the old host follows, with chat there.
         [Fact]
         public void HandoverMovesTheLobbyToTheChosenPlayer()
         {
@@ -130,6 +130,8 @@ namespace TogetherPlus.Tests
                 ScreenUntil(two.Beta, "wants to hand the lobby over to you");
                 two.Beta.Type("!click Accept").WaitFor("Hosting lobby \"Test\"", 60);
                 two.Alpha.WaitFor("Joined lobby \"Test\"", 60);
+                two.Alpha.Type("hello after move");
+                two.Beta.Until("Alpha: hello after move", "!chat");
             }
         }
 

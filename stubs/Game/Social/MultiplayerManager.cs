@@ -183,8 +183,9 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
     {
         if (_inWorld) StandInWorld.Exit();
         _inWorld = false;
-        if (_chatObject != null) Destroy(_chatObject);
-        if (_panelObject != null) Destroy(_panelObject);
+        // At once, so a session started right after finds their singleton slots free.
+        if (_chatObject != null) DestroyImmediate(_chatObject);
+        if (_panelObject != null) DestroyImmediate(_panelObject);
         _chatObject = null;
         _panelObject = null;
         LobbyCode = string.Empty;
