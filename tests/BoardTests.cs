@@ -59,9 +59,11 @@ namespace TogetherPlus.Tests
             try
             {
                 Assert.Equal(6 + 48, m.BrushColors.Count);
+                int chalk = inv.GetItemCount(ShopItemType.ChalkWhite) - 1;
+                _p.Type("!key Alpha1", "!mouse 900 450", "!key Mouse0 0.2");
+                Assert.Equal(chalk, inv.GetItemCount(ShopItemType.ChalkWhite));   // a white stroke uses up one
                 _p.Type(Swatch0);
                 Assert.Equal(6, m.ChalkIndex);                       // past the game's six chalks
-                int chalk = inv.GetItemCount(ShopItemType.ChalkWhite);
                 _p.Type("!mouse 900 450", "!key Mouse0 0.2", "!mouse 1000 500", "!key Mouse0 0.2");
                 Assert.Equal(2, ExtraCells());
                 Assert.Equal(chalk, inv.GetItemCount(ShopItemType.ChalkWhite));   // no chalk used up
@@ -190,10 +192,11 @@ namespace TogetherPlus.Tests
                 string file = Path.Combine(two.Data, "Beta", "persistent/TogetherPlus/boards/late.tpboard");
                 two.Beta.Type("!leave").WaitFor("left the lobby");
                 two.Alpha.Type("!key W 2.4", "!key B").WaitFor("Board mode");
-                two.Alpha.Type(Swatch0, "!mouse 900 450", "!key Mouse0 0.2", "!mouse 1000 500", "!key Mouse0 0.2", "!wait 1");
+                two.Alpha.Type("!key Alpha2", "!mouse 800 450", "!key Mouse0 0.2", Swatch0, "!mouse 900 450", "!key Mouse0 0.2", "!mouse 1000 500", "!key Mouse0 0.2", "!scene").WaitFor("ChalkBoard");
                 two.Beta.Type("!join Test").WaitFor("Joined lobby");
                 two.Beta.Type("!key W 2.4", "!key B").WaitFor("Board mode");
-                Until(() => ExtraCellsIn(file) == 2, () => two.Beta.Type("/board save late"));
+                // Both the extra-colour cells and the red stroke (stored 2).
+                Until(() => ExtraCellsIn(file) == 2 && Regex.IsMatch(File.ReadAllText(file), @"\b2\*"), () => two.Beta.Type("/board save late"));
             }
         }
     }

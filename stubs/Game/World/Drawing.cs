@@ -154,6 +154,9 @@ public class DrawingManager : MonoSingleton<DrawingManager>
                 for (int i = 0; i < ChalkItems.Length; i++)
                     if (input.KeyDown(KeyCode.Alpha1 + i)) ButtonSetChalk(i);
                 if (input.KeyDown(KeyCode.Alpha0)) SetEraser(Input.GetKey(KeyCode.LeftShift));
+                // A stroke started on the board with a chalk in hand uses up one piece.
+                Vector2 uv;
+                if (input.IsMouseButton0Down && IsHaveChalk() && _currentActiveBoard.MouseUV(out uv)) ReduceChalk();
                 RefreshCounter();
             }
             return;
@@ -200,9 +203,6 @@ public class QuadPainterGPU : NetworkBehaviour
 
     // The last point of the stroke in progress (x &lt; 0: none).
     private Vector2 previousUV = new Vector2(-1f, -1f);
-
-    private bool _asked;
-    private float _askAt;
 
     public bool IsActive
     {
@@ -263,20 +263,15 @@ public class QuadPainterGPU : NetworkBehaviour
         return true;
     }
 
+    private void Start()
+    {
+        // A player who comes into a running session asks the host for the board once.
+        if (isClient && !isHost) RequestBoardRPC();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        // A player who comes into a running session asks the host for the board once.
-        if (!_asked && isClient && !isHost)
-        {
-            if (_askAt <= 0f) _askAt = Time.unscaledTime + 1f;
-            else if (Time.unscaledTime >= _askAt)
-            {
-                _asked = true;
-                RequestBoardRPC();
-            }
-        }
-
         if (!IsActive) return;
         var m = MonoSingleton<DrawingManager>.I;
         var input = MonoSingleton<InputManager>.I;
@@ -290,7 +285,6 @@ public class QuadPainterGPU : NetworkBehaviour
         bool start = previousUV.x < 0f;
         Vector2 prev = start ? uv : previousUV;
         FillTheBlanksRPC(uv, prev, m.ChalkIndex, erasing, m.IsBigEraser);
-        if (start && !erasing) m.ReduceChalk();
         previousUV = uv;
     }
 
