@@ -152,6 +152,10 @@ namespace TogetherPlus.Example
                         if (!Imgui.Field(n, text)) Engine.Print("[start] no text field " + n);
                         Engine.Run(AfterAction);
                         break;
+                    case "talk":
+                        PlayerVoiceController.Talk(Num(w[1]));
+                        Engine.Run(AfterAction);
+                        break;
                     case "wait":
                         Engine.Run(w.Length > 1 ? Num(w[1]) : 1f);
                         break;

@@ -98,22 +98,18 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J46: a player whose voice chat sends (the microphone sets PlayerVoice.IsSpeaking) is listed
-        // at the top right with bars, and drops off once quiet.
+        // J46: a player who talks into the microphone (voice chat) is listed at the other player's
+        // top right with bars, and drops off once quiet.
         [Fact]
         public void SpeakingPlayerIsListedAtTheTopRight()
         {
-            PlayerController me = TextChannelManager.I.MainPlayerController;
-            Assert.NotNull(me);
-            string talking;
-            try
+            using (var two = new Players())
             {
-                me.PlayerVoice.IsSpeaking = true;
-                talking = _p.Type("!wait 0.5", "!screen");
+                Players.Settle();
+                two.Beta.Type("!talk 3");
+                ScreenUntil(two.Alpha, @"\[Label\] Beta @1[5-9]\d\d,", 10);
+                ScreenUntil(two.Alpha, @"^(?![\s\S]*\[Label\] Beta @)", 10);
             }
-            finally { me.PlayerVoice.IsSpeaking = false; }
-            Assert.Matches(@"\[Label\] Alpha \(you\) @1[5-9]\d\d,", talking);
-            Assert.DoesNotContain("Alpha (you)", _p.Type("!wait 1", "!screen"));
         }
 
         // J43: the host hands the lobby over from the Players tab; the chosen player accepts, opens

@@ -1,6 +1,7 @@
 // Stand-in for the game's player body (not the game's code): PlayerController (the networked body
-// with its name plate, model renderers and voice), its transform sync between players, and the
-// focus state every player sees.
+// with its name plate, model renderers and voice), its transform sync between players, the
+// focus state every player sees, and the microphone (talked into by the start's !talk) whose
+// speaking state the voice chat carries to the other players.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using PurrNet;
@@ -104,6 +105,12 @@ public class PlayerController : NetworkBehaviour
             _sentFocus = f;
             SyncFocusRPC(f);
         }
+        bool talking = PlayerVoiceController.Talking;
+        if (talking != PlayerVoice.IsSpeaking)
+        {
+            PlayerVoice.IsSpeaking = talking;
+            SyncVoiceRPC(talking);
+        }
     }
 
     // ---- pose and focus of the other players ------------------------------------------------
@@ -135,10 +142,31 @@ public class PlayerController : NetworkBehaviour
         var focus = GetComponent<PlayerFocusController>();
         if (focus != null) focus.SetRemoteFocus(isFocus);
     }
+
+    [ObserversRpc(requireServer: false, excludeOwner: true)]
+    internal void SyncVoiceRPC(bool isSpeaking, RPCInfo info = default(RPCInfo))
+    {
+        SendRpc(nameof(SyncVoiceRPC), 5, isSpeaking);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void SyncVoiceRPC_Original_5(bool isSpeaking, RPCInfo info)
+    {
+        if (IsLocalBody) return;
+        PlayerVoice.IsSpeaking = isSpeaking;
+    }
 }
 
 /// <summary>Whether the player's microphone is sending (set by the voice chat).</summary>
 public class PlayerVoiceController : MonoBehaviour
 {
     public bool IsSpeaking;
+
+    // The microphone: this player talks into it until then (simulated clock).
+    private static float _talkUntil;
+
+    /// <summary>Talks into the microphone for that many seconds (the start's !talk).</summary>
+    public static void Talk(float seconds) { _talkUntil = Time.unscaledTime + seconds; }
+
+    internal static bool Talking { get { return Time.unscaledTime < _talkUntil; } }
 }
