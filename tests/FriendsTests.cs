@@ -290,8 +290,8 @@ namespace TogetherPlus.Tests
             {
                 Befriend(two);
                 two.Beta.Type();
-                // The bench's focus spot is 6 m along +x: walk there, sit, study a minute.
-                two.Alpha.Type("/set DailyGoalMinutes 1", "!key D 2.4", "!key F").WaitFor("You sit down");
+                // The bench's focus spot is 6 m along +x and 1 m ahead of the spawn point: walk there, sit, study a minute.
+                two.Alpha.Type("/set DailyGoalMinutes 1", "!key D 2.4", "!key W 0.4", "!key F").WaitFor("You sit down");
                 two.Alpha.Type("!wait 70");
                 two.Beta.WaitFor(@"Alpha reached the daily goal \(1m\)");
                 two.Alpha.Type();

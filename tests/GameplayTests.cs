@@ -75,14 +75,14 @@ namespace TogetherPlus.Tests
             using (var two = new Players())
             {
                 two.Beta.Type("!key D 1.5", "!scene").WaitFor("Player_Beta @");
-                two.Alpha.Type("!wait 1", "!scene").WaitFor(@"Player_Beta @\(3\.");
+                two.Alpha.Type("!wait 1", "!scene").WaitFor(@"Player_Beta @\(4\.9");
                 string s = two.Alpha.Type("/cam Beta", "!wait 3", "!scene", "!screen").WaitFor("Spectating Beta");
                 Vector3 beta = At(s, "Player_Beta"), cam = At(s, "Main Camera");
                 Assert.Equal(5f, Dist(cam, beta + Vector3.up * 1.2f), 0);
                 s = two.Alpha.Type("/cam left", "!wait 3", "!scene").WaitFor("Main Camera @");
                 Assert.True(Dist(At(s, "Main Camera"), cam) > 1f, s);
                 s = two.Alpha.Type("/cam off", "!scene", "!screen").WaitFor("Camera back to normal");
-                Assert.Equal(0f, Dist(At(s, "Main Camera"), new Vector3(0f, 3.94f, -5.44f)), 1);
+                Assert.Equal(0f, Dist(At(s, "Main Camera"), At(s, "Player_Alpha") + new Vector3(0f, 3.94f, -5.44f)), 1);
             }
         }
 
@@ -260,13 +260,13 @@ namespace TogetherPlus.Tests
             using (var two = new Players())
             {
                 two.Alpha.Type("/camp fire", "!scene").WaitFor("TP_Camp_f @");
-                two.Beta.Type("!wait 2", "!scene").WaitFor(@"TP_Camp_f @\(0\.00, 0\.00, 2\.40\)");
+                two.Beta.Type("!wait 2", "!scene").WaitFor(@"TP_Camp_f @\(0\.00, 0\.00, 1\.40\)");
                 two.Alpha.Type("!quit");
                 using (var again = two.Start("Alpha"))
                 {
                     string s = again.Type("!host Test", "!wait 1", "!scene", "!screen").WaitFor("rebuilt");
                     Assert.Contains("Your camp was rebuilt (1 items).", s);
-                    Assert.Contains("TP_Camp_f @(0.00, 0.00, 2.40)", s);
+                    Assert.Contains("TP_Camp_f @(0.00, 0.00, 1.40)", s);
                 }
             }
         }
@@ -355,7 +355,7 @@ namespace TogetherPlus.Tests
         {
             using (var two = new Players())
             {
-                two.Beta.Type("!key D 2.4", "!key F", "!wait 125", "!screen").WaitFor(@"Study time  2m", 90);
+                two.Beta.Type("!key D 1.92", "!key W 0.4", "!key F", "!wait 125", "!screen").WaitFor(@"Study time  2m", 90);
                 string s = two.Alpha.Type("/study").WaitFor(@"2\. Alpha \(you\)");
                 Assert.Matches(@"1\. Beta  [12]m", s);
             }

@@ -50,7 +50,7 @@ namespace TogetherPlus.Tests
                 Color winterAmb = RenderSettings.ambientLight;
                 Assert.Contains("Time of day set to Night", Screen("/timeofday night", "!wait 3"));
                 Assert.True(RenderSettings.ambientLight.grayscale < winterAmb.grayscale, "night is darker");
-                _p.Type("/timeofday auto", "!wait 2");
+                _p.Type("/timeofday off", "!wait 2");
 
                 _p.Type("/season off", "!wait 3");
                 scene = Scene();
@@ -284,6 +284,8 @@ namespace TogetherPlus.Tests
         public void J66_MapLampsGlowAndLightAtNightAndAreRestoredByDay()
         {
             Light bulb = GameObject.Find("StreetLamp_1").transform.Find("Bulb").GetComponent<Light>();
+            // By day whatever the clock says: the lamp as the map has it.
+            _p.Type("/season off", "/timeofday morning", "!wait 8");
             float intensity = bulb.intensity, range = bulb.range;
             bool on = bulb.enabled;
             try

@@ -159,6 +159,10 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
             dm.PlayerData.SteamId = steamId;
         }
         string self = dm != null ? dm.PlayerData.Name : "Player";
+        // A session that ended in this frame still holds the singleton places until the frame's
+        // end; its chat and panel go now, so the new ones take them.
+        if (TextChannelManager.HasInstance) DestroyImmediate(TextChannelManager.I.gameObject);
+        if (PlayerPanelController.HasInstance) DestroyImmediate(PlayerPanelController.I.gameObject);
 
         _panelObject = new GameObject("PlayerPanelController");
         var panel = _panelObject.AddComponent<PlayerPanelController>();
@@ -183,9 +187,8 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
     {
         if (_inWorld) StandInWorld.Exit();
         _inWorld = false;
-        // At once, so a session started right after finds their singleton slots free.
-        if (_chatObject != null) DestroyImmediate(_chatObject);
-        if (_panelObject != null) DestroyImmediate(_panelObject);
+        if (_chatObject != null) Destroy(_chatObject);
+        if (_panelObject != null) Destroy(_panelObject);
         _chatObject = null;
         _panelObject = null;
         LobbyCode = string.Empty;
