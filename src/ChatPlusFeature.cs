@@ -60,7 +60,7 @@ namespace TogetherPlus
             // happen while the feature is enabled. EmojiSprites.Init is called on every enable.
             Commands.EnterHooks.Add(OnLine);
             EmojiSprites.Init();
-            // once; later enables return at once
+            // Installs the emoji font once; later enables return at once.
             EmojiFont.TryInstall();
         }
         public override void OnDisabled() { Commands.EnterHooks.Remove(OnLine); }
