@@ -155,6 +155,10 @@ namespace TogetherPlus.Example
                         if (!Imgui.Field(n, text)) Engine.Print("[start] no text field " + n);
                         Engine.Run(AfterAction);
                         break;
+                    case "type":
+                        StandInGame.Type(rest, false);
+                        Engine.Run(AfterAction);
+                        break;
                     case "talk":
                         PlayerVoiceController.Talk(Num(w[1]));
                         Engine.Run(AfterAction);

@@ -307,7 +307,13 @@ namespace TogetherPlus
             _step = Step.None;
             Notices.Dismiss("handover");
             var fr = Plugin.Get<FriendsFeature>();
-            if (fr != null) { Game.Say(L.T("Joining the new lobby of ") + _peerName + "...", 3.2f); fr.JoinLobby(lobbyId, _peerName); }
+            if (fr == null) return;
+            Game.Say(L.T("Joining the new lobby of ") + _peerName + "...", 3.2f);
+            // The follower agreed to come along (it had "Stay here"), so the join passes the "Before
+            // you join" overview, as the overview's own Join does.
+            LobbyUi._bypass = true;
+            try { fr.JoinLobby(lobbyId, _peerName); }
+            finally { LobbyUi._bypass = false; }
         }
 
         // MARK: New host

@@ -165,10 +165,12 @@ namespace TogetherPlus
 
         /// <summary>
         /// _name and _id identify the lobby picked in Intercept. _ask chooses which call Join
-        /// reissues. _bypass is true only during that reissue, so the prefixes let it through.
+        /// reissues. _bypass is true only during that reissue or a handover follower's join
+        /// (Handover.OnNewLobby), so the prefixes let it through.
         /// </summary>
         private static string _name, _id;
-        private static bool _ask, _bypass;
+        private static bool _ask;
+        internal static bool _bypass;
         private static Vector2 _scroll;
 
         /// <summary>

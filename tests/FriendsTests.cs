@@ -129,6 +129,9 @@ namespace TogetherPlus.Tests
                 // The main menu's Friends button opens the same window.
                 two.Alpha.Type("!key F10", "!leave", "!click Friends");
                 Screen(two.Alpha, @"F10 or Esc closes");
+                // Beta starts again and stays at the main menu: named, not "You".
+                using (var again = two.Start("Beta"))
+                    Screen(two.Alpha, @"\] Beta\s+online - main menu");
             }
         }
 

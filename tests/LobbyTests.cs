@@ -113,19 +113,27 @@ namespace TogetherPlus.Tests
         }
 
         // J43: the host hands the lobby over from the Players tab; the chosen player accepts, opens
-        // the new lobby and the old host follows, with chat there.
+        // the new lobby and the old host follows, with chat there. The lobby's info goes along;
+        // Gamma, back at the lobby list when the new lobby's id comes (as when the old host's
+        // leaving closed the old lobby first), follows too, past the "before you join" overview.
         [Fact]
         public void HandoverMovesTheLobbyToTheChosenPlayer()
         {
             using (var two = new Players())
+            using (var gamma = two.Start("Gamma"))
             {
                 two.Alpha.Type("/handover Nobody", "!screen").WaitFor("Player not found");
+                two.Alpha.Type("/lobbyinfo set Quiet please", "!host Test").WaitFor("Hosting lobby");
+                foreach (var p in new[] { two.Beta, gamma }) p.Type("!join Test", "!click Join 2").WaitFor("Joined lobby");
+                Players.Settle();
                 two.Alpha.Type("!key PageUp", "!click Players");
                 ScreenUntil(two.Alpha, @"\[Button\] Hand over lobby", 30);
                 two.Alpha.Type("!click Hand over lobby", "!key PageUp", "!screen").WaitFor("Handover offered to Beta");
                 ScreenUntil(two.Beta, "wants to hand the lobby over to you");
                 two.Beta.Type("!click Accept").WaitFor("Hosting lobby \"Test\"", 60);
+                gamma.Type("!leave", "!lobbies");
                 two.Alpha.WaitFor("Joined lobby \"Test\"", 60);
+                gamma.WaitFor("Joined lobby \"Test\"", 60);
                 two.Alpha.Type("hello after move");
                 two.Beta.Until("Alpha: hello after move", "!chat");
             }

@@ -327,9 +327,7 @@ namespace TogetherPlus.Tests
             Assert.Contains("[url] https://discord", _p.Type("/discord"));
             Assert.Contains("Players (1): Alpha", _p.Type("/players", "!screen"));
             // Tab completes a command name in the focused chat box.
-            _p.Type("!key Return");
-            TypedInput.TypeText("/featu");
-            _p.Type("!wait 0.1", "!key Tab");
+            _p.Type("!type /featu", "!key Tab");
             Assert.Equal("/features", UIManager.I.MessageInput.text.Trim());
             _p.Type("!key Return");
             Assert.Equal("", UIManager.I.MessageInput.text);

@@ -44,6 +44,7 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
         StandInNet.LobbyLeft += OnLobbyLeft;
         StandInNet.PlayerJoined += OnPlayerJoined;
         StandInNet.PlayerLeft += OnPlayerLeft;
+        MenuChat();
     }
 
     protected override void OnDestroy()
@@ -159,8 +160,8 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
             dm.PlayerData.SteamId = steamId;
         }
         string self = dm != null ? dm.PlayerData.Name : "Player";
-        // A session that ended in this frame still holds the singleton places until the frame's
-        // end; its chat and panel go now, so the new ones take them.
+        // The main menu's chat, and a panel a session ended in this frame still holds until the
+        // frame's end, go now, so the new ones take the singleton places.
         if (TextChannelManager.HasInstance) DestroyImmediate(TextChannelManager.I.gameObject);
         if (PlayerPanelController.HasInstance) DestroyImmediate(PlayerPanelController.I.gameObject);
 
@@ -187,12 +188,13 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
     {
         if (_inWorld) StandInWorld.Exit();
         _inWorld = false;
-        if (_chatObject != null) Destroy(_chatObject);
+        if (_chatObject != null) DestroyImmediate(_chatObject);
         if (_panelObject != null) Destroy(_panelObject);
         _chatObject = null;
         _panelObject = null;
         LobbyCode = string.Empty;
         LobbyName = string.Empty;
+        MenuChat();
 
         var ui = UIManager.I;
         if (ui != null) ui.PlayerText.text = string.Empty;
@@ -200,6 +202,17 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
         if (menu != null) menu.Show(true);
         Engine.Print("[notice] " + (reason == "kicked" ? "You were removed from the lobby."
             : reason == "closed" ? "The host closed the lobby." : "You left the lobby."));
+    }
+
+    // The chat manager is there at the main menu too: it holds the player's Steam name and has no
+    // main player, so its box does not open there.
+    private static void MenuChat()
+    {
+        var dm = DataManager.I;
+        bool steam = Steamworks.StandInLink.IsConnected;
+        var chat = new GameObject("TextChannelManager").AddComponent<TextChannelManager>();
+        chat.SetLocalUser(steam ? Steamworks.StandInLink.MyName : dm != null ? dm.PlayerData.Name : "Player",
+            steam ? Steamworks.StandInLink.MySteamId.ToString() : string.Empty);
     }
 
     private void OnPlayerJoined(PlayerID id, ulong steamId, string name)

@@ -43,12 +43,13 @@ public static class StandInGame
         return go.AddComponent<T>();
     }
 
-    /// <summary>Types the line into the chat box and presses Enter (the game's own Enter path).</summary>
-    public static void Type(string line)
+    /// <summary>Types the line into the chat box and presses Enter (the game's own Enter path);
+    /// without Enter the box stays open with the line in it.</summary>
+    public static void Type(string line, bool enter = true)
     {
         var ui = UIManager.I;
         if (ui == null || ui.MessageInput == null) return;
-        if (!TextChannelManager.HasInstance)
+        if (MultiplayerManager.I == null || !MultiplayerManager.I.IsInSession)
         {
             Engine.Print("[notice] The chat opens once you are in a lobby (!host or !join).");
             return;
@@ -58,6 +59,7 @@ public static class StandInGame
         input.ActivateInputField();
         TypedInput.TypeText(line ?? string.Empty);
         Engine.Frame();
+        if (!enter) return;
         TypedInput.PressKey(KeyCode.Return, 0f);
         Engine.Frame();
     }

@@ -58,7 +58,8 @@ public class TextChannelManager : NetworkSingleton<TextChannelManager>
 
         var ui = UIManager.I;
         if (ui != null && ui.MessageInput != null) IsInputEntered = ui.MessageInput.isFocused;
-        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) OnEnterPressed();
+        // The box opens only in a lobby, where the player has a body.
+        if (MainPlayerController != null && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) OnEnterPressed();
     }
 
     // The local player's body is the one the world made for this player.
