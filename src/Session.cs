@@ -453,9 +453,9 @@ namespace TogetherPlus
         {
             if (!GtNet.IsHost)
             {
-                // A client clears its copy of the announcement whenever Game.Chat is null, so a
-                // stale banner does not carry over.
-                if (Game.Chat == null) { _hostText = string.Empty; }
+                // A client clears its copy of the announcement outside a lobby (no chat, or a chat
+                // without a main player, as at the main menu), so a stale banner does not carry over.
+                if (Game.Chat == null || Game.Chat.MainMovementController == null) { _hostText = string.Empty; }
                 return;
             }
             string cur = Announcement.Value ?? string.Empty;

@@ -99,6 +99,13 @@ namespace TogetherPlus.Tests
                     Poll(gamma, @"\[Label\] Announcement @[\s\S]*\[Label\] camp @");
                     two.Alpha.Type("/announce off", "!wait 1");
                     Poll(gamma, @"^(?![\s\S]*\[Label\] Announcement @)");
+                    // A banner does not carry over: Gamma leaves with one, comes back to none.
+                    two.Alpha.Type("/announce Back soon", "!wait 1");
+                    Poll(gamma, @"\[Label\] Announcement @[\s\S]*\[Label\] soon @");
+                    gamma.Type("!leave", "!wait 1").WaitFor("You left the lobby");
+                    two.Alpha.Type("/announce off", "!wait 1");
+                    gamma.Type("!join Test", "!wait 3").WaitFor("Joined lobby");
+                    Poll(gamma, @"^(?![\s\S]*\[Label\] Announcement @)");
                 }
             }
         }
