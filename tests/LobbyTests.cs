@@ -196,12 +196,14 @@ namespace TogetherPlus.Tests
                 two.Beta.Type("!click Accept", "/set RemindMinutes 120");
                 ScreenUntil(two.Alpha, @"Beta accepted|Not alone");
                 // The form starts on the next full hour (within the hour), inside Beta's reminder
-                // time; its Plan button sits at the right of the tab, reached by scrolling sideways.
-                two.Alpha.Type("!key PageUp", "!click Social", "!field 1 Math revision", "!click Today",
+                // time; from 23:00 that hour is 00:00, so the day is Tomorrow. Its Plan button sits
+                // at the right of the tab, reached by scrolling sideways.
+                two.Alpha.Type("!key PageUp", "!click Social", "!field 1 Math revision",
+                    DateTime.Now.Hour == 23 ? "!click Tomorrow" : "!click Today",
                     "!mouse 500 400", "!scroll 0 100", "!click Plan session", "!screen")
                     .WaitFor("Session planned: Math revision");
                 ScreenUntil(two.Beta, @"Session starts soon[\s\S]*Alpha: Math revision");
-                two.Beta.Type("/sessions", "!key PageUp").WaitFor(@"<b>Math revision</b> \(Alpha\) - today \d\d:\d\d");
+                two.Beta.Type("/sessions", "!key PageUp").WaitFor(@"<b>Math revision</b> \(Alpha\) - (today|tomorrow) \d\d:\d\d");
                 two.Alpha.Type("!click Cancel", "!screen").WaitFor("Session cancelled: Math revision");
                 two.Beta.Type("/sessions");
                 ScreenUntil(two.Beta, @"No planned sessions", 20);
