@@ -149,8 +149,8 @@ namespace TogetherPlus
 
         private static void Load()
         {
-            // The flag is set before reading, so a failed read is not retried. The set then keeps
-            // whatever parsed before the error.
+            // The flag is set before reading and cleared again if the read fails, so a later call
+            // retries. The set keeps whatever parsed before the error.
             if (_loaded) return;
             _loaded = true;
             try
@@ -166,12 +166,14 @@ namespace TogetherPlus
                     if (p.Length >= 2 && long.TryParse(p[1], out t) && Get(p[0]) != null) _got[p[0]] = new DateTime(t);
                 }
             }
-            catch { }
+            catch { _loaded = false; }
         }
         private static void Save()
         {
             // Rewrites the whole file from memory. If writing fails, the unlock stays in memory
-            // and reaches the file on the next successful save.
+            // and reaches the file on the next successful save. Nothing is written until the file
+            // has been read.
+            if (!_loaded) return;
             try { File.WriteAllLines(FileName, _got.Select(kv => kv.Key + "\t" + kv.Value.Ticks).ToArray()); }
             catch { }
         }
