@@ -326,13 +326,14 @@ namespace TogetherPlus
         }
 
         /// <summary>
-        /// Prefixes "#" before parsing and falls back to white when the text is not a valid HTML
-        /// colour.
+        /// Prefixes "#" when missing before parsing and falls back to white when the text is not a
+        /// valid HTML colour.
         /// </summary>
         private static Color Hex(string h)
         {
             Color c;
-            return ColorUtility.TryParseHtmlString("#" + (h ?? string.Empty).Trim(), out c) ? c : Color.white;
+            string s = (h ?? string.Empty).Trim();
+            return ColorUtility.TryParseHtmlString(s.StartsWith("#") ? s : "#" + s, out c) ? c : Color.white;
         }
 
         // ----- gentle December note -------------------------------------
