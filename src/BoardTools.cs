@@ -188,6 +188,7 @@ namespace TogetherPlus
         static bool _penDown, _penBroken;
         static int _penMode;            // 0 free, 1 horizontal rule, 2 vertical rule
         static Vector2 _penStart, _penLast;
+        static QuadPainterGPU _penBoard;   // the board _penLast lies on
         static readonly List<Vector2> _penBuf = new List<Vector2>();
 
         public static void Stroke(QuadPainterGPU q, Vector2 a, Vector2 b, int col, int width)
@@ -460,9 +461,9 @@ namespace TogetherPlus
             {   // free draw: every sample joined to the last
                 if (hitMe)
                 {
-                    if (pressed || !_penDown) { _penDown = true; _penBroken = true; _penMode = 0; _penBuf.Clear(); Stroke(q, uv, uv, col, Width); }
+                    if (pressed || !_penDown || _penBoard != q) { _penDown = true; _penBroken = true; _penMode = 0; _penBuf.Clear(); Stroke(q, uv, uv, col, Width); }
                     else if ((uv - _penLast).sqrMagnitude > 1e-9f) Stroke(q, _penLast, uv, col, Width);
-                    _penLast = uv;
+                    _penLast = uv; _penBoard = q;
                 }
                 if (released) { _penDown = false; _penMode = 0; _penBuf.Clear(); }
                 return;
@@ -470,14 +471,14 @@ namespace TogetherPlus
             if (pressed && hitMe)
             {
                 _penDown = true; _penBroken = false; _penMode = 0;
-                _penStart = _penLast = uv;
+                _penStart = _penLast = uv; _penBoard = q;
                 _penBuf.Clear(); _penBuf.Add(uv);
                 Stroke(q, uv, uv, col, Width);
                 return;
             }
             if (!_penDown)
             {   // no stroke yet: start a free one here
-                if (hitMe) { _penDown = true; _penBroken = true; _penMode = 0; _penLast = uv; Stroke(q, uv, uv, col, Width); }
+                if (hitMe) { _penDown = true; _penBroken = true; _penMode = 0; _penLast = uv; _penBoard = q; Stroke(q, uv, uv, col, Width); }
                 return;
             }
             if (hitMe)
