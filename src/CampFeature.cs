@@ -403,7 +403,8 @@ namespace TogetherPlus
         /// <summary>Brings back your camp the first time you are in a world after joining.</summary>
         void RestoreIfNeeded()
         {
-            if (!SaveCamps.Value || Game.SelfTransform() == null) { return; }
+            if (Game.SelfTransform() == null) { _loadedScene = null; return; }
+            if (!SaveCamps.Value) { return; }
             string scene = SceneKey();
             if (_loadedScene == scene) { return; }
             _loadedScene = scene;
@@ -421,7 +422,7 @@ namespace TogetherPlus
                         || !float.TryParse(p[4], NumberStyles.Float, CultureInfo.InvariantCulture, out z)
                         || !float.TryParse(p[5], NumberStyles.Float, CultureInfo.InvariantCulture, out yaw)
                         || !float.TryParse(p[6], NumberStyles.Float, CultureInfo.InvariantCulture, out len)) { continue; }
-                    if (_items.Any(i => i.Owner == "me" && i.Kind == p[1][0] && (i.Pos - new Vector3(x, y, z)).sqrMagnitude < 0.01f)) { continue; }
+                    if (_items.Any(i => i.Owner == "me" && i.Go != null && i.Kind == p[1][0] && (i.Pos - new Vector3(x, y, z)).sqrMagnitude < 0.01f)) { continue; }
                     Spawn(new Vector3(x, y, z), p[1][0], yaw, len, "me");
                     back++;
                 }
