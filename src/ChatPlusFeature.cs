@@ -146,7 +146,7 @@ namespace TogetherPlus
         // Emoji that the sprite sheet can't draw would show up as little boxes. They are
         // left out, except single symbols that the emoji font can draw.
         static readonly Regex OtherEmoji = new Regex(
-            @"(?:[\uD83C-\uDBFF][\uDC00-\uDFFF]|[\u2600-\u27BF\u2B00-\u2BFF\u2300-\u23FF]|\uFE0F|\u200D|\u20E3)", RegexOptions.Compiled);
+            @"(?:[\uD83C-\uD83F][\uDC00-\uDFFF]|[\u2600-\u27BF\u2B00-\u2BFF\u2300-\u23FF]|\uFE0F|\u200D|\u20E3)", RegexOptions.Compiled);
 
         /// <summary>
         /// Works in three passes: text codes, then raw emoji characters, then any leftover
@@ -179,7 +179,7 @@ namespace TogetherPlus
                 // the bare character first would leave a stray FE0F after the tag.
                 s = s.Replace(e + "\uFE0F", EmojiSprites.Tag(i)).Replace(e, EmojiSprites.Tag(i));
             }
-            // Leftover surrogate pairs, joiners, keycap marks and variation selectors are removed.
+            // Leftover emoji-plane surrogate pairs, joiners, keycap marks and variation selectors are removed.
             // A lone char is kept only if it lies in 0x2300..0x2BFF and EmojiFont.Can accepts it.
             // Sprite tags are plain ASCII, so this pass never touches them.
             return OtherEmoji.Replace(s, m =>
@@ -431,7 +431,7 @@ namespace TogetherPlus
 
         void DrawEmojiButton()
         {
-            if (!Emoji.Value) return;
+            if (!Emoji.Value) { _pick = false; return; }
             if (OutfitSlots.EditorOpen) { _pick = false; return; }     // avoid stacking on the outfit editor
             var ui = Game.UI;
             TMP_InputField input = ui != null ? ui.MessageInput : null;
