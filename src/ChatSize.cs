@@ -149,8 +149,9 @@ namespace TogetherPlus
                 _frame = frame;
                 _root = FindRoot(ui, frame);
                 _pivotSet = false;
-                // Cleared so font bases are read again from the texts as they are after the new
-                // search.
+                // Texts are set back to their base sizes and the table is cleared, so font bases
+                // are read again, unscaled, after the new search.
+                RestoreFonts();
                 FontBase.Clear();
                 if (_root != _shiftRoot)
                 {
@@ -358,16 +359,35 @@ namespace TogetherPlus
             float b;
             if (!FontBase.TryGetValue(id, out b))
             {
+                // Clearing the whole table past 4000 entries bounds its size; texts are first set
+                // back to their base sizes, so entries read again are unscaled.
+                if (FontBase.Count >= 4000)
+                {
+                    RestoreFonts();
+                    FontBase.Clear();
+                }
                 b = t.fontSize;
                 FontBase[id] = b;
-                // Clearing the whole table past 4000 entries bounds its size; entries are then
-                // read again from the texts' current sizes.
-                if (FontBase.Count > 4000) FontBase.Clear();
             }
             var want = b * scale;
             // The 0.05 tolerance avoids assigning fontSize, and so re-layouting text, on every
             // pass.
             if (Mathf.Abs(t.fontSize - want) > 0.05f) t.fontSize = want;
+        }
+
+        private static void RestoreFonts()
+        {
+            var ui = Game.UI;
+            if (ui == null) return;
+            foreach (var first in new[] { ui.TextContentGlobalTransform, ui.TextContentLocalTransform })
+            {
+                if (first == null) continue;
+                foreach (var t in first.GetComponentsInChildren<TMP_Text>(true))
+                {
+                    float b;
+                    if (t != null && FontBase.TryGetValue(t.GetInstanceID(), out b)) t.fontSize = b;
+                }
+            }
         }
 
         public static void Reset()
