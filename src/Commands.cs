@@ -459,10 +459,10 @@ namespace TogetherPlus
             // Parsing uses the invariant culture, so 1.5 reads the same in every locale. Negative
             // values are stored as 0, and text that is not a number prints the usage line.
             Add(new Command { Name = "afktimer", Usage = "/afktimer <minutes>", Description = "Minutes of inactivity before AFK (0 = off).",
-                Run = a => { if (a.Length > 0 && float.TryParse(a[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float m)) { Plugin.Get<StatusFeature>().AfkMinutes.Value = Mathf.Max(0f, m); Game.Say("AFK timer: " + m + " min", 3.2f); } else Game.Say("Usage: /afktimer <minutes>", 3.2f); } });
+                Run = a => { if (a.Length > 0 && float.TryParse(a[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float m)) { Plugin.Get<StatusFeature>().AfkMinutes.Value = m = Mathf.Max(0f, m); Game.Say("AFK timer: " + m + " min", 3.2f); } else Game.Say("Usage: /afktimer <minutes>", 3.2f); } });
 
             Add(new Command { Name = "brbtimer", Usage = "/brbtimer <minutes>", Description = "Minutes of inactivity before BRB (0 = off).",
-                Run = a => { if (a.Length > 0 && float.TryParse(a[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float m)) { Plugin.Get<StatusFeature>().BrbMinutes.Value = Mathf.Max(0f, m); Game.Say("BRB timer: " + m + " min", 3.2f); } else Game.Say("Usage: /brbtimer <minutes>", 3.2f); } });
+                Run = a => { if (a.Length > 0 && float.TryParse(a[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float m)) { Plugin.Get<StatusFeature>().BrbMinutes.Value = m = Mathf.Max(0f, m); Game.Say("BRB timer: " + m + " min", 3.2f); } else Game.Say("Usage: /brbtimer <minutes>", 3.2f); } });
         }
 
         static void RegisterMisc()
