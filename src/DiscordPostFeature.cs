@@ -557,8 +557,8 @@ namespace TogetherPlus
         }
 
         /// <summary>
-        /// For week, month and life, finds the array up to its first "]" and reads each brace pair
-        /// in it, with no nesting, as one row. At most 5 rows are kept, and "Nobody yet" is shown
+        /// For week, month and life, finds the array up to its first "]" outside quoted strings and
+        /// reads each brace pair in it, with no nesting, as one row. At most 5 rows are kept, and "Nobody yet" is shown
         /// when none are found.
         /// </summary>
         string RankingBody(string json)
@@ -573,12 +573,12 @@ namespace TogetherPlus
             string[][] cols = { new[] { "week", de ? "Diese Woche" : "This week" }, new[] { "month", de ? "Dieser Monat" : "This month" }, new[] { "life", de ? "Gesamt" : "All time" } };
             for (int c = 0; c < cols.Length; c++)
             {
-                Match arr = Regex.Match(json, "\"" + cols[c][0] + "\"\\s*:\\s*\\[(.*?)\\]");
+                Match arr = Regex.Match(json, "\"" + cols[c][0] + "\"\\s*:\\s*\\[((?:[^\\]\"]|\"(?:[^\"\\\\]|\\\\.)*\")*)\\]");
                 var rows = new StringBuilder();
                 int rank = 0;
                 if (arr.Success)
                 {
-                    foreach (Match ent in Regex.Matches(arr.Groups[1].Value, @"\{[^}]*\}"))
+                    foreach (Match ent in Regex.Matches(arr.Groups[1].Value, @"\{(?:[^}""]|""(?:[^""\\]|\\.)*"")*\}"))
                     {
                         if (rank >= 5) break;
                         // Example: first row with lobbies 3 and minutes 95 gives "🥇 **Name** – 3
