@@ -478,7 +478,7 @@ namespace TogetherPlus
             if (_history.Any(h => h.Id == f.Id && string.IsNullOrEmpty(h.Group) && !h.Mine && h.MsgId == msgId)) return;   // already shown
             Keep(new Line { Id = f.Id, From = f.Id, Mine = false, Time = when.ToString("dd.MM. HH:mm"), Text = body, MsgId = msgId });
             f.Unread++;
-            Seen(f);
+            if (f.Online) Seen(f);
             Note("<color=#7fc7a4>[From " + f.Display + "]</color> " + body + "  <color=#9aa0a6>(answer in the friends window - F10 - or /fmsg)</color>");
             if (!DndFeature.Active) Sfx.Play("mention", 0.45f);
         }
