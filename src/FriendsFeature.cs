@@ -230,8 +230,8 @@ namespace TogetherPlus
 
         void Load()
         {
-            // The flag is set before reading, so a failed read is not retried and whatever was
-            // parsed before an exception stays in the lists.
+            // The flag is set before reading; a failed read clears the lists and the flag, so the
+            // next call reads again and Save does not write until a read has worked.
             if (_loaded) return;
             _loaded = true;
             try
@@ -282,7 +282,12 @@ namespace TogetherPlus
                     }
                 }
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Friends: could not read the list: " + e.Message); }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Friends: could not read the list: " + e.Message);
+                Friends.Clear(); Incoming.Clear(); Outgoing.Clear(); Blocked.Clear(); Groups.Clear(); _history.Clear();
+                _loaded = false;
+            }
         }
 
         // Mitglieder als "id:name", durch Semikolon getrennt
@@ -320,6 +325,7 @@ namespace TogetherPlus
         /// </summary>
         void Save()
         {
+            if (!_loaded) return;
             try
             {
                 var sb = new StringBuilder();
@@ -614,9 +620,9 @@ namespace TogetherPlus
             if (_history.Any(h => h.Id == f.Id && string.IsNullOrEmpty(h.Group) && !h.Mine && h.MsgId == msgId)) return; // dupe
             Keep(new Line { Id = f.Id, From = f.Id, Mine = false, Time = when.ToString("dd.MM. HH:mm"), Text = body, MsgId = msgId });
             f.Unread++;
-            // Seen also runs for inbox deliveries, so a mailbox message refreshes LastSeen and
-            // LastOnline like a live one.
-            Seen(f);
+            // Live messages were already marked as seen in Handle; inbox deliveries (handled
+            // while _mbBusy is set) do not refresh LastSeen or LastOnline.
+            if (!_mbBusy) Seen(f);
             Note("<color=#7fc7a4>[From " + f.Display + "]</color> " + body + "  <color=#9aa0a6>(answer in the friends window - F10 - or /fmsg)</color>");
             if (!DndFeature.Active) Sfx.Play("mention", 0.45f);
         }
@@ -1739,6 +1745,8 @@ namespace TogetherPlus
         {
             foreach (var f in Friends.Where(x => x.Online)) Send(f.Id, "b");
             foreach (var f in Friends) { Notices.Dismiss("fr" + f.Id); Notices.Dismiss("inv" + f.Id); }
+            foreach (var id in Incoming.Keys) Notices.Dismiss("fr" + id);
+            foreach (var g in Groups) foreach (var id in g.Members.Keys) Notices.Dismiss("inv" + id);
         }
 
         public override void DrawHUD()
