@@ -38,7 +38,7 @@ namespace TogetherPlus
         }
 
         /// <summary>
-        /// Set on the first Load call even if reading fails, so the file is read at most once per
+        /// Set once Load has read the file (or found none), so the file is read at most once per
         /// run.
         /// </summary>
         private static bool _loaded;
@@ -90,11 +90,12 @@ namespace TogetherPlus
         private static void Load()
         {
             if (_loaded) return;
-            _loaded = true;
             try
             {
-                if (!File.Exists(FileName)) return;
+                if (!File.Exists(FileName)) { _loaded = true; return; }
                 string[] lines = File.ReadAllLines(FileName);
+                _loaded = true;
+                int at = 0;
                 foreach (string ln in lines)
                 {
                     // start, end, peak, visitors, name - separated by tabs
@@ -104,7 +105,7 @@ namespace TogetherPlus
                     // name is an optional fifth field, and times are stored as DateTime ticks.
                     if (f.Length < 4 || !long.TryParse(f[0], out a) || !long.TryParse(f[1], out b)
                         || !int.TryParse(f[2], out p) || !int.TryParse(f[3], out v)) continue;
-                    _hist.Add(new Rec { Start = new DateTime(a), End = new DateTime(b), Peak = p, Visitors = v,
+                    _hist.Insert(at++, new Rec { Start = new DateTime(a), End = new DateTime(b), Peak = p, Visitors = v,
                         Name = f.Length > 4 ? f[4] : string.Empty });
                 }
             }
@@ -113,6 +114,7 @@ namespace TogetherPlus
 
         private static void Save()
         {
+            if (!_loaded) return;
             try
             {
                 // Only the newest 500 records are written; with 520 in memory, the first 20 are
