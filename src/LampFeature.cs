@@ -50,6 +50,18 @@ namespace TogetherPlus
 
         public override void OnDisabled()
         {
+            foreach (KeyValuePair<Light, float[]> kv in _own)
+            {
+                if (kv.Key == null) continue;
+                kv.Key.enabled = kv.Value[0] > 0.5f;
+                kv.Key.intensity = kv.Value[1];
+                kv.Key.range = kv.Value[2];
+            }
+            foreach (Lamp l in _lamps)
+            {
+                if (l.GlowMat != null) UnityEngine.Object.Destroy(l.GlowMat);
+                if (l.PoolMat != null) UnityEngine.Object.Destroy(l.PoolMat);
+            }
             if (_root != null) UnityEngine.Object.Destroy(_root);
             _root = null;
             _lamps.Clear();
