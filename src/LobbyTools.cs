@@ -118,7 +118,7 @@ namespace TogetherPlus
             if (browsing && Rect_(filter, out Rect f) && Rect_(joinB, out Rect j) && _mode == Mode.None)
             {
                 float inset = f.height * 0.3f;
-                var sr = new Rect(f.xMax + inset, f.y, Mathf.Max(80, j.xMax - f.xMax - inset), f.height);
+                var sr = new Rect(f.xMax + inset, f.y, Mathf.Max(80, j.xMin - f.xMax - 2 * inset), f.height);
                 so.Query = GameSkin.Input(sr, so.Query, 40, "Search lobby by name");
             }
 
