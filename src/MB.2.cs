@@ -119,7 +119,7 @@ namespace TogetherPlus
                     int i = V.Count; V.Add(end == 0 ? from : to); UV.Add(new Vector2(.5f, .5f));
                     // The index b + end*(sides+1) + s reads vertex s of ring 0 or ring 1.
                     for (int s = 0; s <= sides; s++) { V.Add(V[b + end * (sides + 1) + s]); UV.Add(new Vector2(.5f + .5f * Mathf.Cos(2 * Mathf.PI * s / sides), .5f + .5f * Mathf.Sin(2 * Mathf.PI * s / sides))); }
-                    for (int s = 0; s < sides; s++) { if (end == 1) { T[sub].Add(i); T[sub].Add(i + 1 + s); T[sub].Add(i + 2 + s); } else { T[sub].Add(i); T[sub].Add(i + 2 + s); T[sub].Add(i + 1 + s); } }
+                    for (int s = 0; s < sides; s++) { if (end == 0) { T[sub].Add(i); T[sub].Add(i + 1 + s); T[sub].Add(i + 2 + s); } else { T[sub].Add(i); T[sub].Add(i + 2 + s); T[sub].Add(i + 1 + s); } }
                 }
         }
         // surface of revolution around the y axis through c
