@@ -129,7 +129,7 @@ namespace TogetherPlus
                     UV.Add(new Vector2(0.5f + 0.5f * Mathf.Cos(2f * Mathf.PI * i / sides), 0.5f + 0.5f * Mathf.Sin(2f * Mathf.PI * i / sides))); }
                 for (int i = 0; i < sides; i++)
                 {
-                    if (j == 1) { T[sub].Add(cb0); T[sub].Add(cb0 + 1 + i); T[sub].Add(cb0 + 2 + i); }
+                    if (j == 0) { T[sub].Add(cb0); T[sub].Add(cb0 + 1 + i); T[sub].Add(cb0 + 2 + i); }
                     else        { T[sub].Add(cb0); T[sub].Add(cb0 + 2 + i); T[sub].Add(cb0 + 1 + i); }
                 }
             }
