@@ -21,7 +21,7 @@ namespace TogetherPlus
             if (se == null || !se.Enabled.Value) return;
             // A negative _sesHour means the form has not been set up yet, so the first draw starts
             // it one hour from now on the full hour, e.g. at 18:40 it shows 19:00.
-            if (_sesHour < 0) { var nx = System.DateTime.Now.AddHours(1); _sesHour = nx.Hour; _sesMin = 0; }
+            if (_sesHour < 0) { var nx = System.DateTime.Now.AddHours(1); _sesHour = nx.Hour; _sesMin = 0; _sesDay = (nx.Date - System.DateTime.Today).Days; }
             GL("Planned sessions", _section);
             Card(delegate
             {
