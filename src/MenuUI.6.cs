@@ -58,7 +58,7 @@ namespace TogetherPlus
                 _statusIn = GUILayout.TextField(_statusIn, 60, GUILayout.Width(330));
                 // Thanks to short-circuiting, the Save button exists only while the draft differs
                 // from the stored status, and the saved value is trimmed.
-                if (_statusIn != (fr.StatusText.Value ?? string.Empty) && Btn("Save", 80f, _btnOn)) fr.StatusText.Value = _statusIn.Trim();
+                if (_statusIn != (fr.StatusText.Value ?? string.Empty) && Btn("Save", 80f, _btnOn)) { fr.StatusText.Value = _statusIn.Trim(); _statusIn = fr.StatusText.Value ?? string.Empty; }
                 GUILayout.EndHorizontal();
                 GL("Share your code so others can add you without meeting in a lobby. Your status is shown in your friends' lists.", _hint);
             });
