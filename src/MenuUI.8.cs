@@ -123,6 +123,8 @@ namespace TogetherPlus
         private string _restoreIn = "";
         private string _bdayIn = "";
         private string _chatText = "";
+        private string _groupText = "";
+        private bool _groupInput;
         private string _codeIn = "";
         private string _nickIn = "";
         private string _groupName = "";
@@ -2072,7 +2074,9 @@ namespace TogetherPlus
                         GL("<color=#9a8f90>" + line.Time + "</color>  <b>" + sender + ":</b> " + line.Text, _richS);
                     }
                     FriendsFeature.Group group = g;
+                    _groupInput = true;
                     ChatInput(t => fr.GroupMessage(group, t));
+                    _groupInput = false;
                     if (myLobby.Length > 0 && Btn("Invite the group to my lobby", 240f, _btnOn))
                         fr.InviteGroup(g);
 
@@ -2268,15 +2272,23 @@ namespace TogetherPlus
         private void ChatInput(Action<string> send)
         {
             GUILayout.BeginHorizontal();
-            GUI.SetNextControlName("tp_fchat");
-            _chatText = GUILayout.TextField(_chatText ?? "", 280, GUILayout.Width(470f));
+            string control = _groupInput ? "tp_gchat" : "tp_fchat";
+            GUI.SetNextControlName(control);
+            string text = GUILayout.TextField((_groupInput ? _groupText : _chatText) ?? "", 280, GUILayout.Width(470f));
+            if (_groupInput)
+                _groupText = text;
+            else
+                _chatText = text;
             bool enter = Event.current.type == EventType.KeyDown
                          && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter)
-                         && GUI.GetNameOfFocusedControl() == "tp_fchat";
-            if ((Btn("Send", 90f, _btnOn) || enter) && _chatText.Trim().Length > 0)
+                         && GUI.GetNameOfFocusedControl() == control;
+            if ((Btn("Send", 90f, _btnOn) || enter) && text.Trim().Length > 0)
             {
-                send(_chatText);
-                _chatText = "";
+                send(text);
+                if (_groupInput)
+                    _groupText = "";
+                else
+                    _chatText = "";
                 if (enter)
                     Event.current.Use();
             }
