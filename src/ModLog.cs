@@ -87,7 +87,7 @@ namespace TogetherPlus
 
         public static string Pretty(Entry e)
         {
-            string what = e.Action == "role" ? "set role of" : e.Action == "unmute" ? "unmuted" : e.Action == "unban" ? "unbanned" : e.Action + (e.Action.EndsWith("e") ? "d" : "ed");
+            string what = e.Action == "role" ? "set role of" : e.Action == "unmute" ? "unmuted" : e.Action == "unban" ? "unbanned" : e.Action == "ban" ? "banned" : e.Action + (e.Action.EndsWith("e") ? "d" : "ed");
             return e.Actor + " " + what + " " + e.TargetName + (string.IsNullOrEmpty(e.Detail) ? "" : "  (" + e.Detail + ")");
         }
     }
