@@ -518,7 +518,7 @@ namespace TogetherPlus
                     PlayerInfo? p = Find(a[0]);
                     if (p == null) { Game.Say("Player not found.", 3.2f); return; }
                     float minutes = mod.DefaultMuteMinutes.Value;
-                    if (a.Length > 1) float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out minutes);
+                    if (a.Length > 1 && !float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out minutes)) minutes = mod.DefaultMuteMinutes.Value;
                     mod.Mute(p.Value, minutes);
                 },
                 Complete = a => a.Length == 1 ? PlayerNames(a) : null,

@@ -86,6 +86,9 @@ namespace TogetherPlus.Tests
                 two.Beta.Type("free line");
                 string seen = two.Alpha.WaitFor("Beta: free line");
                 Assert.DoesNotContain("muted line", two.Alpha.All);
+                // Minutes that are not a number give the default length, not a permanent mute.
+                two.Alpha.Type("/mute Beta 5x");
+                two.Alpha.Until(@"Beta \(10 min left\)", "/mutes", "!screen");
             }
         }
 
