@@ -64,7 +64,11 @@ namespace TogetherPlus
                         locked.Add(kv.Key.ToString());
                 }
             }
-            catch (Exception ex) { Plugin.Log.LogDebug("Outfit unlock check: " + ex.Message); }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogDebug("Outfit unlock check: " + ex.Message);
+                throw new Exception("The outfit could not be checked for locked pieces.");
+            }
             return locked;
         }
 
