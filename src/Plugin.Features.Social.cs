@@ -511,9 +511,10 @@ namespace TogetherPlus
             // Our own messages coming back are dropped, because Do has already applied them.
             if (sender != null && self != null && sender == self) return;
             string key = p[1] + "|" + (p.Length > 2 ? p[2] : string.Empty);
-            // The same key within 1.5 seconds of a local change is taken as its echo and dropped
-            // once. Clearing _lastLocal lets a second identical message through.
-            if (key == _lastLocal && Time.unscaledTime - _lastLocalT < 1.5f) { _lastLocal = null; return; }
+            // When the sender can't be compared, the same key within 1.5 seconds of a local change
+            // is taken as its echo and dropped once. Clearing _lastLocal lets a second identical
+            // message through.
+            if ((sender == null || self == null) && key == _lastLocal && Time.unscaledTime - _lastLocalT < 1.5f) { _lastLocal = null; return; }
             Apply(p[1], p.Length > 2 ? p[2] : string.Empty);
         }
 
@@ -548,7 +549,7 @@ namespace TogetherPlus
                 string piece = (it.Done ? "1" : "0") + it.Text + "~";
                 // An item is at most 62 characters with its flag and '~', so at least two full
                 // items always fit in 170.
-                if (sb.Length + piece.Length > 170) break; // stay in one packet
+                if (sb.Length + piece.Length > 170) return; // a partial list would replace the full one elsewhere
                 sb.Append(piece);
             }
             GtNet.Send("O|S|" + sb);

@@ -322,6 +322,12 @@ namespace TogetherPlus.Tests
                 string pass = Settled(two.Beta, @"\] paint fence @", "old item");
                 Assert.Contains("] buy milk @", pass);
                 Assert.DoesNotContain("old item", pass);
+                // A list longer than one snapshot packet stays whole at Beta after the next snapshot.
+                string item = new string('x', 50);
+                two.Alpha.Type("/todo add " + item + "1", "/todo add " + item + "2", "/todo add " + item + "3", "/todo add " + item + "4", "!wait 46", "/todo done 6", "!screen")
+                    .WaitFor("6. " + item + "4");
+                two.Beta.Type("!wait 2");
+                Screen(two.Beta, @"\] " + item + @"4 @");
                 two.Alpha.Type("/todo clear", "!wait 2");
                 two.Beta.Type("!wait 2");
                 Assert.DoesNotContain("buy milk", Settled(two.Beta, "Lobby To-Do List", "buy milk"));
