@@ -321,7 +321,7 @@ sealed partial class SeasonFeature : Feature
             var toCam = Vector3.Cross(right, playerPos - top).normalized;
             var forward = Vector3.Cross(toCam, right);
             _rays[i].position = top;
-            _rays[i].rotation = Quaternion.LookRotation(forward, -right);
+            _rays[i].rotation = Quaternion.LookRotation(forward, right);
             _rays[i].localScale = new Vector3(3.5f + i % 2 * 2, 44f, 1f);
             float pulse = 0.55f + 0.45f * Mathf.Sin(Time.time * 0.35f + _rayPhase![i]);
             _rayMats[i].color = new Color(1f, 0.93f, 0.68f, 0.1f * pulse);
