@@ -162,7 +162,17 @@ internal sealed partial class SeasonFeature : Feature
 
     private void SkyClear()
     {
-        if (_skyGo != null) { UnityEngine.Object.Destroy(_skyGo); }
+        if (_skyGo != null)
+        {
+            foreach (var mf in _skyGo.GetComponentsInChildren<MeshFilter>(true))
+            {
+                if (mf.sharedMesh != null) { UnityEngine.Object.Destroy(mf.sharedMesh); }
+            }
+            UnityEngine.Object.Destroy(_skyGo);
+        }
+        if (_starMat != null) { UnityEngine.Object.Destroy(_starMat); }
+        if (_moonMat != null) { UnityEngine.Object.Destroy(_moonMat); }
+        if (_glowMat != null) { UnityEngine.Object.Destroy(_glowMat); }
         _skyGo = null; _starMesh = null; _starMat = null; _moonMat = null; _glowMat = null;
         _skyFade = 0f;
     }
@@ -271,7 +281,13 @@ internal sealed partial class SeasonFeature : Feature
 
     private void RainbowHide()
     {
-        if (_rbGo != null) { UnityEngine.Object.Destroy(_rbGo); }
+        if (_rbGo != null)
+        {
+            var mf = _rbGo.GetComponent<MeshFilter>();
+            if (mf != null && mf.sharedMesh != null) { UnityEngine.Object.Destroy(mf.sharedMesh); }
+            UnityEngine.Object.Destroy(_rbGo);
+        }
+        if (_rbMat != null) { UnityEngine.Object.Destroy(_rbMat); }
         _rbGo = null; _rbMat = null;
     }
 
