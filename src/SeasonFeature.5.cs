@@ -585,6 +585,10 @@ namespace TogetherPlus
                 UnityEngine.Object.Destroy(_snowGo);
             }
             IcicleClear();
+            if (_snowMesh != null)
+            {
+                UnityEngine.Object.Destroy(_snowMesh);
+            }
             _snowGo = null;
             _snowMesh = null;
             _snowBuilt = false;
@@ -744,6 +748,10 @@ namespace TogetherPlus
             if (_printGo != null)
             {
                 UnityEngine.Object.Destroy(_printGo);
+            }
+            if (_printMesh != null)
+            {
+                UnityEngine.Object.Destroy(_printMesh);
             }
             _printGo = null;
             _printMesh = null;
