@@ -259,6 +259,16 @@ namespace TogetherPlus
 
         void AuroraHide()
         {
+            if (_auR != null)
+                foreach (var r in _auR)
+                {
+                    if (r == null) continue;
+                    var mf = r.GetComponent<MeshFilter>();
+                    if (mf != null && mf.sharedMesh != null) UnityEngine.Object.Destroy(mf.sharedMesh);
+                }
+            if (_auM != null)
+                foreach (var m in _auM)
+                    if (m != null) UnityEngine.Object.Destroy(m);
             if (_auGo != null) UnityEngine.Object.Destroy(_auGo);
             _auGo = null; _auR = null; _auM = null; _auK = 0f;
         }
