@@ -722,7 +722,7 @@ namespace TogetherPlus
             // Most actions get a past tense by adding "d" or "ed": "mute" becomes "muted" and
             // "kick" becomes "kicked". "role", "unmute" and "unban" have fixed phrases. A detail,
             // if there is one, is appended in parentheses.
-            return (e.Actor + " " + (e.Action == "role" ? "set role of" : e.Action == "unmute" ? "unmuted" : e.Action == "unban" ? "unbanned" : e.Action + (e.Action.EndsWith("e") ? "d" : "ed")) + " " + e.TargetName + (string.IsNullOrEmpty(e.Detail) ? string.Empty : "  (" + e.Detail + ")"));
+            return (e.Actor + " " + (e.Action == "role" ? "set role of" : e.Action == "unmute" ? "unmuted" : e.Action == "unban" ? "unbanned" : e.Action == "ban" ? "banned" : e.Action + (e.Action.EndsWith("e") ? "d" : "ed")) + " " + e.TargetName + (string.IsNullOrEmpty(e.Detail) ? string.Empty : "  (" + e.Detail + ")"));
         }
     }
 }
