@@ -129,7 +129,7 @@ namespace TogetherPlus
             var self = GtNet.SelfSteamId();
             if (sender != null && self != null && sender == self) return;
             var key = p[1] + "|" + (p.Length > 2 ? p[2] : "");
-            if (key == _lastLocal && Time.unscaledTime - _lastLocalT < 1.5f) { _lastLocal = null; return; }
+            if ((sender == null || self == null) && key == _lastLocal && Time.unscaledTime - _lastLocalT < 1.5f) { _lastLocal = null; return; }
             Apply(p[1], p.Length > 2 ? p[2] : "");
         }
 
@@ -155,7 +155,7 @@ namespace TogetherPlus
             foreach (var it in _todo)
             {
                 var e = (it.Done ? "1" : "0") + it.Text + "~";
-                if (sb.Length + e.Length > 170) break;        // datagram limit
+                if (sb.Length + e.Length > 170) return;       // datagram limit; a partial list would replace the full one elsewhere
                 sb.Append(e);
             }
             GtNet.Send("O|S|" + sb);
