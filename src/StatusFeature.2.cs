@@ -460,7 +460,7 @@ namespace TogetherPlus
         /// </summary>
         public static string ClockText(int offsetMin, bool h24)
         {
-            DateTime u = DateTime.UtcNow.AddMinutes(offsetMin);
+            DateTime u = DateTime.UtcNow.AddMinutes(offsetMin % (24 * 60));
             return h24
                 ? u.ToString("HH:mm", CultureInfo.InvariantCulture)
                 : u.ToString("h:mm tt", CultureInfo.InvariantCulture);
