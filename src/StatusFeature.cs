@@ -305,6 +305,7 @@ namespace TogetherPlus
             // back online, which also resets the game status when SetGameStatus is on, and
             // ApplyTag(true) writes the plain name into the HUD and the tag.
             OwnTagRestore();
+            try { RestoreOthers(); } catch { }
             try { TMPro.TMPro_EventManager.TEXT_CHANGED_EVENT.Remove(OnTextChanged); } catch { }
             _fx.Clear();
             SetState(State.Online, string.Empty, false);
@@ -469,6 +470,29 @@ namespace TogetherPlus
                 }
             }
             catch (Exception e) { Plugin.Log.LogDebug("Own name tag: " + e.Message); }
+        }
+
+        /// <summary>Puts the game's name back on one other player's tag that was decorated.</summary>
+        private void RestoreOther(PlayerInfo p)
+        {
+            string last;
+            if (!_lastApplied.TryGetValue(p.SteamId, out last)) return;
+            _lastApplied.Remove(p.SteamId);
+            _fx.Remove(p.SteamId);
+            TMP_Text tag = NameTextField != null && p.Controller != null ? NameTextField.GetValue(p.Controller) as TMP_Text : null;
+            if (tag == null) return;
+            if (tag.text == last) tag.text = p.Name;
+            tag.ForceMeshUpdate();
+        }
+
+        /// <summary>Puts the game's names back on all other players' decorated tags.</summary>
+        private void RestoreOthers()
+        {
+            if (_lastApplied.Count == 0) return;
+            foreach (PlayerInfo p in Game.Players())
+                if (!p.IsSelf && !string.IsNullOrEmpty(p.SteamId)) RestoreOther(p);
+            foreach (string k in _lastApplied.Keys) _fx.Remove(k);
+            _lastApplied.Clear();
         }
 
         private void OwnTagRestore()
@@ -640,7 +664,7 @@ namespace TogetherPlus
             // The sender's local time is rebuilt from UTC plus their offset, so every viewer sees
             // the same clock. Example: offset 120 at 10:30 UTC gives "12:30", or "12:30 PM" in
             // 12-hour form.
-            DateTime utc = DateTime.UtcNow.AddMinutes(offsetMin);
+            DateTime utc = DateTime.UtcNow.AddMinutes(offsetMin % (24 * 60));
             return h24 ? utc.ToString("HH:mm", CultureInfo.InvariantCulture) : utc.ToString("h:mm tt", CultureInfo.InvariantCulture);
         }
 
@@ -1049,7 +1073,8 @@ namespace TogetherPlus
             // enough.
             bool animState = false;
             foreach (Deco d in Others.Values) if (d.Gradient && d.Scroll) animState = true;
-            if (!ShowOthers.Value || Time.unscaledTime < _nextOthers) return;
+            if (!ShowOthers.Value) { RestoreOthers(); return; }
+            if (Time.unscaledTime < _nextOthers) return;
             _nextOthers = Time.unscaledTime + (animState ? 0.1f : 0.5f);
 
             foreach (PlayerInfo p in Game.Players())
@@ -1058,7 +1083,7 @@ namespace TogetherPlus
                 // touched; other tags keep the game's text.
                 if (p.IsSelf || p.Controller == null || string.IsNullOrEmpty(p.SteamId)) continue;
                 Deco d;
-                if (!Others.TryGetValue(p.SteamId, out d)) continue;
+                if (!Others.TryGetValue(p.SteamId, out d)) { RestoreOther(p); continue; }
                 TMP_Text tag = NameTextField != null ? NameTextField.GetValue(p.Controller) as TMP_Text : null;
                 if (tag == null) continue;
 
