@@ -407,7 +407,7 @@ namespace TogetherPlus
                     {
                         float t = i / (float)rate;
                         float env = Mathf.Min(1f, i / 90f) * Mathf.Exp(-t / (decay * decays[h] * 0.45f));
-                        if (env < 0.0005f) break;
+                        if (i >= 90 && env < 0.0005f) break;
                         buf[start + i] += Mathf.Sin(w * i) * gains[h] * env * accent * 0.3f;
                     }
                 }
