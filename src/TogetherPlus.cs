@@ -414,7 +414,12 @@ namespace TogetherPlus
             _scanSig = sig;
             // The previous textures are destroyed before the list is rebuilt, so nothing keeps a
             // picture from the last scan.
-            foreach (var m in Mine) if (m.Tex != null) UnityEngine.Object.Destroy(m.Tex);
+            foreach (var m in Mine)
+            {
+                TMP_SpriteAsset a;
+                if (Assets.TryGetValue(m.Hash, out a) && a != null && a.spriteSheet == m.Tex) { Drop(a); Assets.Remove(m.Hash); }
+                if (m.Tex != null) UnityEngine.Object.Destroy(m.Tex);
+            }
             Mine.Clear();
             foreach (var f in files)
             {
@@ -583,7 +588,11 @@ namespace TogetherPlus
                 tex.hideFlags = HideFlags.HideAndDontSave;
                 var asset = MakeAsset(tex, hash);
                 if (asset == null) return;
-                if (Assets.Count > 300) Assets.Clear();
+                if (Assets.Count > 300)
+                {
+                    foreach (var kv in Assets) Drop(kv.Value);
+                    Assets.Clear();
+                }
                 Assets[hash] = asset;
                 Resolve();
             }
@@ -685,6 +694,19 @@ namespace TogetherPlus
             return a.name.StartsWith("TPS_") ? a.name.Substring(4) : string.Empty;
         }
 
+        // Takes a sprite asset out of the emoji fallbacks and destroys it with its material;
+        // its texture too, unless one of your own pictures still uses it.
+        static void Drop(TMP_SpriteAsset a)
+        {
+            if (a == null) return;
+            var fb = EmojiSprites.Asset != null ? EmojiSprites.Asset.fallbackSpriteAssets : null;
+            if (fb != null) fb.Remove(a);
+            var tex = a.spriteSheet;
+            if (tex != null && !Mine.Any(delegate(Own o) { return o.Tex == tex; })) UnityEngine.Object.Destroy(tex);
+            if (a.material != null) UnityEngine.Object.Destroy(a.material);
+            UnityEngine.Object.Destroy(a);
+        }
+
         void Resolve()
         {
             // Runs over a copy, because lines are taken out of Pending while the loop is going.
@@ -703,8 +725,8 @@ namespace TogetherPlus
             // Every sticker named in your own line is uploaded, not only the first one.
             if (own) foreach (Match own2 in TokenRx.Matches(t.text)) OnOwnLine(own2.Groups[1].Value);
             if (!own && !Allowed(sender)) return;
-            // The wait records the first token's name only, and that is the name Tick requests.
-            if (!Fill(t, sender)) Pending.Add(new Wait { Line = t, Sender = sender, Name = m.Groups[1].Value, Since = Time.unscaledTime });
+            // The wait records the first token still missing after Fill, and that is the name Tick requests.
+            if (!Fill(t, sender)) Pending.Add(new Wait { Line = t, Sender = sender, Name = TokenRx.Match(t.text ?? string.Empty).Groups[1].Value, Since = Time.unscaledTime });
         }
 
         // A sprite asset with one picture as its only glyph, so `<sprite name="tps_hash">`
