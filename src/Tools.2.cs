@@ -163,7 +163,12 @@ namespace TogetherPlus
 
         public static void DeleteProfile(string name)
         {
-            try { File.Delete(Path.Combine(Dir, Clean(name) + ".profile")); Game.Say("Profile \"" + name + "\" deleted.", 3.2f); }
+            try
+            {
+                string path = Path.Combine(Dir, Clean(name) + ".profile");
+                if (!File.Exists(path)) { Game.Say("No profile called \"" + name + "\".", 3.2f); return; }
+                File.Delete(path); Game.Say("Profile \"" + name + "\" deleted.", 3.2f);
+            }
             catch (Exception e) { Game.Say("Could not delete: " + e.Message, 3.2f); }
         }
 
