@@ -224,7 +224,9 @@ namespace TogetherPlus
         {
             // The file name uses the cleaned name, while the chat message repeats the name as
             // typed.
-            try { File.Delete(Path.Combine(Dir, Clean(name) + ".profile")); Game.Say("Profile \"" + name + "\" deleted.", 3.2f); }
+            string file = Path.Combine(Dir, Clean(name) + ".profile");
+            if (!File.Exists(file)) { Game.Say("No profile called \"" + name + "\".", 3.2f); return; }
+            try { File.Delete(file); Game.Say("Profile \"" + name + "\" deleted.", 3.2f); }
             catch (Exception e) { Game.Say("Could not delete: " + e.Message, 3.2f); }
         }
 
