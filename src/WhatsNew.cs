@@ -172,7 +172,8 @@ namespace TogetherPlus
                 if (l.Trim() == "---" || System.Text.RegularExpressions.Regex.IsMatch(l.Trim(), @"^\*\*\d+\.\d+\.\d+\*\*$")) break;
                 AppendLine(sb, l);
             }
-            return sb.ToString().Trim();
+            string section = sb.ToString().Trim();
+            return section.Length == 0 ? null : section;
         }
 
         static void AppendLine(StringBuilder sb, string l)
