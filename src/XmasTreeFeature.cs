@@ -35,6 +35,8 @@ namespace TogetherPlus
         private float _nextCast;
         private float _nextCheck;
         private readonly List<Light> _lights = new List<Light>();
+        private readonly List<Object> _owned = new List<Object>();
+        private static Material _needle;
         private static readonly Color TreeLine = new Color(0.03f, 0.13f, 0.07f);
 
         protected override void BindSettings(ConfigFile cfg)
@@ -52,6 +54,8 @@ namespace TogetherPlus
             if (_tree != null) Object.Destroy(_tree);
             _tree = null;
             _lights.Clear();
+            foreach (Object o in _owned) if (o != null) Object.Destroy(o);
+            _owned.Clear();
         }
 
         public void SetHost(Vector3 p)
@@ -457,6 +461,7 @@ namespace TogetherPlus
             {
                 Material bm = new Material(bodyMat);
                 bm.hideFlags = HideFlags.HideAndDontSave;
+                _owned.Add(bm);
                 bodyMat = bm;
                 bodyMat.EnableKeyword("_EMISSION");
                 bodyMat.SetTexture("_EmissionMap", glow);
@@ -468,6 +473,7 @@ namespace TogetherPlus
                 mesh, new Material[] { bodyMat, NeedleMat() });
             Mesh solid = new Mesh();
             solid.name = "TP_xmas_solid";
+            _owned.Add(solid);
             solid.indexFormat = mesh.indexFormat;
             solid.vertices = mesh.vertices;
             solid.normals = mesh.normals;
@@ -501,6 +507,7 @@ namespace TogetherPlus
 
         private static Material NeedleMat()
         {
+            if (_needle != null) return _needle;
             Texture2D tex = Models.Tex("t_xmas_branch.png");
             Material m = tex != null ? Gfx.Lit(Color.white, 0.05f, tex) : null;
             if (m == null) return Gfx.Lit(new Color(0.18f, 0.42f, 0.2f), 0.05f);
@@ -513,6 +520,7 @@ namespace TogetherPlus
             m.EnableKeyword("_ALPHATEST_ON");
             m.SetOverrideTag("RenderType", "TransparentCutout");
             m.renderQueue = 2450;
+            _needle = m;
             return m;
         }
 
