@@ -662,12 +662,12 @@ namespace TogetherPlus
                 // the find box sits between the filters button and the join button
                 if (_mode == Mode.None)
                 {
-                    // The gap is 30% of the filter button's height; the box stretches to the join
-                    // button's right edge but is never narrower than 80. For example, a 50px
-                    // button gives a 15px gap.
+                    // The gap is 30% of the filter button's height on each side; the box ends
+                    // that gap before the join button's left edge but is never narrower than 80.
+                    // For example, a 50px button gives a 15px gap.
                     float h = boxRect.height * 0.30f;
                     Rect box = new Rect(boxRect.xMax + h, boxRect.y,
-                        Mathf.Max(80, joinRect.xMax - boxRect.xMax - h), boxRect.height);
+                        Mathf.Max(80, joinRect.xMin - boxRect.xMax - 2 * h), boxRect.height);
                     // The box is drawn only while no panel is open.
                     so.Query = GameSkin.Input(box, so.Query, 40, "Search lobby by name");
                 }
