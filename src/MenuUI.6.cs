@@ -257,7 +257,7 @@ namespace TogetherPlus
                         var fr2 = fr.Get(l.From); if (fr2 != null && !l.Mine) who2 = fr2.Display;
                         GL("<color=#9a8f90>" + l.Time + "</color>  <b>" + who2 + ":</b> " + l.Text, _richS);
                     }
-                    ChatInput(t => fr.GroupMessage(g, t));
+                    ChatInput(t => fr.GroupMessage(g, t), true);
                     if (myLobby.Length > 0 && Btn("Invite the group to my lobby", 240f, _btnOn)) fr.InviteGroup(g);
                     // Only the group's owner gets the add and remove controls.
                     if (g.Owner == FriendsFeature.MyId)

@@ -79,26 +79,29 @@ namespace TogetherPlus
 
         /// <summary>
         /// A message is sent either by the Send button or by Return or keypad Enter while the field
-        /// named tp_fchat has focus. Text that is empty or only whitespace is ignored and left in
-        /// the field. Otherwise the untrimmed text goes to send and the field is cleared. The field
-        /// accepts at most 280 characters.
+        /// named tp_fchat (tp_gchat for a group) has focus. Text that is empty or only whitespace is
+        /// ignored and left in the field. Otherwise the untrimmed text goes to send and the field is
+        /// cleared. The field accepts at most 280 characters. A group chat keeps its own text, so a
+        /// friend chat open at the same time does not send it.
         /// </summary>
-        void ChatInput(Action<string> send)
+        void ChatInput(Action<string> send, bool group = false)
         {
             GUILayout.BeginHorizontal();
             // The name must be set right before the TextField so that it attaches to that field.
             // The focus check below compares against this name.
-            GUI.SetNextControlName("tp_fchat");
-            _chatText = GUILayout.TextField(_chatText ?? string.Empty, 280, GUILayout.Width(470f));
+            string control = group ? "tp_gchat" : "tp_fchat";
+            GUI.SetNextControlName(control);
+            string text = GUILayout.TextField((group ? _groupText : _chatText) ?? string.Empty, 280, GUILayout.Width(470f));
+            if (group) _groupText = text; else _chatText = text;
             bool enter = Event.current.type == EventType.KeyDown
                          && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter)
-                         && GUI.GetNameOfFocusedControl() == "tp_fchat";
+                         && GUI.GetNameOfFocusedControl() == control;
             if (Btn("Send", 90f, _btnOn) || enter)
             {
-                if (_chatText.Trim().Length > 0)
+                if (text.Trim().Length > 0)
                 {
-                    send(_chatText);
-                    _chatText = string.Empty;
+                    send(text);
+                    if (group) _groupText = string.Empty; else _chatText = string.Empty;
                     // The Enter event is consumed only when a message was actually sent, so later
                     // controls do not also react to the same key press.
                     if (enter) Event.current.Use();

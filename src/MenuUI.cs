@@ -144,6 +144,7 @@ namespace TogetherPlus
         private string _restoreIn = string.Empty;
         private string _bdayIn = string.Empty;
         private string _chatText = string.Empty;
+        private string _groupText = string.Empty;
         private string _codeIn = string.Empty;
         private bool _showRestore;
         private string _statusIn;

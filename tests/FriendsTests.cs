@@ -199,6 +199,10 @@ namespace TogetherPlus.Tests
                 two.Beta.WaitFor(@"Alpha added you to the group ""Crew""");
                 two.Alpha.Type("!field 4 hello crew", "!click Send 2");
                 two.Beta.WaitFor(@"\[Crew\] Alpha:</color> hello crew");
+                // Enter in the group's field, with the friend chat open above it, goes to the group.
+                two.Alpha.Type("!field 4 second line", "!key Return");
+                two.Beta.WaitFor(@"\[Crew\] Alpha:</color> second line");
+                Assert.DoesNotContain(@"[From Alpha]</color> second line", two.Beta.All);
                 ClickExact(two.Beta, "Leave");
                 two.Alpha.WaitFor(@"\[Crew\]</color> Beta left the group");
             }
