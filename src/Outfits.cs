@@ -97,7 +97,11 @@ namespace TogetherPlus
                         bad.Add(kv.Key.ToString());
                 }
             }
-            catch (Exception e) { Plugin.Log.LogDebug("Outfit unlock check: " + e.Message); }
+            catch (Exception e)
+            {
+                Plugin.Log.LogDebug("Outfit unlock check: " + e.Message);
+                throw new Exception("The outfit could not be checked for locked pieces.");
+            }
             return bad;
         }
 
