@@ -29,14 +29,15 @@ namespace TogetherPlus
         static string File_ { get { return Plugin.SharedFile("togetherplus-friend-activity"); } }
         static void Load()
         {
-            // Runs once per session, and the readers of the feed call it first; a missing file
-            // leaves the feed empty.
+            // Runs once per session once the file has been read (or found missing), and the
+            // readers of the feed call it first; a missing file leaves the feed empty.
             if (_loaded) return;
-            _loaded = true;
             try
             {
-                if (!System.IO.File.Exists(File_)) return;
-                foreach (string l in System.IO.File.ReadAllLines(File_))
+                if (!System.IO.File.Exists(File_)) { _loaded = true; return; }
+                string[] lines = System.IO.File.ReadAllLines(File_);
+                _loaded = true;
+                foreach (string l in lines)
                 {
                     // Each line holds the sender id, kind, value, time in ticks and a 1/0
                     // congratulated flag. Lines with fewer than five fields, or with an unparsable
@@ -51,6 +52,7 @@ namespace TogetherPlus
         }
         static void Save()
         {
+            if (!_loaded) return;
             try
             {
                 // Writes the same five-field format that Load reads, replacing the whole file.
