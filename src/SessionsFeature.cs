@@ -145,21 +145,24 @@ namespace TogetherPlus
                 return;
             }
 
-            // Set before reading, so a read that fails partway is not retried, and the sessions
-            // read up to that point are kept.
-            _loaded = true;
+            // Set once the file has been read (or found missing), so a read that fails is tried
+            // again and Save does not write before it worked.
             try
             {
                 if (!File.Exists(FileName))
                 {
+                    _loaded = true;
                     return;
                 }
+
+                string[] lines = File.ReadAllLines(FileName);
+                _loaded = true;
 
                 // Each line needs at least nine tab-separated fields: id, title, note, start
                 // ticks, minutes, host, host id, mine flag and message id. A tenth Reminded flag
                 // is optional. Lines that are short or have unparseable numbers are skipped.
                 // Started is not stored, so a join offer can appear again after a restart.
-                foreach (string line in File.ReadAllLines(FileName))
+                foreach (string line in lines)
                 {
                     string[] p = line.Split('\t');
                     long ticks;
@@ -193,6 +196,11 @@ namespace TogetherPlus
 
         private void Save()
         {
+            if (!_loaded)
+            {
+                return;
+            }
+
             try
             {
                 // Drops sessions that ended more than a day ago, but only if they have no Discord
