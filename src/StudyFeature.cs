@@ -64,18 +64,19 @@ namespace TogetherPlus
         private static string Key(DateTime d) { return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
 
         /// <summary>
-        /// Runs at most once, even when reading fails, because _loaded is set before the try. A
+        /// Runs until the file has been read (or found missing); a failed read is tried again. A
         /// line is skipped unless it splits into exactly two parts with an integer second, and a
         /// date that appears twice keeps the later line's value.
         /// </summary>
         private void Load()
         {
             if (_loaded) return;
-            _loaded = true;
             try
             {
-                if (!System.IO.File.Exists(File_)) return;
-                foreach (string raw in System.IO.File.ReadAllLines(File_))
+                if (!System.IO.File.Exists(File_)) { _loaded = true; return; }
+                string[] lines = System.IO.File.ReadAllLines(File_);
+                _loaded = true;
+                foreach (string raw in lines)
                 {
                     string[] p = raw.Split(' ');
                     int s;
@@ -88,8 +89,9 @@ namespace TogetherPlus
         private void Save()
         {
             // _dirty is cleared before the write, so a failed write is only logged; it is not
-            // retried until another Flush marks the data dirty.
-            if (!_dirty) return;
+            // retried until another Flush marks the data dirty. Nothing is written before the file
+            // has been read.
+            if (!_dirty || !_loaded) return;
             _dirty = false;
             try
             {
