@@ -1,4 +1,4 @@
-// Jobs J26-J32: join/leave notices and friends, private messages, the host's announcement, do not
+// Join/leave notices and friends, private messages, the host's announcement, do not
 // disturb, chat size, stickers, the Discord lobby post.
 using System;
 using System.Globalization;
@@ -20,7 +20,7 @@ namespace TogetherPlus.Tests
         readonly Player _p;
         public ChatExtrasTests(Player p) { _p = p; }
 
-        // J26: a friend's leave and join give the host a coloured notice with its sound; the
+        // A friend's leave and join give the host a coloured notice with its sound; the
         // friend list follows /friend add, remove and list.
         [Fact]
         public void FriendJoiningAndLeavingGivesNoticeWithSound()
@@ -40,7 +40,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J27: /msg reaches only its player, /r answers the last sender, and while AFK the
+        // /msg reaches only its player, /r answers the last sender, and while AFK the
         // automatic answer goes back by itself.
         [Fact]
         public void PrivateMessageReplyAndAutoReply()
@@ -57,7 +57,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // The rules under J27 and J28: the automatic answer goes to a person once in 10 minutes, a
+        // The rules of private messages and the announcement: the automatic answer goes to a person once in 10 minutes, a
         // /msg to nobody in the lobby is refused, and only the host can set an announcement.
         [Fact]
         public void AutoReplyOncePerPersonAndHostOnlyAnnouncement()
@@ -77,7 +77,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J28: the host's announcement is a banner at the others, closable, shown to a newcomer
+        // The host's announcement is a banner at the others, closable, shown to a newcomer
         // on joining, and gone after /announce off.
         [Fact]
         public void AnnouncementBannerClosesAndReachesNewcomers()
@@ -110,7 +110,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J29: /dnd shows the pill, toasts become chat notices and the mod's sounds stop; /dnd
+        // /dnd shows the pill, toasts become chat notices and the mod's sounds stop; /dnd
         // off brings them back.
         [Fact]
         public void DoNotDisturbShowsPillAndMutes()
@@ -131,7 +131,7 @@ namespace TogetherPlus.Tests
             finally { _p.Type("/dnd off"); }
         }
 
-        // J30: the window and text scale settings and the drag grip scale the chat panel.
+        // The window and text scale settings and the drag grip scale the chat panel.
         [Fact]
         public void ChatScaleAndGripResizeTheChatPanel()
         {
@@ -162,7 +162,7 @@ namespace TogetherPlus.Tests
             finally { _p.Type("/set ChatWindowScale 1", "/set ChatTextScale 1", "!mouse 960 540", "!wait 1"); }
         }
 
-        // J31: a picture in Alpha's sticker folder, sent as [Sticker: cat], shows at Beta as the
+        // A picture in Alpha's sticker folder, sent as [Sticker: cat], shows at Beta as the
         // same sprite once its pieces arrived.
         [Fact]
         public void StickerPictureTravelsAndShowsAsSprite()
@@ -180,7 +180,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J32: hosting with a webhook opens the post, a player leaving edits it, the menu's Test
+        // Hosting with a webhook opens the post, a player leaving edits it, the menu's Test
         // button posts, the ranking button posts the host ranking, and leaving deletes the post.
         [Fact]
         public void DiscordLobbyPostFollowsTheLobby()

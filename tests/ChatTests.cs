@@ -1,4 +1,4 @@
-// Jobs J18-J25 (chat): names, line decoration, word filter, emoji, chat box helpers, delete,
+// Chat: names, line decoration, word filter, emoji, chat box helpers, delete,
 // replies, mention alert. One player in-process (Player), or two as processes (Players).
 using System.Globalization;
 using System.Linq;
@@ -77,7 +77,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J18_LinesShowUnderTheSendersStatusName()
+        public void LinesShowUnderTheSendersStatusName()
         {
             using (var two = new Players())
             {
@@ -106,7 +106,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J18_NameCardCarriesTheGradientTag()
+        public void NameCardCarriesTheGradientTag()
         {
             try
             {
@@ -118,7 +118,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J19_StampInTheSetFormatAndAClickedLinkOpens()
+        public void StampInTheSetFormatAndAClickedLinkOpens()
         {
             try
             {
@@ -133,7 +133,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J20_FilteredWordsNeverShow()
+        public void FilteredWordsNeverShow()
         {
             try
             {
@@ -152,7 +152,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J21_EmojiBecomeSpritesAndThePickerInsertsACode()
+        public void EmojiBecomeSpritesAndThePickerInsertsACode()
         {
             Assert.Contains(":fire:", _p.Type("/emoji", "!screen"));
             // The picker beside the chat box, right after the command: open it, pick a code, send the box.
@@ -170,7 +170,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J22_HistoryNameCompletionAndTypingNotice()
+        public void HistoryNameCompletionAndTypingNotice()
         {
             using (var two = new Players())
             {
@@ -189,7 +189,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J23_TheXHidesALineOrDeletesItForEveryone()
+        public void TheXHidesALineOrDeletesItForEveryone()
         {
             using (var two = new Players())
             {
@@ -217,7 +217,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J24_AReplyShowsTheQuoteAtTheOtherPlayer()
+        public void AReplyShowsTheQuoteAtTheOtherPlayer()
         {
             using (var two = new Players())
             {
@@ -232,7 +232,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J25_NameAndExtraWordsAreHighlightedWithAChime()
+        public void NameAndExtraWordsAreHighlightedWithAChime()
         {
             using (var two = new Players())
             {

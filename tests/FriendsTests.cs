@@ -1,4 +1,4 @@
-// Jobs J33-J39: status, friends (requests, presence, messages, groups, invites, mailbox), friend
+// Status, friends (requests, presence, messages, groups, invites, mailbox), friend
 // activity, the shared to-do list. Two-player jobs run the server and two instances (Players).
 using System;
 using System.IO;
@@ -78,7 +78,7 @@ namespace TogetherPlus.Tests
             return p;
         }
 
-        // ------------------------------------------------------------------ J33 status
+        // ------------------------------------------------------------------ status
 
         [Fact]
         public void StatusDecorationReachesTheOtherPlayer()
@@ -113,7 +113,7 @@ namespace TogetherPlus.Tests
             finally { _p.Type("/afktimer 5"); }
         }
 
-        // ------------------------------------------------------------------ J34 friend requests
+        // ------------------------------------------------------------------ friend requests
 
         [Fact]
         public void FriendRequestAcceptedShowsPresenceOnlineAndOffline()
@@ -174,7 +174,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // ------------------------------------------------------------------ J35 friend messages
+        // ------------------------------------------------------------------ friend messages
 
         [Fact]
         public void FriendMessageIsDeliveredAndReadAndGroupChatWorks()
@@ -208,7 +208,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // ------------------------------------------------------------------ J36 invite
+        // ------------------------------------------------------------------ invite
 
         [Fact]
         public void InviteBringsTheFriendIntoTheLobby()
@@ -230,7 +230,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // ------------------------------------------------------------------ J37 mailbox
+        // ------------------------------------------------------------------ mailbox
 
         [Fact]
         public void MailboxCarriesFriendCodeAndOfflineMessage()
@@ -288,7 +288,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // ------------------------------------------------------------------ J38 activity
+        // ------------------------------------------------------------------ activity
 
         [Fact]
         public void StudyMilestoneReachesFriendWhoCongratulatesAndBirthdayAndTimeTogether()
@@ -313,7 +313,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // ------------------------------------------------------------------ J39 to-do
+        // ------------------------------------------------------------------ to-do
 
         [Fact]
         public void HostsTodoListReachesTheOtherPlayer()

@@ -1,4 +1,4 @@
-// Jobs J53-J60 (camera, first person, movement, AFK fishing, teleport, camp, outfits, study time),
+// Camera, first person, movement, AFK fishing, teleport, camp, outfits and study time,
 // run as a player runs them: typed lines through the start, read back from what is printed, the
 // IMGUI pass (!screen), the scene (!scene), files and the stand-in game's state.
 using System;
@@ -40,7 +40,7 @@ namespace TogetherPlus.Tests
                 .GetValue(ScriptableSingleton<GameSettings>.I);
         }
 
-        // J53: wider zoom while on and the game's values back when off; F7 / Esc take and give back the camera.
+        // Wider zoom while on and the game's values back when off; F7 / Esc take and give back the camera.
         [Fact]
         public void CameraZoomAndFreecam()
         {
@@ -68,7 +68,7 @@ namespace TogetherPlus.Tests
             Assert.DoesNotContain("(disabled)", Regex.Match(s, "- Main Camera .*").Value);
         }
 
-        // J53 (2P): /cam Beta orbits Beta, left turns the orbit, off gives the camera back.
+        // (2P) /cam Beta orbits Beta, left turns the orbit, off gives the camera back.
         [Fact]
         public void SpectatorCameraFollowsTheOtherPlayer()
         {
@@ -86,7 +86,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J54 (issue 5): F5 and /fp put the camera at the eyes and back; the command refuses while the feature is off.
+        // F5 and /fp put the camera at the eyes and back; the command refuses while the feature is off.
         [Fact]
         public void FirstPersonKeyAndCommand()
         {
@@ -110,7 +110,7 @@ namespace TogetherPlus.Tests
             finally { _p.Type("/toggle FirstPerson on"); }
         }
 
-        // J55: Shift sprints at 1.6x, Ctrl sneaks at 0.5x, the middle mouse turns the camera, bubblegum is not used up.
+        // Shift sprints at 1.6x, Ctrl sneaks at 0.5x, the middle mouse turns the camera, bubblegum is not used up.
         [Fact]
         public void SprintSneakTurnAndGum()
         {
@@ -138,7 +138,7 @@ namespace TogetherPlus.Tests
             finally { Home(); }
         }
 
-        // J56: after one cast by hand, F6 repeats casts, answers bites and plays the mini game until a catch; Esc stops it, and so does F6 mid-cast.
+        // After one cast by hand, F6 repeats casts, answers bites and plays the mini game until a catch; Esc stops it, and so does F6 mid-cast.
         [Fact]
         public void AfkFishingCatchesAndStops()
         {
@@ -160,7 +160,7 @@ namespace TogetherPlus.Tests
             finally { _p.Type("!key R"); Home(); }
         }
 
-        // J56 rules: no start without the rod and a cast by hand; leaving the spot stops it; it ends with the bait.
+        // Rules: no start without the rod and a cast by hand; leaving the spot stops it; it ends with the bait.
         [Fact]
         public void AfkFishingRefusesWithoutCastAndStopsOnItsRules()
         {
@@ -189,7 +189,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J57 (2P): /tp Beta lands beside Beta, /back returns, /fav add|list|go|remove, Shift+scroll picks and Shift+E jumps.
+        // (2P) /tp Beta lands beside Beta, /back returns, /fav add|list|go|remove, Shift+scroll picks and Shift+E jumps.
         [Fact]
         public void TeleportBackFavouritesAndPicker()
         {
@@ -216,7 +216,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J58: a campfire 2.4 m ahead, the limit, remove, list, a set, own sets, music and clear; kept in the camp file.
+        // A campfire 2.4 m ahead, the limit, remove, list, a set, own sets, music and clear; kept in the camp file.
         [Fact]
         public void CampItemsSetsAndLimits()
         {
@@ -253,7 +253,7 @@ namespace TogetherPlus.Tests
             finally { _p.Type("/set MaxFires 3", "/camp clear"); Home(); }
         }
 
-        // J58 (2P): Beta sees Alpha's campfire; after a restart Alpha's camp is rebuilt in the same world.
+        // (2P) Beta sees Alpha's campfire; after a restart Alpha's camp is rebuilt in the same world.
         [Fact]
         public void CampIsSharedAndComesBackInTheSameWorld()
         {
@@ -279,7 +279,7 @@ namespace TogetherPlus.Tests
             return "TP1:" + Convert.ToBase64String(ms.ToArray());
         }
 
-        // J59: the style chooser shows 10 slots, slot 5 keeps its outfit in the slots file and is worn again after a restart, /outfit code and paste.
+        // The style chooser shows 10 slots, slot 5 keeps its outfit in the slots file and is worn again after a restart, /outfit code and paste.
         [Fact]
         public void OutfitSlotsAndCodes()
         {
@@ -328,7 +328,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J60: focus time counts while sitting at a focus spot, the HUD timer shows and /study prints it.
+        // Focus time counts while sitting at a focus spot, the HUD timer shows and /study prints it.
         [Fact]
         public void StudyTimeCountsWhileFocused()
         {
@@ -349,7 +349,7 @@ namespace TogetherPlus.Tests
             finally { Home(); }
         }
 
-        // J60 (2P): Beta's study time reaches Alpha's ranking.
+        // (2P) Beta's study time reaches Alpha's ranking.
         [Fact]
         public void StudyRankingShowsTheOtherPlayer()
         {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TogetherPlus.Tests
 {
-    /// <summary>Jobs J40-J46: lobby info, the lobby screen, badges, handover, host statistics, sessions, voice.</summary>
+    /// <summary>Lobby info, the lobby screen, badges, handover, host statistics, sessions, voice.</summary>
     [Collection("Player")]
     public class LobbyTests
     {
@@ -52,7 +52,7 @@ namespace TogetherPlus.Tests
             throw new Exception("no \"" + pattern + "\" in the tab");
         }
 
-        // J40: the host's lobby info, its alias, the newcomer's greeting line; only the host sets it.
+        // The host's lobby info, its alias, the newcomer's greeting line; only the host sets it.
         [Fact]
         public void LobbyInfoIsSetByTheHostAndGreetsANewcomer()
         {
@@ -69,7 +69,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J41: the search box, the lobby info and name colour editors of the create form, the
+        // The search box, the lobby info and name colour editors of the create form, the
         // friends badge on the lobby card and the "before you join" overview with who is here.
         [Fact]
         public void LobbyScreenSearchEditorsAndOverview()
@@ -98,7 +98,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J46: a player who talks into the microphone (voice chat) is listed at the other player's
+        // A player who talks into the microphone (voice chat) is listed at the other player's
         // top right with bars, and drops off once quiet.
         [Fact]
         public void SpeakingPlayerIsListedAtTheTopRight()
@@ -112,7 +112,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J43: the host hands the lobby over from the Players tab; the chosen player accepts, opens
+        // The host hands the lobby over from the Players tab; the chosen player accepts, opens
         // the new lobby and the old host follows, with chat there. The lobby's info goes along;
         // Gamma, back at the lobby list when the new lobby's id comes (as when the old host's
         // leaving closed the old lobby first), follows too, past the "before you join" overview.
@@ -139,7 +139,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J42: a goal met (a first friend) unlocks an achievement with a notice; /badges lists it
+        // A goal met (a first friend) unlocks an achievement with a notice; /badges lists it
         // and the badge rides next to the name in the Players tab, also at the other player.
         [Fact]
         public void AchievementUnlocksAndItsBadgeShowsInThePlayersTab()
@@ -158,7 +158,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J44: while hosting, the Social tab's card counts the most players at once and the
+        // While hosting, the Social tab's card counts the most players at once and the
         // visitors; a lobby of a minute or more writes its record to the stats file when it ends,
         // with a notice, and the card lists it.
         [Fact]
@@ -182,7 +182,7 @@ namespace TogetherPlus.Tests
             }
         }
 
-        // J45: a session planned in the Social tab reaches a friend with a notice and a reminder;
+        // A session planned in the Social tab reaches a friend with a notice and a reminder;
         // /sessions lists it; Cancel takes it back at the friend too.
         [Fact]
         public void PlannedSessionReachesAFriendAndIsCancelled()

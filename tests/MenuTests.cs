@@ -1,4 +1,4 @@
-// Jobs J01-J17 (start, menu, commands, settings, overlays) and issue 3's checks by use, run as the
+// Start, menu, commands, settings and overlays, with their checks by use, run as the
 // player runs them: typed lines through the start, reading what is printed, the IMGUI pass, files
 // and the scene.
 using System;
@@ -83,7 +83,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J01_StartWritesNumberedSettingsAndBindsEveryFeature()
+        public void StartWritesNumberedSettingsAndBindsEveryFeature()
         {
             int features = int.Parse(Regex.Match(_p.StartOutput, @"TogetherPlus 1\.5\.3 loaded with (\d+) features").Groups[1].Value);
             string cfg = File.ReadAllText(_p.File("game/BepInEx/TogetherPlus/TogetherPlus-settings.cfg.tpdata"));
@@ -117,7 +117,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J02_FeatureSwitchedOffInFeaturesTabGetsOnDisabled()
+        public void FeatureSwitchedOffInFeaturesTabGetsOnDisabled()
         {
             Assert.Contains("TP_Ambience", _p.Type("!scene"));
             OpenTab("Features");
@@ -132,7 +132,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J03_MenuOpensAndClosesByKeyBannerCommandEscAndLogo()
+        public void MenuOpensAndClosesByKeyBannerCommandEscAndLogo()
         {
             CloseMenu();
             Assert.True(MenuShown(_p.Type("!key PageUp", "!screen")));
@@ -151,7 +151,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J04_FeaturesTabEditsAFeatureSetting()
+        public void FeaturesTabEditsAFeatureSetting()
         {
             OpenTab("Features");
             _p.Type("!click Settings  v 2");
@@ -173,7 +173,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void Issue3_JoinLeaveCardShowsItsEightKeysOnce()
+        public void JoinLeaveCardShowsItsEightKeysOnce()
         {
             OpenTab("Features");
             _p.Type("!click Settings  v 2");
@@ -195,7 +195,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void Issue3_NameGradientPresetSetsBothColours()
+        public void NameGradientPresetSetsBothColours()
         {
             string before = Get("GradientStart") + Get("GradientEnd") + Get("UseGradient");
             OpenTab("Name");
@@ -215,7 +215,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J05_PlayersTabListsTheLobby()
+        public void PlayersTabListsTheLobby()
         {
             OpenTab("Players");
             string s = Screen();
@@ -226,7 +226,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J05_PlayersTabOffersTheOtherPlayersButtons()
+        public void PlayersTabOffersTheOtherPlayersButtons()
         {
             using (var two = new Players())
             {
@@ -234,7 +234,7 @@ namespace TogetherPlus.Tests
                 string s = two.Beta.WaitFor(@"Players in this lobby \(2\)[\s\S]*Role: Player");
                 Assert.Matches(@"Alpha / TP 1\.5\.3[\s\S]*\[Button\] Teleport[\s\S]*\[Button\] Favorite[\s\S]*\[Button\] Add friend", s);
                 two.Beta.Type("!click Favorite", "!screen").WaitFor("Favorites: Alpha");
-                // J09's unique name prefix: /tp Al finds Alpha (away from the spawn point, which
+                // The console's unique name prefix: /tp Al finds Alpha (away from the spawn point, which
                 // counts as not loaded).
                 two.Alpha.Type("!key W 1", "!mark").WaitFor("unknown command: !mark");
                 two.Beta.Type("!key Escape", "!wait 1", "/tp Al", "!screen").WaitFor(@"Teleported to Alpha\.");
@@ -242,7 +242,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J06_SettingsTabSizesGroupsAndSearch()
+        public void SettingsTabSizesGroupsAndSearch()
         {
             OpenTab("Settings");
             try
@@ -274,7 +274,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J07_SettingsCodeAndFileRoundTrip()
+        public void SettingsCodeAndFileRoundTrip()
         {
             string copied = _p.Type("/settings copy");
             Assert.Contains("[clipboard] TPSET1:", copied);
@@ -287,7 +287,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J08_ProfilesAndReport()
+        public void ProfilesAndReport()
         {
             _p.Type("/profile save jtest");
             Assert.Contains("jtest", _p.Type("/profile list", "!screen"));
@@ -313,7 +313,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J09_ChatCommandConsole()
+        public void ChatCommandConsole()
         {
             string said = _p.Type("/xyz hello");
             Assert.Contains("Alpha: /xyz hello", said);                  // unknown: goes out as chat
@@ -367,7 +367,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J10_GermanMenu()
+        public void GermanMenu()
         {
             OpenTab("Settings");
             try
@@ -386,7 +386,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J11_ToastAndNoticeCardWithButtons()
+        public void ToastAndNoticeCardWithButtons()
         {
             Assert.Contains("Players (1): Alpha", _p.Type("/players", "!screen"));   // a toast (Game.Say)
             using (var solo = new Solo())
@@ -398,7 +398,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J12_KeyListOverlay()
+        public void KeyListOverlay()
         {
             string s = _p.Type("!key F11", "!screen");
             _p.Type("!key F11");
@@ -413,7 +413,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J13_WhatsNewOnceAfterStartAndFromTheMenu()
+        public void WhatsNewOnceAfterStartAndFromTheMenu()
         {
             using (var solo = new Solo())
             {
@@ -426,7 +426,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J14_ScreenshotModeHidesAndRestoresCanvases()
+        public void ScreenshotModeHidesAndRestoresCanvases()
         {
             string on = _p.Type("!key F8", "!scene", "!screen");
             Assert.Contains("UIManager @(960.00, 540.00, 0.00) [RectTransform, UIManager, Canvas (disabled)", on);
@@ -437,7 +437,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J15_UpdateCheckToastsANewerVersionOnce()
+        public void UpdateCheckToastsANewerVersionOnce()
         {
             string pk = Path.Combine(Path.GetTempPath(), "tp-pk-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(pk, "{\"packages\":[{\"owner\":\"SolbeVik\",\"name\":\"TogetherPlus\",\"versions\":[\"1.6.0\",\"1.5.3\"]}," +
@@ -470,7 +470,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J16_AnotherVersionInTheLobbyGetsANotice()
+        public void AnotherVersionInTheLobbyGetsANotice()
         {
             using (var two = new Players())
             {
@@ -481,7 +481,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J17_UiBlockAndFocusGuard()
+        public void UiBlockAndFocusGuard()
         {
             using (var two = new Players())
             {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TogetherPlus.Tests
 {
-    // Jobs J61-J67: seasons, decor, Christmas tree, advent calendar, ambience, map lamps, menu look.
+    // Seasons, decor, Christmas tree, advent calendar, ambience, map lamps, menu look.
     [Collection("Player")]
     public class SeasonTests
     {
@@ -34,7 +34,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J61_WinterSnowsTintsAndPlacesSnowmen_OffRestores_WeatherTabPicks()
+        public void WinterSnowsTintsAndPlacesSnowmen_OffRestores_WeatherTabPicks()
         {
             Color amb = RenderSettings.ambientLight, sun = Sun().color;
             try
@@ -77,7 +77,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J62_DecorTabPlacesTurnsRemovesClearsExportsAndImports()
+        public void DecorTabPlacesTurnsRemovesClearsExportsAndImports()
         {
             string layout = _p.File("game/BepInEx/TogetherPlus/TogetherPlus-decor.json.tpdata");
             string export = _p.File("game/BepInEx/TogetherPlus-decor-export.json");
@@ -118,7 +118,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J63_XmasTreeHereInWinterRemoveAndTheHostsSpotReachesBeta()
+        public void XmasTreeHereInWinterRemoveAndTheHostsSpotReachesBeta()
         {
             using (var two = new Players())
             {
@@ -161,7 +161,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J64_AdventOpensInDecemberDoorsGiveTheirRewardAndAreKept()
+        public void AdventOpensInDecemberDoorsGiveTheirRewardAndAreKept()
         {
             int day = DateTime.Now.Day;
             Assert.Equal(12, DateTime.Now.Month);
@@ -214,7 +214,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J64_DecemberReminderNoticeAfterStart()
+        public void DecemberReminderNoticeAfterStart()
         {
             var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string dll = Path.Combine(here.Parent.Parent.Parent.Parent.FullName, "example", "bin", here.Parent.Name, here.Name, "TogetherPlus.Example.dll");
@@ -238,7 +238,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J65_AmbiencePlaysByTimeOfDayQuieterIndoorsSilentUnderDnd()
+        public void AmbiencePlaysByTimeOfDayQuieterIndoorsSilentUnderDnd()
         {
             string dnd = Setting("DoNotDisturb");
             GameObject roof = null;
@@ -281,7 +281,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J66_MapLampsGlowAndLightAtNightAndAreRestoredByDay()
+        public void MapLampsGlowAndLightAtNightAndAreRestoredByDay()
         {
             Light bulb = GameObject.Find("StreetLamp_1").transform.Find("Bulb").GetComponent<Light>();
             // By day whatever the clock says: the lamp as the map has it.
@@ -312,7 +312,7 @@ namespace TogetherPlus.Tests
         }
 
         [Fact]
-        public void J67_MenuIconGreetingAndCornersFollowSeasonAndMenuTheme()
+        public void MenuIconGreetingAndCornersFollowSeasonAndMenuTheme()
         {
             string theme = Setting("MenuTheme");
             try
@@ -362,7 +362,8 @@ namespace TogetherPlus.Tests
                 GUIUtility.systemCopyBuffer = "hello";
                 Assert.Contains("Import failed:", Screen("!click Import from clipboard", "!wait 0.3"));
                 Assert.Contains("\"pumpkin\"", File.ReadAllText(layout));
-                _p.Type("!click Remove all pumpkins", "!wait 0.3");
+                // Scrolled back up a little: where the page ends depends on the messages shown.
+                _p.Type("!scroll 5", "!wait 0.3", "!click Remove all pumpkins", "!wait 0.3");
                 CloseMenu();
 
                 Assert.Contains("Christmas tree placed.", Screen("/season summer", "/xmastree here", "!wait 2"));
