@@ -253,7 +253,9 @@ namespace TogetherPlus.Tests
 
                 // Beta goes; a message waits in the mailbox and arrives when Beta starts again.
                 two.Beta.Type("!quit");
-                two.Alpha.Type("!wait 2", "/fmsg Beta while you were away").WaitFor("in the mailbox");
+                two.Alpha.Type("!key F10");
+                Screen(two.Alpha, @"\] Beta\s+offline");
+                two.Alpha.Type("!key F10", "/fmsg Beta while you were away").WaitFor("in the mailbox");
                 using (var again = two.Start("Beta"))
                 {
                     again.Type("!wait 3", "!key F10", "!click Chat", "!wait 1");
