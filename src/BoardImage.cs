@@ -217,9 +217,6 @@ namespace TogetherPlus
                     idx[y * sw + x] = best;
                 }
 
-            // Wipe BEFORE painting, or the first colour of the picture lands on top of what was there.
-            BoardTools.Wipe(BoardSaves.Targets(q), m);
-
             // Collect the strokes first, paint them in colour order: fewer brush switches.
             var runs = new List<KeyValuePair<int, Action>>();
 
@@ -268,6 +265,9 @@ namespace TogetherPlus
                 Game.Say(L.German ? "Auf dem Bild ist nichts zum Malen (alles durchsichtig oder Tafelfarbe)." : "Nothing to paint in that picture (all transparent or board colour).", 3.2f);
                 return false;
             }
+
+            // Wipe BEFORE painting, or the first colour of the picture lands on top of what was there.
+            BoardTools.Wipe(BoardSaves.Targets(q), m);
 
             // OrderBy is stable, so strokes of one colour keep their row order.
             foreach (var kv in runs.OrderBy(r => r.Key)) kv.Value();

@@ -163,7 +163,7 @@ namespace TogetherPlus
                 case "D":
                     { var f = Plugin.Get<StatusFeature>(); if (f != null && f.Enabled.Value) f.OnDecoration(sender, p); return; }
                 case "X":
-                    // Moderation's rules are X|C|count and X|index|line; the tree sends X|x.xx|y.yy|z.zz.
+                    // Moderation's rules are X|C|count and X|index|line; the tree sends X|x.xx|y.yy|z.zz, or X alone when removed.
                     if (p.Length > 2 && (p[1] == "C" || int.TryParse(p[1], out _))) break;
                     if (sender == HostSteamId && !IsHost)
                     { var f = Plugin.Get<XmasTreeFeature>(); if (f != null && f.Enabled.Value) f.OnRemote(p); }

@@ -409,7 +409,17 @@ namespace TogetherPlus
                 _fogDensityWas = RenderSettings.fogDensity;
                 _fogModeWas = RenderSettings.fogMode;
             }
-            RenderSettings.fog = false;
+            if (tl.FogDensity > 0f)
+            {
+                RenderSettings.fog = true;
+                RenderSettings.fogMode = FogMode.ExponentialSquared;
+                RenderSettings.fogColor = tl.Fog;
+                RenderSettings.fogDensity = tl.FogDensity;
+            }
+            else
+            {
+                RestoreFog();
+            }
         }
 
         private void SaveSky()

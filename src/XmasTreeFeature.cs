@@ -110,6 +110,7 @@ namespace TogetherPlus
         {
             Pos.Value = "";
             Clear();
+            if (GtNet.IsHost) GtNet.Send("X");
             Game.Say("Christmas tree removed.", 3.2f);
         }
 
@@ -123,7 +124,7 @@ namespace TogetherPlus
 
         public void OnRemote(string[] parts)
         {
-            if (parts.Length < 4) return;
+            if (parts.Length < 4) { _hasHost = false; return; }
             float x, y, z;
             if (float.TryParse(parts[1], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out x)
                 && float.TryParse(parts[2], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out y)

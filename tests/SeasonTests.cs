@@ -37,6 +37,7 @@ namespace TogetherPlus.Tests
         public void WinterSnowsTintsAndPlacesSnowmen_OffRestores_WeatherTabPicks()
         {
             Color amb = RenderSettings.ambientLight, sun = Sun().color;
+            bool fog = RenderSettings.fog;
             try
             {
                 string said = Screen("/season winter", "!wait 3");
@@ -50,7 +51,9 @@ namespace TogetherPlus.Tests
                 Color winterAmb = RenderSettings.ambientLight;
                 Assert.Contains("Time of day set to Night", Screen("/timeofday night", "!wait 3"));
                 Assert.True(RenderSettings.ambientLight.grayscale < winterAmb.grayscale, "night is darker");
+                Assert.True(RenderSettings.fog && RenderSettings.fogDensity == 0.0045f, "night brings its fog");
                 _p.Type("/timeofday off", "!wait 2");
+                Assert.Equal(fog, RenderSettings.fog);
 
                 _p.Type("/season off", "!wait 3");
                 scene = Scene();
@@ -131,6 +134,7 @@ namespace TogetherPlus.Tests
 
                 string gone = two.Alpha.Type("/xmastree remove", "!wait 2", "!scene").WaitFor("DontDestroyOnLoad:");
                 Assert.DoesNotContain("TP_XmasTree", gone);
+                two.Beta.Until(@"(?m)^Scene:(?:(?!TP_XmasTree)[\s\S])*?^DontDestroyOnLoad:", "!wait 1.5", "!scene");
 
                 // The Decor tab's card does the same.
                 two.Alpha.Type("!key PageUp", "!wait 0.3", "!click Decor", "!wait 0.3", "!click Place in front of me", "!wait 2", "!scene")
